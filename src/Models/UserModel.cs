@@ -1,0 +1,15 @@
+using ERP.Database.Authentication;
+using ERP.Domain.Components;
+using Infralution.Localization.Wpf;
+
+namespace Jalvovik.WMS.Models
+{
+    /// <summary>
+    /// Model over an authentication User entity.
+    /// </summary>
+    public class UserModel : BaseModel<User>
+    {
+        public UserModel() { }
+        public UserModel(User user) : base(user) { }
+    }
+}

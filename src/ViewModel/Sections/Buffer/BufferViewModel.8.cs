@@ -1,0 +1,6 @@
+namespace Jalvovik.WMS.ViewModel.Sections.Buffer
+{
+    public partial class BufferViewModel : BaseViewModel
+    {
+    }
+}
