@@ -18,12 +18,10 @@ using Jalvovik.WMS.Models;
 using Jalvovik.WMS.ViewModel;
 
 using ERP.Domain;
-using ERP.Domain.Components.Exporter;
-using ERP.Domain.Entities;
 using ERP.Domain.Utilities;
 
 using Infralution.Localization.Wpf;
-using ERP.Domain.DatabaseContextManager;
+using static ERP.Domain.DatabaseContextManager;
 using ERP.Database;
 using System.Collections.Generic;
 using ERP.Database.Authentication;

@@ -1,8 +1,4 @@
 using ERP.Database;
-using ERP.Database.ComboBoxItems;
-using ERP.Domain;
-using ERP.Domain.Components;
-using ERP.Domain.ComboBoxItems;
 using System;
 using System.Data.Entity;
 using System.Linq;

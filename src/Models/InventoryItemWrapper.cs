@@ -1,5 +1,4 @@
 using Jalvovik.WMS.ViewModel;
-using ERP.Database;
 using ERP.Database.Views;
 using System;
 using System.Collections.Generic;

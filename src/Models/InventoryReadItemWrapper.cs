@@ -1,5 +1,3 @@
-using ERP.Database;
-
 namespace Jalvovik.WMS.Models
 {
     /// <summary>

@@ -1,11 +1,5 @@
 using ERP.Database;
 using ERP.Database.Views;
-using ERP.Domain.Components;
-using ERP.Domain.Extensions;
-using ERP.Domain.Global;
-using ERP.Domain.Interfaces;
-using ERP.Domain.Utilities;
-using ERP.Domain.Utilities.MathExtensions;
 using MongoDB.Driver;
 using System;
 using System.Collections.Generic;

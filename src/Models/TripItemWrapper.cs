@@ -1,8 +1,6 @@
 using Jalvovik.WMS.ViewModel;
 using ERP.Database.Views;
 using ERP.Domain.Components;
-using ERP.Domain.Extensions;
-using ERP.Domain.Global;
 using ERP.Domain.Utilities.MathExtensions;
 using MongoDB.Driver;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using ERP.Database.Authentication;
-using ERP.Domain.Components;
 using Infralution.Localization.Wpf;
 
 namespace Jalvovik.WMS.Models

@@ -1,4 +1,3 @@
-using Jalvovik.WMS.Common;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
 using Jalvovik.WMS.UserControls;
@@ -8,7 +7,6 @@ using Jalvovik.WMS.ViewModel.Sections.Home;
 using Jalvovik.WMS.ViewModel.Sections.Login;
 using Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests;
 using ERP.Domain;
-using ERP.Domain.Common;
 using ERP.Domain.Helpers;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;

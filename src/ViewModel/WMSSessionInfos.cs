@@ -1,4 +1,3 @@
-using Jalvovik.WMS.Common;
 using Jalvovik.WMS.Models;
 using ERP.Database;
 using ERP.Database.Authentication;

@@ -1,10 +1,18 @@
-// Stand-in for ERP.Database: the Entity Framework 6 code-first context of the ERP database.
+// Stand-in for ERP.Database: the Entity Framework 6 code-first context of the ERP database and its stored procedure calls.
+using System;
+using System.Collections.Generic;
 using System.Data.Entity;
+using System.Data.SqlClient;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace ERP.Database
 {
     public class ErpDatabaseContainer : DbContext
     {
+        // The database already exists; the model must never create or check it.
+        static ErpDatabaseContainer() => System.Data.Entity.Database.SetInitializer<ErpDatabaseContainer>(null);
+
         public ErpDatabaseContainer() : base("name=ErpDatabaseContainer") { }
         public ErpDatabaseContainer(string nameOrConnectionString) : base(nameOrConnectionString) { }
 
@@ -37,11 +45,12 @@ namespace ERP.Database
         public virtual DbSet<PurchaseOrderRow> PurchaseOrderRows { get; set; }
         public virtual DbSet<PaperType> PaperTypes { get; set; }
         public virtual DbSet<Machine> Machines { get; set; }
-        public virtual DbSet<Inventory> Inventories { get; set; }
+        public virtual DbSet<InventoryHeader> Inventories { get; set; }
         public virtual DbSet<ExchangeRate> ExchangeRates { get; set; }
         public virtual DbSet<Delivery> Deliveries { get; set; }
         public virtual DbSet<Setting> Settings { get; set; }
         public virtual DbSet<Table> Tables { get; set; }
+        public virtual DbSet<Subject> Subjects { get; set; }
 
         /// <summary>Saves without entity validation.</summary>
         public int UnsafeSaveChanges()
@@ -56,6 +65,36 @@ namespace ERP.Database
             {
                 Configuration.ValidateOnSaveEnabled = validate;
             }
+        }
+
+        public Task<List<WMS_GetPostMachinesResult>> WMS_GetPostMachinesAsync(int depositId, CancellationToken cancellationToken)
+        {
+            return Database.SqlQuery<WMS_GetPostMachinesResult>("EXEC dbo.WMS_GetPostMachines @DepositId",
+                new SqlParameter("@DepositId", depositId)).ToListAsync(cancellationToken);
+        }
+
+        public Task<List<WMS_GetPostMachinePalletsResult>> WMS_GetPostMachinePalletsAsync(int depositId, CancellationToken cancellationToken)
+        {
+            return Database.SqlQuery<WMS_GetPostMachinePalletsResult>("EXEC dbo.WMS_GetPostMachinePallets @DepositId",
+                new SqlParameter("@DepositId", depositId)).ToListAsync(cancellationToken);
+        }
+
+        public Task<List<WMS_GetPostMachinePalletsResult>> WMS_GetPostMachineExpectedPalletsAsync(int depositId, CancellationToken cancellationToken)
+        {
+            return Database.SqlQuery<WMS_GetPostMachinePalletsResult>("EXEC dbo.WMS_GetPostMachineExpectedPallets @DepositId",
+                new SqlParameter("@DepositId", depositId)).ToListAsync(cancellationToken);
+        }
+
+        public Task<List<WMS_GetLocationPalletsResult>> WMS_GetLocationPalletsAsync(int depositId, string locationCode, CancellationToken cancellationToken)
+        {
+            return Database.SqlQuery<WMS_GetLocationPalletsResult>("EXEC dbo.WMS_GetLocationPallets @DepositId, @LocationCode",
+                new SqlParameter("@DepositId", depositId), new SqlParameter("@LocationCode", (object)locationCode ?? DBNull.Value)).ToListAsync(cancellationToken);
+        }
+
+        public Task<List<WMS_GetLocationInfoResult>> WMS_GetLocationInfoAsync(int depositId, string warehouseTypeCode)
+        {
+            return Database.SqlQuery<WMS_GetLocationInfoResult>("EXEC dbo.WMS_GetLocationInfo @DepositId, @WarehouseTypeCode",
+                new SqlParameter("@DepositId", depositId), new SqlParameter("@WarehouseTypeCode", (object)warehouseTypeCode ?? DBNull.Value)).ToListAsync();
         }
     }
 }

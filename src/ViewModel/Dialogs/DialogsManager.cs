@@ -36,7 +36,7 @@ namespace Jalvovik.WMS.ViewModel.Dialogs
             return (depositSelectionDialog.DataContext as DepositLoadingZoneSelectionDialogViewModel).DepositLoadingZone;
         }
 
-        public static async Task<bool> PromptYesNoDialog(MahApps.Metro.Controls.MetroWindow window, string title, string message, MessageDialogStyle messageDialogStyle)
+        public static async Task<bool> PromptYesNoDialog(MahApps.Metro.Controls.MetroWindow window, string title, string message, MessageDialogStyle messageDialogStyle = MessageDialogStyle.AffirmativeAndNegative)
         {
             var yesNoDialog = new YesNoDialog(window, title, message, messageDialogStyle);
 

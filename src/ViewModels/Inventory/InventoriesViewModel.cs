@@ -28,7 +28,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
             }
         }
 
-        public InventoriesViewModel() : base(tickInterval: 5) 
+        public InventoriesViewModel() : base(validationTimerInterval: 5) 
         {            
             PerformFirstTick();
         }

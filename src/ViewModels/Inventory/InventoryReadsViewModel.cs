@@ -1,6 +1,5 @@
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
-using Jalvovik.WMS.UserControls.Sections.Picking;
 using Jalvovik.WMS.UserControls.Sections.Utility;
 using Jalvovik.WMS.ViewModel;
 using Jalvovik.WMS.ViewModel.Dialogs;
@@ -8,7 +7,6 @@ using ERP.Database;
 using ERP.Database.Views;
 using ERP.Domain;
 using ERP.Domain.Helpers;
-using ERP.Domain.Helpers.Wrappers;
 using MahApps.Metro.Controls.Dialogs;
 using System;
 using System.Collections.Generic;

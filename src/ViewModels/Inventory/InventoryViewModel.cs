@@ -1,7 +1,6 @@
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.UserControls.Inventory;
 using Jalvovik.WMS.ViewModel;
-using ERP.Database.Views;
 using ERP.Domain.Utilities.MathExtensions;
 using System.Threading.Tasks;
 
@@ -180,6 +179,6 @@ namespace Jalvovik.WMS.ViewModels.Inventory
         /// <summary>
         /// Ticks every 2 so the join button state follows list changes.
         /// </summary>
-        public InventoryViewModel() : base(tickInterval: 2) { }
+        public InventoryViewModel() : base(validationTimerInterval: 2) { }
     }
 }

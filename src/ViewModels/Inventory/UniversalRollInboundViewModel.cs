@@ -12,7 +12,6 @@ using ERP.Domain;
 using ERP.Domain.Components;
 using ERP.Domain.Extensions;
 using ERP.Domain.Utilities.MathExtensions;
-using ERP.LogLibrary;
 using Jalvovik.WMS.Extensions;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.UserControls.Sections.UniversalRollInbound;

@@ -2,8 +2,6 @@ using ERP.Database;
 using ERP.Database.Views;
 using ERP.Domain;
 using ERP.Domain.Components.NotificationAlert;
-using ERP.Domain.Enums;
-using Jalvovik.WMS.Connections;
 using Jalvovik.WMS.Extensions;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
@@ -23,6 +21,7 @@ using System.Windows;
 using System.Windows.Threading;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
+using Notification.Wpf;
 
 namespace Jalvovik.WMS.ViewModels.Reservations
 {

@@ -1,11 +1,8 @@
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
 using Jalvovik.WMS.UserControls.Reservations;
-using Jalvovik.WMS.UserControls.Shipments;
 using Jalvovik.WMS.ViewModel;
 using ERP.Database;
-using ERP.Database.Views;
-using ERP.Domain;
 using ERP.Domain.Utilities.MathExtensions;
 using MaterialDesignThemes.Wpf;
 using System;

@@ -5,7 +5,6 @@ using Jalvovik.WMS.ViewModel;
 using Jalvovik.WMS.ViewModel.Dialogs;
 using Jalvovik.WMS.ViewModel.Sections.WarehouseMap;
 using ERP.Database;
-using ERP.Database.Authentication;
 using ERP.Database.Views;
 using ERP.Domain;
 using ERP.Domain.Components;
@@ -237,13 +236,13 @@ namespace Jalvovik.WMS.ViewModels.Trips
         /// InitializeViewModel is started but not awaited. The constructor returns while the trip
         /// is still loading, and Trip stays null until the first query completes.
         /// </summary>
-        public TripLoadViewModel(int tripId, Action exitLoading) : base(UpdatePriority.Low)
+        public TripLoadViewModel(int tripId, Action exitLoading) : base(5)
         {
             InitializeViewModel(tripId);
             CloseLoadTrip = exitLoading;
         }
 
-        public TripLoadViewModel(Action exitLoading) : base(UpdatePriority.Low)
+        public TripLoadViewModel(Action exitLoading) : base(5)
         {
             CloseLoadTrip = exitLoading;
         }
@@ -1015,7 +1014,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                         {
                             Dispatcher.CurrentDispatcher.Invoke(() =>
                             {
-                                NotificationAlert.NotificationAlertManager.Send(Jalvovik.WMS.Properties.Resources.WMS_ParseBuffer_PalletAlreadySelected, string.Empty, NotificationType.Error, "WindowArea");
+                                ERP.Domain.Components.NotificationAlert.NotificationAlertManager.Send(Jalvovik.WMS.Properties.Resources.WMS_ParseBuffer_PalletAlreadySelected, string.Empty, NotificationType.Error, "WindowArea");
                             });
                         }
                         // The location record is written even when the link save failed. It uses
@@ -1203,7 +1202,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
             var voidItems = Trip.TripRows.Where(x => !x.TripRowItem.TripRowPalletItems.Any()).ToList();
             if (voidItems != null && voidItems.Any())
             {
-                errorString = Infralution.Localization.Wpf.Properties.Resources.ResourceManager.GetString("Entities.TripRow.Properties.NoPalletsAlert.Label") + ": \n";
+                errorString = Properties.Resources.ResourceManager.GetString("Entities.TripRow.Properties.NoPalletsAlert.Label") + ": \n";
                 foreach (var row in Trip.TripRows.Where(x => !x.TripRowItem.TripRowPalletItems.Any()))
                 {
                     errorString += $"{row.TripRowItem.Sequence}) {row.TripRowItem.OrderFullName} - {row.TripRowItem.ProductDescription1} \n";
@@ -1239,7 +1238,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
         /// </summary>
         private async Task<int?> _newTripRowDelivery(WMSExecutionStrategy strategy, ErpDatabaseContainer dbContext, Pallet pallet)
         {
-            return await strategy.ExecuteAsync(
+            return await strategy.ExecuteAsync<int?>(
                     async () => 
                     {
                         if (!Trip.TripItem.CanAddRowsFromWMS)

@@ -9,9 +9,7 @@ using ERP.Domain;
 using ERP.Domain.Utilities.MathExtensions;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
-using Jalvovik.WMS.UserControls.Sections.PlantLoad;
 using Jalvovik.WMS.UserControls.Sections.Trips;
-using Jalvovik.WMS.UserControls.ViewModel;
 using Jalvovik.WMS.ViewModel;
 
 namespace Jalvovik.WMS.ViewModels.Trips {
@@ -25,7 +23,7 @@ namespace Jalvovik.WMS.ViewModels.Trips {
         bool _isLoading;
         CancellationTokenSource _cancellationTokenSource;
         CancellationToken _currentCancellationToken=new CancellationToken();
-        public TripsViewModel() :base(ValidationRecognitionTimerSpan.FAST) {
+        public TripsViewModel() :base(2) {
         }
         public override UserControl CustomActions {
             get {

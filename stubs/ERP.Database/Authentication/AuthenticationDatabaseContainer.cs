@@ -5,6 +5,9 @@ namespace ERP.Database.Authentication
 {
     public class AuthenticationDatabaseContainer : DbContext
     {
+        // The database already exists; the model must never create or check it.
+        static AuthenticationDatabaseContainer() => System.Data.Entity.Database.SetInitializer<AuthenticationDatabaseContainer>(null);
+
         public AuthenticationDatabaseContainer() : base("name=AuthenticationDatabaseContainer") { }
 
         public virtual DbSet<Database> Databases { get; set; }

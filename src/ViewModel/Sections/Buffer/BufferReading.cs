@@ -1,5 +1,3 @@
-using Jalvovik.WMS.Context;
-using ERP.Database;
 using System;
 using System.Linq;
 
@@ -86,7 +84,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             {
                 // Order, sequence and quantity are shown only on production terminals; elsewhere
                 // they stay null even when a pallet is attached.
-                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSTypeType.Production)
+                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSType.FinishedGood)
                     return $"{pallet.ProductionOrderRow?.Order?.DocumentNumber}.{pallet.ProductionOrderRow?.RowNumber + 1}";
 
                 return null;
@@ -97,7 +95,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         {
             get
             {
-                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSTypeType.Production)
+                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSType.FinishedGood)
                     return pallet.Sequence;
 
                 return null;
@@ -108,7 +106,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         {
             get
             {
-                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSTypeType.Production)
+                if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSType.FinishedGood)
                     return (decimal)pallet.Quantity;
 
                 return null;

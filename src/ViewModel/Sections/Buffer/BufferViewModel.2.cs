@@ -1,10 +1,7 @@
-using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using ERP.Database;
-using Notification.Wpf;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 {

@@ -1,29 +1,9 @@
-using DynaConnect;
-using Infralution.Localization.Wpf;
-using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
-using Jalvovik.WMS.Print.Zebra;
-using Jalvovik.WMS.State;
-using Jalvovik.WMS.Validation.Pallet;
-using Jalvovik.WMS.View.Pallet;
-using Jalvovik.WMS.ViewModel;
-using Jalvovik.WMS.ViewModel.Sections.Warehouse;
 using ERP.Database;
-using ERP.Domain;
-using ERP.Domain.Repository.Pallet;
-using MaterialDesignThemes.Wpf;
-using Meziantou.Framework.Win32;
-using Microsoft.Win32;
 using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Printing;
-using System.Runtime;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using ZetaLongPaths;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 {
@@ -33,7 +13,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         /// Returns the first pallet that matches the expression, with its related customer,
         /// product, location, shipping date, pallet type and dimensions.
         /// </summary>
-        private async Task<PalletInformation> GetLastPalletInformation(ErpContext dbContext, Expression<Func<Pallet, bool>> expression)
+        private async Task<PalletInformation> GetLastPalletInformation(ErpDatabaseContainer dbContext, Expression<Func<Pallet, bool>> expression)
         {
             // The whole chain is turned into one SQL query. A missing Bom, routing or sales order
             // row therefore yields null fields rather than a null reference exception. The routing

@@ -1,8 +1,5 @@
-using System;
-using System.ComponentModel;
 using System.Data.Entity;
 using System.Linq;
-using System.Windows;
 using ERP.Domain.Utilities.MathExtensions;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer

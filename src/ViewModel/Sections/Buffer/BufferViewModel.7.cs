@@ -1,5 +1,3 @@
-using Jalvovik.WMS.Localization;
-using MahApps.Metro.IconPacks;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -7,32 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using ERP.Domain;
-using System.Windows;
-using System.Runtime.InteropServices.ComTypes;
-using MaterialDesignThemes.Wpf;
 using ERP.Database;
-using Jalvovik.WMS.Extensions;
-using Jalvovik.WMS.Model.WMS;
-using ERP.Domain.Models.Production;
-using ERP.Domain.Models.Sales;
-using System.Net.Sockets;
-using ERP.Domain.Extensions;
-using Jalvovik.WMS.Utility;
-using Jalvovik.WMS.View.Global.Pages;
-using Jalvovik.WMS.Model.ErpMssql;
-using System.Net.Http;
-using System.Data;
-using Jalvovik.IndustrialSupervisor.ViewModel;
-using ERP.Domain.RemoteFTP;
-using Jalvovik.IndustrialSupervisor.Model;
-using ERP.Database.DapperKit;
-using System.Data.SqlClient;
-using Jalvovik.IndustrialSupervisor.Core.SqlInitializer;
-using Jalvovik.IndustrialSupervisor.Core.Model;
-using Jalvovik.IndustrialSupervisor.Model.Sqlite;
-using Jalvovik.IndustrialSupervisor.Controls;
-using Jalvovik.IndustrialSupervisor.Modal;
-using ERP.Domain.Models.WMS;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 {
@@ -158,15 +131,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 
                 var relatedPalletInformation = groupedPallets.Select(item => new RelatedPalletInformation
                 {
-                    ScannedPallet = pallet,
-                    PalletIds = item.PalletIds,
-                    ProductGroup = item.ProductGroup,
-                    ProductId = item.ProductId,
-                    Product = item.Product,
+                    PalletIds = item.PalletIds.ToList(),
+                    Type = palletInformationType,
                     Location = item.Location,
-                    ProductionOrderRow = item.ProductionOrderRow,
-                    Order = item.Order,
-                    RowNumber = item.RowNumber,
+                    Description = palletInformationType == PalletInformationType.SameProduct ? item.Product : $"{item.Order}.{item.RowNumber:00}" + (item.ProductionOrderRow != null && item.ProductionOrderRow.ProductId != item.ProductId ? "-" + item.ProductGroup.Code : string.Empty),
                     Pallets = item.Pallets,
                     Quantity = item.Quantity
                 }).ToList();

@@ -18,7 +18,7 @@ using Jalvovik.WMS.UserControls.Sections.Utility;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 {
-    public class BufferViewModel : BaseViewModel
+    public partial class BufferViewModel : BaseViewModel
     {
         public bool IsPalletInformationEnabled
         {
@@ -404,7 +404,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                         if (AppSettings.GetValue<bool>("Advanced.Serialization.DrCorr.Interfaces.DrOutput.PalletStatus.ProduceIsSuspended")
                             && BufferReadings.Any(x => x.Value == sscc && x.HasJustBeenProduced))
                         {
-                            await ShouldPerform(Infralution.Localization.Wpf.Properties.Resources.Views_MainWindow_Menu_Items_ConfirmedPalletsReport_Text, MessageDialogStyle.Affirmative);
+                            await ShouldPerform(Properties.Resources.ResourceManager.GetString("Views.MainWindow.Menu.Items.ConfirmedPalletsReport.Text"), MessageDialogStyle.Affirmative);
 
 
                         }
@@ -536,7 +536,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                     switch (WMSSessionInfos.WMSType)
                     {
                         case WMSType.PaperRoll:
-                            return await _buildPaperRollInformations(dbContext, valueToSearch);
+                            return await _getPalletInformation(valueToSearch, dbContext);
                         case WMSType.FinishedGood:
                         default:
                             return await _buildFinishedGoodInformations(dbContext, valueToSearch);
@@ -545,62 +545,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             }, _currentCancellationToken);
         }
 
-        private async Task<PalletInformation> _buildPaperRollInformations(ErpDatabaseContainer dbContext, string valueToSearch)
-        {
-            IQueryable<Pallet> query = dbContext.Pallets.Where(x => x.Sscc == valueToSearch || x.ExternalReference == valueToSearch);
-
-            Pallet pallet = null;
-            Pallet fatherPallet = null;
-
-            List<string> includes = new List<string>() { "FatherPallet", "FatherPallet.NextLevelContentPallets.PaperRoll.Order", "FatherPallet.Location", "FatherPallet.NextLevelContentPallets.PaperRoll.PaperRollType.Paper", "PaperRoll.PaperRollType.Paper", "FatherPallet.PaperRoll" };
-            foreach (string i in includes) query = query.Include(i);
-            pallet = await query.FirstOrDefaultAsync();
-            if (pallet == null) return null;
-            // A paper-roll pallet with no father pallet is its own top level. A child is walked up
-            // to its root only when UsageState is null. A child with a UsageState set leaves
-            // fatherPallet null, so the method returns null.
-            if (pallet.FatherPallet == null)
-            {
-                fatherPallet = pallet;
-            }
-            else if (pallet.UsageState == null)
-            {
-                // The climb works on already loaded navigation properties. Only FatherPallet and
-                // its own includes were loaded, so this climbs at most the levels that were
-                // included.
-                while (true)
-                {
-                    if (pallet.FatherPallet != null)
-                    {
-                        pallet = pallet.FatherPallet;
-                    }
-                    else break;
-                }
-                fatherPallet = pallet;
-            }
-
-            if (fatherPallet == null) return null;
-
-            // A top-level pallet that has been downloaded gives an empty information object, not
-            // null, so the screen shows blanks instead of "not found".
-            if (fatherPallet.HasBeenDownloaded) return new PalletInformation();
-
-            // The display text uses the original pallet for roll fields and fatherPallet for
-            // location, state and reference. After the climb above, both refer to the same root.
-            return new PalletInformation()
-            {
-                Location = fatherPallet.Location == null ? "---" : fatherPallet.Location.Name,
-                PaperType = pallet.PaperRoll.PaperType == PaperType.Piece ? Properties.Resources.Models_PalletInformation_Type_Piece : pallet.PaperRoll.PaperType == PaperType.Separator ? Properties.Resources.Models_PalletInformation_Type_Separator : Properties.Resources.Models_PalletInformation_Type_Rope,
-                State = fatherPallet.State == PalletState.Closed ? Properties.Resources.Models_PalletInformation_State_Closed : fatherPallet.State == PalletState.Validated ? Properties.Resources.Models_PalletInformation_State_Confirmed : Properties.Resources.Models_PalletInformation_State_InProduction,
-                Paper = FormatExtensions.FormattedPaperUnitSimple(pallet.PaperRoll?.PaperRollType?.Paper),
-                OrderReferencePaperTypePair = $"{FormatExtensions.FormattedPaperUnitSimple(pallet.PaperRoll?.PaperRollType?.Paper)}({(pallet.PaperRoll.PaperType == PaperType.Piece ? Properties.Resources.Models_PalletInformation_Type_Piece : pallet.PaperRoll.PaperType == PaperType.Separator ? Properties.Resources.Models_PalletInformation_Type_Separator : Properties.Resources.Models_PalletInformation_Type_Rope)})",
-                Reference = fatherPallet.Reference,
-                PaperPalletSummary = pallet.GetContentSummary(),
-                PaperFactoryReference = $"{Properties.Resources.WMS_ParseBuffer_FactoryReference}: {FormatExtensions.FormattedFactoryReference(fatherPallet.PaperRoll?.Order)}",
-                PaperLot = $"{Properties.Resources.WMS_ParseBuffer_Lot}: {(fatherPallet.State == PalletState.Closed || fatherPallet.State == PalletState.Validated ? FormatExtensions.FormattedLot(pallet.PaperRoll.Order) : ((pallet.FatherPallet.NumberPaperRoll ?? 0) != 0 ? (pallet.FatherPallet.IsSeparator ? Properties.Resources.Models_PalletInformation_None : (((fatherPallet.NumberPaperWeb ?? 0) + 1) / (fatherPallet.FatherPallet?.NumberPaperRoll ?? fatherPallet.NumberPaperRoll).Value).ToString()) : Properties.Resources.Models_PalletInformation_NumberPaperRollNotSet))}",
-                ReceptionQualityStatus = pallet.PaperRoll.ReceptionQualityStatus == ReceptionQualityStatus.Ok ? Properties.Resources.Models_ReceptionQualityStatus_Ok : pallet.PaperRoll.ReceptionQualityStatus == ReceptionQualityStatus.Ng ? Properties.Resources.Models_ReceptionQualityStatus_Ng : Properties.Resources.Models_ReceptionQualityStatus_WaitingVerification
-            };
-        }
         /// <summary>
         /// This follows FatherPalletId recursively, using one query per level, until it reaches a
         /// pallet with a null or zero father. FirstAsync throws if an id on the chain does not
@@ -626,48 +570,14 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         {
             var sscc= valueToSearch ;
 
-            var information = await _getFinishedGoodInformations(dbContext, x => x.Sscc == sscc && !x.HasBeenDownloaded && !x.IsDeleted);
+            var information = await GetLastPalletInformation(dbContext, x => x.Sscc == sscc && !x.HasBeenDownloaded && !x.IsDeleted);
             if (information == null)
-                information = await _getFinishedGoodInformations(dbContext, x => x.ExternalReference == sscc && !x.HasBeenDownloaded && !x.IsDeleted);
+                information = await GetLastPalletInformation(dbContext, x => x.ExternalReference == sscc && !x.HasBeenDownloaded && !x.IsDeleted);
 
             if (information == null)
                 return new PalletInformation();
 
             return information;
-        }
-
-        private async Task<PalletInformation> _getFinishedGoodInformations(ErpDatabaseContainer dbContext, System.Linq.Expressions.Expression<Func<Pallet, bool>> expression)
-        {
-            // Only the displayed columns are projected, and Take(1) keeps the query to a single
-            // row. The fields marked "---" are not loaded at all.
-            var query = dbContext.Pallets.Where(expression)
-                                .Select(x => new
-                                {
-                                    x.Reference,
-                                    x.CreationDateTime,
-                                    x.CustomerReference,
-                                    x.Location,
-                                    x.Supplier,
-                                    x.Quantity
-                                }).Take(1);
-
-            var result = await query.FirstOrDefaultAsync();
-            if (result == null)
-                return null;
-
-            return new PalletInformation()
-            {
-                FabricationDateTime = result.CreationDateTime,
-                BestBeforeDateTime = "---",
-                CustomerReference = result.CustomerReference,
-                ProductDesignation1 = "---",
-                ProductDesignation2 = "---",
-                ProductReferenceCode = "---",
-                Quantity = (decimal)result.Quantity,
-                ProductionSupplier = result.Supplier.Name,
-                Supplier = "---",
-                Location = result.Location == null ? "---" : result.Location.Name
-            };
         }
 
         private async Task<List<RelatedPalletInformation>> _loadInformations(string valueToSearch)
@@ -697,7 +607,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                                 return new List<RelatedPalletInformation>();
                             case WMSType.FinishedGood:
                             default:
-                                return await _buildFinishedGoodRelatedInformations(dbContext, firstPallet);
+                                return await GetRelatedPalletsAsync(firstPallet, dbContext);
                         }
                     }
 
@@ -705,187 +615,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 
                 }
             }, _currentCancellationToken);
-        }
-
-        /// <summary>
-        /// This builds five lists of stock that has not been downloaded or deleted, each grouped by
-        /// location: same order row, same customer reference, same product, same customer and same
-        /// trip. The queries are deferred and run one by one when AddRange enumerates them, all on
-        /// the same context.
-        /// </summary>
-        private async Task<List<RelatedPalletInformation>> _buildFinishedGoodRelatedInformations(ErpDatabaseContainer dbContext, Pallet pallet)
-        {
-            var informations = new List<RelatedPalletInformation>();
-            var productionOrderRow = pallet.ProductionOrderRow;
-
-            // The order row is matched by both ProductionOrderId and RowNumber, because a row
-            // number alone is repeated across orders. The description has the form "order.row",
-            // for example "ABC.03".
-            var sameOrderPallets = dbContext.Pallets.Where(x => x.ProductionOrderRow.ProductionOrderId == productionOrderRow.ProductionOrderId && x.ProductionOrderRow.RowNumber == productionOrderRow.RowNumber && !x.HasBeenDownloaded && !x.IsDeleted)
-                            .Select(x => new
-                            {
-                                PalletId = x.Id,
-                                Location = x.Location.Name,
-                                Order = x.ProductionOrderRow.Order.Reference,
-                                RowNumber = x.ProductionOrderRow.RowNumber,
-                                Quantity = x.Quantity
-                            })
-                            .GroupBy(x => new { x.Location, x.Order, x.RowNumber })
-                            .Select(x => new
-                            {
-                                PalletIds = x.Select(p => p.PalletId),
-                                Location = x.Key.Location,
-                                Order = x.Key.Order,
-                                RowNumber = x.Key.RowNumber,
-                                Pallets = x.Count(),
-                                Quantity = x.Sum(p => p.Quantity)
-                            })
-                            .Select(x => new RelatedPalletInformation()
-                            {
-                                PalletIds = x.PalletIds.ToList(),
-                                Type = PalletInformationType.SameOrder,
-                                Location = x.Location,
-                                Description = $"{x.Order}.{x.RowNumber.ToString("00")}",
-                                Pallets = x.Pallets,
-                                Quantity = x.Quantity
-                            });
-
-            var sameReferenceClientPallets = dbContext.Pallets.Where(x => x.CustomerReference == pallet.CustomerReference && !x.HasBeenDownloaded && !x.IsDeleted)
-                                 .Select(x => new
-                                 {
-                                     PalletId = x.Id,
-                                     Location = x.Location.Name,
-                                     CustomerReference = x.CustomerReference,
-                                     Order = x.ProductionOrderRow.Order.Reference,
-                                     RowNumber = x.ProductionOrderRow.RowNumber,
-                                     Quantity = x.Quantity
-                                 })
-                                 .GroupBy(x => new { x.Location, x.CustomerReference, x.Order, x.RowNumber })
-                                 .Select(x => new
-                                 {
-                                     PalletIds = x.Select(p => p.PalletId),
-                                     Location = x.Key.Location,
-                                     CustomerReference = x.Key.CustomerReference,
-                                     Order = x.Key.Order,
-                                     RowNumber = x.Key.RowNumber,
-                                     Pallets = x.Count(),
-                                     Quantity = x.Sum(p => p.Quantity)
-                                 })
-                                 .GroupBy(x => new { x.Location, x.CustomerReference })
-                                 .Select(x => new
-                                 {
-                                     PalletIds = x.Select(p => p.PalletIds).SelectMany(p => p),
-                                     Location = x.Key.Location,
-                                     CustomerReference = x.Key.CustomerReference,
-                                     Order = x.Min(p => p.Order),
-                                     RowNumber = x.Min(p => p.RowNumber),
-                                     Pallets = x.Sum(p => p.Pallets),
-                                     Quantity = x.Sum(p => p.Quantity)
-                                 })
-                                 .Select(x => new RelatedPalletInformation()
-                                 {
-                                     PalletIds = x.PalletIds.ToList(),
-                                     Type = PalletInformationType.SameCustomerReference,
-                                     Location = x.Location,
-                                     Description = x.CustomerReference,
-                                     FullDescription = $"{x.Order}.{x.RowNumber.ToString("00")}",
-                                     Pallets = x.Pallets,
-                                     Quantity = x.Quantity
-                                 });
-
-            var sameProductPallets = dbContext.Pallets.Where(x => x.ProductReferenceCode == pallet.ProductReferenceCode && !x.HasBeenDownloaded && !x.IsDeleted)
-                         .Select(x => new
-                         {
-                             PalletId = x.Id,
-                             Location = x.Location.Name,
-                             Product = x.ProductDesignation1,
-                             Quantity = x.Quantity
-                         })
-                         .GroupBy(x => new { x.Location, x.Product })
-                         .Select(x => new
-                         {
-                             PalletIds = x.Select(p => p.PalletId),
-                             Location = x.Key.Location,
-                             Product = x.Key.Product,
-                             Pallets = x.Count(),
-                             Quantity = x.Sum(p => p.Quantity)
-                         })
-                         .Select(x => new RelatedPalletInformation()
-                         {
-                             PalletIds = x.PalletIds.ToList(),
-                             Type = PalletInformationType.SameProduct,
-                             Location = x.Location,
-                             Description = x.Product,
-                             Pallets = x.Pallets,
-                             Quantity = x.Quantity
-                         });
-
-            // Customers are matched on the order's ClientReference but labelled with Client.Name.
-            // Two clients with the same name at one location would form separate groups with the
-            // same label.
-            var sameCustomerPallets = dbContext.Pallets.Where(x => x.ProductionOrderRow.Order.ClientReference == productionOrderRow.Order.ClientReference && !x.HasBeenDownloaded && !x.IsDeleted)
-                       .Select(x => new
-                       {
-                           PalletId = x.Id,
-                           Location = x.Location.Name,
-                           Customer = x.ProductionOrderRow.Order.Client.Name,
-                           Quantity = x.Quantity
-                       })
-                       .GroupBy(x => new { x.Location, x.Customer })
-                       .Select(x => new
-                       {
-                           PalletIds = x.Select(p => p.PalletId),
-                           Location = x.Key.Location,
-                           Customer = x.Key.Customer,
-                           Pallets = x.Count(),
-                           Quantity = x.Sum(p => p.Quantity)
-                       })
-                       .Select(x => new RelatedPalletInformation()
-                       {
-                           PalletIds = x.PalletIds.ToList(),
-                           Type = PalletInformationType.SameCustomer,
-                           Location = x.Location,
-                           Description = x.Customer,
-                           Pallets = x.Pallets,
-                           Quantity = x.Quantity
-                       });
-
-            // The trip label joins the path with the initial loading date in the configured
-            // format, for example "PATH(date)". The grouping is done on this text.
-            var sameOrderToDeliverPallets = dbContext.Pallets.Where(x => x.ProductionOrderRow.Order.TripId == productionOrderRow.Order.TripId && !x.HasBeenDownloaded && !x.IsDeleted)
-                              .Select(x => new
-                              {
-                                  PalletId = x.Id,
-                                  Location = x.Location.Name,
-                                  Trip = x.ProductionOrderRow.Order.Trip.Path + "(" + x.ProductionOrderRow.Order.InitialTotalLoadingDateTime.ToString(AppSettings.GetValue("Global.DateFormat")) + ")",
-                                  Quantity = x.Quantity
-                              })
-                              .GroupBy(x => new { x.Location, x.Trip })
-                              .Select(x => new
-                              {
-                                  PalletIds = x.Select(p => p.PalletId),
-                                  Location = x.Key.Location,
-                                  Trip = x.Key.Trip,
-                                  Pallets = x.Count(),
-                                  Quantity = x.Sum(p => p.Quantity)
-                              })
-                              .Select(x => new RelatedPalletInformation()
-                              {
-                                  PalletIds = x.PalletIds.ToList(),
-                                  Type = PalletInformationType.SameTrip,
-                                  Location = x.Location,
-                                  Description = x.Trip,
-                                  Pallets = x.Pallets,
-                                  Quantity = x.Quantity
-                              });
-
-            informations.AddRange(sameOrderPallets);
-            informations.AddRange(sameReferenceClientPallets);
-            informations.AddRange(sameProductPallets);
-            informations.AddRange(sameCustomerPallets);
-            informations.AddRange(sameOrderToDeliverPallets);
-
-            return informations;
         }
 
 
@@ -938,156 +667,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         {
             return await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
-                using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
-                {
-                    IQueryable<Pallet> baseQuery = dbContext.Pallets.Where(x => !x.HasBeenDownloaded && !x.IsDeleted);
-                    // A leading '.' switches on order-reference matching for the rest of the text.
-                    // Example: ".1234" matches orders whose reference contains "1234".
-                    var orderReference = !String.IsNullOrEmpty(GlobalSearch) && GlobalSearch[0] == '.' ? GlobalSearch.Substring(1) : null;
-
-                    IQueryable<Pallet> palletsForCurrentDate;
-
-                    // Input that IdExtensions.IsId accepts is treated as a pallet id and matches
-                    // only that pallet. Any other text is matched against several text fields
-                    // using Contains.
-                    if (IdExtensions.IsId(GlobalSearch))
-                    {
-                        var id = Convert.ToInt32(GlobalSearch);
-                        palletsForCurrentDate = baseQuery.Where(x => x.Id == id);
-                    }
-                    else
-                    {
-                        palletsForCurrentDate = baseQuery.Where(x => x.ProductReferenceCode == GlobalSearch ||
-                                orderReference != null && x.ProductionOrderRow.Order.Reference.Contains(orderReference) ||
-                                x.CustomerReference != null && x.CustomerReference.Contains(GlobalSearch) ||
-                                x.Sscc.Contains(GlobalSearch) || x.ProductDesignation1.Contains(GlobalSearch) ||
-                                x.ProductDesignation2.Contains(GlobalSearch) || x.Reference.Contains(GlobalSearch) ||
-                                x.ExternalReference.Contains(GlobalSearch));
-                    }
-
-                    var informations = new List<RelatedPalletInformation>();
-                    // Rows are grouped in the database once by every dimension together. The five
-                    // lists are then built in memory by re-grouping these rows, so each pallet
-                    // appears in exactly one row of each list.
-                    var oneLevelInformations = await palletsForCurrentDate
-                                     .OrderBy(x => x.Id)
-                                     .Select(x => new
-                                     {
-                                         PalletId = x.Id,
-                                         Location = x.Location.Name,
-                                         Quantity = x.Quantity,
-                                         Order = x.ProductionOrderRow.Order.Reference,
-                                         RowNumber = x.ProductionOrderRow.RowNumber,
-                                         CustomerReference = x.CustomerReference,
-                                         Product = x.ProductDesignation1,
-                                         Customer = x.ProductionOrderRow.Order.Client.Name,
-                                         Trip = x.ProductionOrderRow.Order.Trip.Path + "(" + x.ProductionOrderRow.Order.InitialTotalLoadingDateTime.ToString(AppSettings.GetValue("Global.DateFormat")) + ")"
-                                     })
-                                     .GroupBy(x => new { x.Location, x.Order, x.RowNumber, x.CustomerReference, x.Product, x.Customer, x.Trip })
-                                     .Select(x => new
-                                     {
-                                         PalletIds = x.Select(p => p.PalletId),
-                                         Location = x.Key.Location,
-                                         Pallets = x.Count(),
-                                         Quantity = x.Sum(p => p.Quantity),
-                                         Order = x.Key.Order,
-                                         RowNumber = x.Key.RowNumber,
-                                         CustomerReference = x.Key.CustomerReference,
-                                         Product = x.Key.Product,
-                                         Customer = x.Key.Customer,
-                                         Trip = x.Key.Trip
-                                     })
-                                     .ToListAsync();
-                    informations.AddRange(oneLevelInformations.Select(x => new RelatedPalletInformation()
-                    {
-                        PalletIds = x.PalletIds.ToList(),
-                        Type = PalletInformationType.SameOrder,
-                        Location = x.Location,
-                        Description = $"{x.Order}.{x.RowNumber.ToString("00")}",
-                        Pallets = x.Pallets,
-                        Quantity = x.Quantity
-                    }));
-
-                    informations.AddRange(oneLevelInformations.GroupBy(x => new { x.Location, x.CustomerReference }).Select(x => new
-                    {
-                        PalletIds = x.Select(p => p.PalletIds).SelectMany(p => p),
-                        Location = x.Key.Location,
-                        CustomerReference = x.Key.CustomerReference,
-                        Order = x.Min(p => p.Order),
-                        RowNumber = x.Min(p => p.RowNumber),
-                        Pallets = x.Sum(p => p.Pallets),
-                        Quantity = x.Sum(p => p.Quantity)
-                    })
-                    .Select(x => new RelatedPalletInformation()
-                    {
-                        PalletIds = x.PalletIds.ToList(),
-                        Type = PalletInformationType.SameCustomerReference,
-                        Location = x.Location,
-                        Description = x.CustomerReference,
-                        FullDescription = $"{x.Order}.{x.RowNumber.ToString("00")}",
-                        Pallets = x.Pallets,
-                        Quantity = x.Quantity
-                    }));
-
-                    informations.AddRange(oneLevelInformations.GroupBy(x => new { x.Location, x.Product })
-                        .Select(x => new
-                        {
-                            PalletIds = x.Select(p => p.PalletIds).SelectMany(p => p),
-                            Location = x.Key.Location,
-                            Product = x.Key.Product,
-                            Pallets = x.Sum(p => p.Pallets),
-                            Quantity = x.Sum(p => p.Quantity)
-                        })
-                        .Select(x => new RelatedPalletInformation()
-                        {
-                            PalletIds = x.PalletIds.ToList(),
-                            Type = PalletInformationType.SameProduct,
-                            Location = x.Location,
-                            Description = x.Product,
-                            Pallets = x.Pallets,
-                            Quantity = x.Quantity
-                        }));
-
-                    informations.AddRange(oneLevelInformations.GroupBy(x => new { x.Location, x.Customer })
-                        .Select(x => new
-                        {
-                            PalletIds = x.Select(p => p.PalletIds).SelectMany(p => p),
-                            Location = x.Key.Location,
-                            Customer = x.Key.Customer,
-                            Pallets = x.Sum(p => p.Pallets),
-                            Quantity = x.Sum(p => p.Quantity)
-                        })
-                        .Select(x => new RelatedPalletInformation()
-                        {
-                            PalletIds = x.PalletIds.ToList(),
-                            Type = PalletInformationType.SameCustomer,
-                            Location = x.Location,
-                            Description = x.Customer,
-                            Pallets = x.Pallets,
-                            Quantity = x.Quantity
-                        }));
-
-                    informations.AddRange(oneLevelInformations.GroupBy(x => new { x.Location, x.Trip })
-                        .Select(x => new
-                        {
-                            PalletIds = x.Select(p => p.PalletIds).SelectMany(p => p),
-                            Location = x.Key.Location,
-                            Trip = x.Key.Trip,
-                            Pallets = x.Sum(p => p.Pallets),
-                            Quantity = x.Sum(p => p.Quantity)
-                        })
-                        .Select(x => new RelatedPalletInformation()
-                        {
-                            PalletIds = x.PalletIds.ToList(),
-                            Type = PalletInformationType.SameTrip,
-                            Location = x.Location,
-                            Description = x.Trip,
-                            Pallets = x.Pallets,
-                            Quantity = x.Quantity
-                        }));
-
-                    return informations;
-                }
+                return await SearchPallets();
             }, CancellationToken.None);
         }
 

@@ -16,7 +16,6 @@ using ERP.Domain;
 using ERP.Domain.Components;
 using ERP.Domain.Extensions;
 using ERP.Domain.Helpers;
-using ERP.Domain.Logging;
 using ERP.Domain.Utilities.MathExtensions;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -115,7 +114,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
         {
             get
             {
-                return WMSSessionInfos.WMSType != Helpers.WMSType.PaperRoll
+                return WMSSessionInfos.WMSType != WMSType.PaperRoll
                     ? (x) => x.Product.ProductGroup.Material.ProductTypeIdComboBoxItem.Name != "Carta in Bobina"
                     : (x) => x.Product.ProductGroup.Material.ProductTypeIdComboBoxItem.Name == "Carta in Bobina";
             }
@@ -328,7 +327,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
             {
                 if (onlySuspended && !pallet.InboundProductTransactionRow.IsSuspended)
                 {
-                    await ShouldPerform(Infralution.Localization.Wpf.Properties.Resources.Views_MainWindow_Menu_Items_ConfirmedPalletsReport_Text, MessageDialogStyle.Affirmative);
+                    await ShouldPerform(Properties.Resources.ResourceManager.GetString("Views.MainWindow.Menu.Items.ConfirmedPalletsReport.Text"), MessageDialogStyle.Affirmative);
                     return null;
                 }
 

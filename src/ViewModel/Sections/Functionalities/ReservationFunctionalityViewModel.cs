@@ -2,7 +2,6 @@ using Jalvovik.WMS.ViewModel.Sections.Buffer;
 using Jalvovik.WMS.ViewModels;
 using Jalvovik.WMS.ViewModels.Reservations;
 using ERP.Database;
-using ERP.Database.Extensions;
 using ERP.Domain;
 using System;
 using System.Collections.ObjectModel;

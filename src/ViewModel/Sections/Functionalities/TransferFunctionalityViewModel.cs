@@ -57,7 +57,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                     foreach (var bufferReading in bufferReadings.ToList())
                     {
                         var pallet = await ParseBufferReadAndGetPallet(dbContext, bufferReading.Value,
-                            holderDepositId: HolderDepositId);
+                            transferHolderDepositId: HolderDepositId);
 
                         // Reaches the failure path when either the lookup finds nothing or the
                         // list refuses the pallet.

@@ -41,7 +41,6 @@ using ERP.Database;
 using ERP.Database.Authentication;
 using ERP.Domain;
 using ERP.Domain.Components;
-using ERP.Domain.Components.Exporter;
 using ERP.Domain.Helpers;
 using ERP.Domain.Utilities.Images;
 using ERP.Domain.Utilities.MathExtensions;

@@ -1,4 +1,3 @@
-using ERP.Database;
 using ERP.Database.Authentication;
 using Jalvovik.WMS.Models;
 using Meziantou.Framework.Win32;

@@ -2,7 +2,6 @@ using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.ViewModel.Sections.Buffer;
 using ERP.Database;
 using ERP.Domain;
-using ERP.Domain.Helpers;
 using System;
 using System.Collections.ObjectModel;
 using System.Data.Entity;

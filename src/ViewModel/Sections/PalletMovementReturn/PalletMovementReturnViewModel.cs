@@ -1,10 +1,7 @@
 using ERP.Database;
 using ERP.Database.Helpers;
-using ERP.Database.Views;
 using ERP.Domain.Components;
 using ERP.Domain.Components.NotificationAlert;
-using ERP.Domain.Helpers;
-using ERP.Domain.ProductQuantities;
 using ERP.Domain.Utilities.MathExtensions;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Properties;

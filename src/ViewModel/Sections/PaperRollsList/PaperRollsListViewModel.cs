@@ -215,7 +215,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
             {
                 using (var context = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
                 {
-                    var productGroupProductTypesPaperRoll = ComboBoxItems.ProductGroupProductTypes.PaperRoll;
+                    var productGroupProductTypesPaperRoll = ERP.Domain.ComboBoxItems.ProductGroupProductTypes.PaperRoll;
 
                     // Only live, not downloaded pallets in the current depot whose product is a
                     // paper roll with at least one non-deleted paper-type range are loaded.

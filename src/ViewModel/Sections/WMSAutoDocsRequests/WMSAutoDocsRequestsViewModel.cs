@@ -1,4 +1,3 @@
-using Jalvovik.Core.Enums;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.ViewModel;
 using ERP.Database;
@@ -155,7 +154,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
         private int _userId = WMSSessionInfos.UserModel.Entity.Id;
         private string _depositCode;
 
-        public WMSAutoDocsRequestsViewModel(int depositId) : base((int)GridEnum.WMSAutoDocsRequests)
+        public WMSAutoDocsRequestsViewModel(int depositId) : base(2)
         {
             _depositCode = DbContext.Deposits.Where(x => x.Id == depositId).Select(x => x.Code).FirstOrDefault();
         }
@@ -378,7 +377,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                 // resource key makes GetString return null.
                 if (WMSAutoDocRequest != null && !String.IsNullOrWhiteSpace(WMSAutoDocRequest.ParsedRequestType))
                 {
-                    return Infralution.Localization.Wpf.Properties.Resources.ResourceManager.GetString($"WMSAutoDocsRequest.RequestTypes.{WMSAutoDocRequest.ParsedRequestType}.Label");
+                    return Properties.Resources.ResourceManager.GetString($"WMSAutoDocsRequest.RequestTypes.{WMSAutoDocRequest.ParsedRequestType}.Label");
                 }
 
                 return WMSAutoDocRequest.ParsedRequestType;

@@ -4,7 +4,6 @@ using Jalvovik.WMS.ViewModel;
 using Jalvovik.WMS.ViewModel.Sections.Buffer;
 using ERP.Database;
 using ERP.Domain;
-using ERP.Domain.Components.Exporter;
 using ERP.Domain.Components.MapBuilder;
 using MaterialDesignThemes.Wpf;
 using System;

@@ -1,6 +1,0 @@
-namespace Jalvovik.WMS.ViewModel.Sections.Buffer
-{
-    public partial class BufferViewModel : BaseViewModel
-    {
-    }
-}

@@ -1,0 +1,20 @@
+// Stand-in for MaterialDesignThemes.Wpf: data of a DialogHost dialog that is closing.
+using System;
+
+namespace MaterialDesignThemes.Wpf
+{
+    public delegate void DialogClosingEventHandler(object sender, DialogClosingEventArgs eventArgs);
+
+    public class DialogClosingEventArgs : EventArgs
+    {
+        public DialogClosingEventArgs(object parameter)
+        {
+            Parameter = parameter;
+        }
+
+        /// <summary>
+        /// The result the dialog closes with (the CloseDialogCommand parameter, or null).
+        /// </summary>
+        public object Parameter { get; }
+    }
+}
