@@ -50,6 +50,12 @@ namespace Jalvovik.WMS.Properties {
             }
         }
         
+        internal static string DepositSelectionDialog_NoDeposit_UdcToUdcMove_Button_Content {
+            get {
+                return ResourceManager.GetString("DepositSelectionDialog.NoDeposit.UdcToUdcMove.Button.Content", resourceCulture);
+            }
+        }
+        
         internal static string Default_Actions_ActionsClose_Button_Text {
             get {
                 return ResourceManager.GetString("Default.Actions.ActionsClose.Button.Text", resourceCulture);
@@ -689,6 +695,12 @@ namespace Jalvovik.WMS.Properties {
         internal static string Trips_NotSelectedCarrier_Title_Label {
             get {
                 return ResourceManager.GetString("Trips.NotSelectedCarrier.Title.Label", resourceCulture);
+            }
+        }
+        
+        internal static string Views_MainWindow_Menu_Items_ConfirmedPalletsReport_Text {
+            get {
+                return ResourceManager.GetString("Views.MainWindow.Menu.Items.ConfirmedPalletsReport.Text", resourceCulture);
             }
         }
         

@@ -76,7 +76,7 @@ namespace Jalvovik.WMS.ViewModel.Dialogs
             {
                 var emptyDepositLoadingZone = new DepositLoadingZone()
                 {
-                    Code = Properties.Resources.ResourceManager.GetString("DepositSelectionDialog.NoDeposit.UdcToUdcMove.Button.Content")
+                    Code = Properties.Resources.DepositSelectionDialog_NoDeposit_UdcToUdcMove_Button_Content
                 };
                 // Id -1 marks the synthetic entry; CloseDialogAndSetResult checks this exact
                 // value, so real zones must never use it.

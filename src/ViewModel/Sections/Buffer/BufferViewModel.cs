@@ -404,7 +404,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                         if (AppSettings.GetValue<bool>("Advanced.Serialization.DrCorr.Interfaces.DrOutput.PalletStatus.ProduceIsSuspended")
                             && BufferReadings.Any(x => x.Value == sscc && x.HasJustBeenProduced))
                         {
-                            await ShouldPerform(Properties.Resources.ResourceManager.GetString("Views.MainWindow.Menu.Items.ConfirmedPalletsReport.Text"), MessageDialogStyle.Affirmative);
+                            await ShouldPerform(Properties.Resources.Views_MainWindow_Menu_Items_ConfirmedPalletsReport_Text, MessageDialogStyle.Affirmative);
 
 
                         }

@@ -327,7 +327,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
             {
                 if (onlySuspended && !pallet.InboundProductTransactionRow.IsSuspended)
                 {
-                    await ShouldPerform(Properties.Resources.ResourceManager.GetString("Views.MainWindow.Menu.Items.ConfirmedPalletsReport.Text"), MessageDialogStyle.Affirmative);
+                    await ShouldPerform(Properties.Resources.Views_MainWindow_Menu_Items_ConfirmedPalletsReport_Text, MessageDialogStyle.Affirmative);
                     return null;
                 }
 

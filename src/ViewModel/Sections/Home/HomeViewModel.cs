@@ -102,7 +102,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             get
             {
                 return new Uri(
-                        @"/ Jalvovik.WMS;component/UserControls/Styles/MaterialDesign/Colors/Production.xaml",
+                        @"/Jalvovik.WMS;component/UserControls/Styles/MaterialDesign/Colors/Production.xaml",
                         UriKind.Relative);
             }
         }
@@ -112,7 +112,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             get
             {
                 return new Uri(
-                        @"/ Jalvovik.WMS;component/UserControls/Styles/MaterialDesign/Colors/ProductionDaltonic.xaml",
+                        @"/Jalvovik.WMS;component/UserControls/Styles/MaterialDesign/Colors/ProductionDaltonic.xaml",
                         UriKind.Relative);
             }
         }
