@@ -7,8 +7,10 @@ using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
 using Jalvovik.WMS.Properties;
 using Jalvovik.WMS.UserControls.Dialogs;
+using Jalvovik.WMS.UserControls.Sections.Reservations;
 using Jalvovik.WMS.ViewModel;
 using Jalvovik.WMS.ViewModel.Dialogs;
+using Jalvovik.WMS.ViewModel.Sections.WarehouseMap;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -21,6 +23,7 @@ using System.Windows;
 using System.Windows.Threading;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
+using MaterialDesignThemes.Wpf;
 using Notification.Wpf;
 
 namespace Jalvovik.WMS.ViewModels.Reservations
@@ -722,6 +725,15 @@ namespace Jalvovik.WMS.ViewModels.Reservations
 
         private async Task GetInformations(ReservationRowItemWrapper param)
         {
+            var reservationRowDetailViewModel = new ReservationRowDetailViewModel(param, Reservation, _getPallets);
+            await DialogHost.Show(
+                new ReservationRowDetail() { DataContext = reservationRowDetailViewModel },
+                "ReservationLoadDetail",
+                (sender, e) =>
+                {
+                    reservationRowDetailViewModel.Dispose();
+                }
+            );
         }
 
         private async Task RefreshInformations()
