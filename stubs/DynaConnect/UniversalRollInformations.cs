@@ -100,6 +100,13 @@ namespace DynaConnect.UniversalRollInformations
             int transactionTypeId = await GetSettingId(dbContext, InboundTransactionTypeCategory, InboundTransactionTypeSetting);
             DateTime day = date.Date;
             DateTime nextDay = day.AddDays(1);
+            // A document added earlier in the same unsaved booking is found too.
+            var added = dbContext.ProductTransactions.Local
+                .FirstOrDefault(x => x.Id == 0 && !x.IsDeleted && x.SupplierId == supplierId && x.DepositId == depositId && x.TransactionTypeId == transactionTypeId && x.DocumentDate >= day && x.DocumentDate < nextDay);
+            if (added != null)
+            {
+                return added;
+            }
             return await dbContext.ProductTransactions
                 .Where(x => !x.IsDeleted && x.SupplierId == supplierId && x.DepositId == depositId && x.TransactionTypeId == transactionTypeId)
                 .Where(x => x.DocumentDate >= day && x.DocumentDate < nextDay)

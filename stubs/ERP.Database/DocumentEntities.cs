@@ -110,7 +110,8 @@ namespace ERP.Database
     public class WMSAutoDocRequest : BaseEntity
     {
         public string RequestType { get; set; }
-        public string ParsedRequestType { get; set; }
+        [NotMapped]
+        public string ParsedRequestType => RequestType;
         public int TableRecordId { get; set; }
         public bool Pending { get; set; }
         public bool Processed { get; set; }

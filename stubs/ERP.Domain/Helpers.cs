@@ -15,10 +15,11 @@ namespace ERP.Domain.Helpers
         Preparing,
         Ready,
         Suspended,
-        GhostProduced,
-        Reserved,
-        Available,
-        Working
+        // The names that a pallet's own state gives, for the same four states.
+        GhostProduced = Expected,
+        Reserved = Preparing,
+        Available = Suspended,
+        Working = Ready
     }
 
     public static class TripsHelper

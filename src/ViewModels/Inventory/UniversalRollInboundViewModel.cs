@@ -347,9 +347,8 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                              }
                          }
                      }
-                     // The result is true only when SaveChangesAsync reports exactly one affected
-                     // entry.
-                     return await dbContext.SaveChangesAsync() == 1;
+                     // The result is true when the booking saved its entries.
+                     return await dbContext.SaveChangesAsync() > 0;
                  }
              }, CancellationToken.None);
         }

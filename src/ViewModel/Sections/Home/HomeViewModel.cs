@@ -617,7 +617,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             await Task.Run(() =>
             {
                 WMSAutoDocsRequestsViewModel = new WMSAutoDocsRequestsViewModel(WMSSessionInfos.DepositId);
-                UpdateNotifications?.Invoke();
+                // The badge and the command state belong to the UI thread.
+                Application.Current.Dispatcher.Invoke(() => UpdateNotifications?.Invoke());
             });
         }
 

@@ -409,9 +409,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
                 }
             }
 
-            // Success here requires exactly one affected row; any other count, not only -1, is
-            // reported as a save error, even though the inbound document is already stored.
-            if (await DbContext.SaveChangesAsync() == 1)
+            // Only -1 is reported as a save error, as for the other saves below.
+            if (await DbContext.SaveChangesAsync() != -1)
             {
                 if (PalletMovementReturnItems.Any(x => x.QuantityToThrowAway > 0))
                 {
@@ -446,9 +445,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
                     }
 
                     PalletMovementHelper.ForceBuildPalletMovementRows(productTransaction: outProductTransaction, palletMovementReturnItems: list, DbContext);
-                    // Again exactly one affected row counts as success; by this point both
-                    // documents are already saved.
-                    if (await DbContext.SaveChangesAsync() != 1)
+                    // By this point both documents are already saved.
+                    if (await DbContext.SaveChangesAsync() == -1)
                     {
                         NotificationAlertManager.Send("", Resources.Default_Messages_SaveError_Snackbar, NotificationType.Error);
                         return false;

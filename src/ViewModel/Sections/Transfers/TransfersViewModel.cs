@@ -57,7 +57,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
             {
                 if (_exitTransferCommand == null)
                 {
-                    _exitTransferCommand = new DelegateCommand(param => ExitLoading());
+                    _exitTransferCommand = new DelegateCommand(param => ExitLoading(true, BufferPalletList.ToList()));
                 }
                 return _exitTransferCommand;
             }

@@ -256,7 +256,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                 // state.
                 var locationOrderItems = await _loadLocationOrders(_currentCancellationToken);
 
-                foreach (var locationOrderItem in LocationOrders.Where(x => !locationOrderItems.Select(y => y.OrderNumber).Contains(x.OrderNumber)))
+                foreach (var locationOrderItem in LocationOrders.Where(x => !locationOrderItems.Select(y => y.OrderNumber).Contains(x.OrderNumber)).ToList())
                 {
                     LocationOrders.Remove(locationOrderItem);
                 }
@@ -269,7 +269,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     {
                         var orderItem = LocationOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber);
 
-                        foreach (var pallet in orderItem.Pallets.Where(x => !locationOrderItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)))
+                        foreach (var pallet in orderItem.Pallets.Where(x => !locationOrderItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)).ToList())
                         {
                             orderItem.Pallets.Remove(pallet);
                         }
@@ -410,7 +410,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
 
                 // Paper groups are matched by PaperTypeCode, and their pallets are matched by
                 // SSCC, the same way as order groups.
-                foreach (var locationOrderItem in LocationPapers.Where(x => !locationOrderItems.Select(y => y.PaperTypeCode).Contains(x.PaperTypeCode)))
+                foreach (var locationOrderItem in LocationPapers.Where(x => !locationOrderItems.Select(y => y.PaperTypeCode).Contains(x.PaperTypeCode)).ToList())
                 {
                     LocationPapers.Remove(locationOrderItem);
                 }
@@ -422,7 +422,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     {
                         var orderItem = LocationPapers.First(x => x.PaperTypeCode == locationOrderItem.PaperTypeCode);
 
-                        foreach (var pallet in orderItem.Pallets.Where(x => !locationOrderItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)))
+                        foreach (var pallet in orderItem.Pallets.Where(x => !locationOrderItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)).ToList())
                         {
                             orderItem.Pallets.Remove(pallet);
                         }
