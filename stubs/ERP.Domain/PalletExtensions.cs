@@ -19,8 +19,8 @@ namespace ERP.Domain.Extensions
         /// <summary>Adds a location history row for the pallet, optionally tied to a trip row; the caller saves.</summary>
         public static void CreatePalletLocation(this Pallet pallet, int locationId, int userId, int? tripRowId, ErpDatabaseContainer dbContext)
         {
+            // Added through the given context only: the pallet may be tracked by another one.
             var palletLocation = new PalletLocation { PalletId = pallet.Id, DepositLocationId = locationId, UserId = userId, TripRowId = tripRowId };
-            pallet.PalletLocations.Add(palletLocation);
             dbContext.Set<PalletLocation>().Add(palletLocation);
         }
 

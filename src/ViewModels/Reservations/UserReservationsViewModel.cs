@@ -68,18 +68,14 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                     {
                         if (!ReservationIds.Contains(Reservation.ReservationItem.Id))
                         {
-                            // By default the item goes before the current last element, not after
-                            // it, so an empty list uses 0 and a list of 3 uses 2.
-                            var index = (this.UserReservations.Count > 0) ? this.UserReservations.Count - 1 : 0;
+                            // By default the item goes after the current last element.
+                            var index = this.UserReservations.Count;
                             var firstReservation = this.UserReservations.FirstOrDefault((x) => x.ReservationItem.DocumentDate > Reservation.ReservationItem.DocumentDate);
 
                             if (firstReservation != null)
                             {
-                                // The item goes one slot before the first later-dated entry; for
-                                // example, if that entry is at 4, it goes at 3, and 0 is the
-                                // floor.
-                                index = this.UserReservations.IndexOf(firstReservation) - 1;
-                                index = (index < 0) ? 0 : index;
+                                // The item goes just before the first later-dated entry.
+                                index = this.UserReservations.IndexOf(firstReservation);
                             }
 
                             this.UserReservations.Insert(index, Reservation);
@@ -104,18 +100,17 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                             // it keeps its place, so the UI does not jump.
                             if (!equals || !section)
                             {
-                                var index = (this.UserReservations.Count > 0) ? this.UserReservations.Count - 1 : 0;
+                                this.UserReservations.Remove(Item);
+                                var index = this.UserReservations.Count;
                                 // The item itself is excluded, because it may still hold an older
                                 // position in the list while the new spot is searched for.
                                 var firstReservation = this.UserReservations.FirstOrDefault((x) => (x.ReservationItem.DocumentDate > Item.ReservationItem.DocumentDate) && (x.Id != Item.Id));
 
                                 if (firstReservation != null)
                                 {
-                                    index = this.UserReservations.IndexOf(firstReservation) - 1;
-                                    index = (index < 0) ? 0 : index;
+                                    index = this.UserReservations.IndexOf(firstReservation);
                                 }
 
-                                this.UserReservations.Remove(Item);
                                 this.UserReservations.Insert(index,Item);
                                 
                             }

@@ -146,9 +146,10 @@ namespace Jalvovik.WMS.ViewModels.Trips {
                     return;
                 }
             }
-            // The optional callback receives the trip id before the loading view is created.
+            // The optional callback hands the trip to the main panel, which opens it there.
             if (LeftCustomTripLoadingAction != null) {
                 LeftCustomTripLoadingAction(tripId.Value);
+                return;
             }
 
             // Opening a trip clears the selection in the trip list.

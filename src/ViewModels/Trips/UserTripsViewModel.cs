@@ -73,17 +73,13 @@ namespace Jalvovik.WMS.ViewModels.Trips
 						{
 							if (!tripIds.Contains(trip.TripItem.Id))
 							{
-								// With no later trip the insert goes one before the end, not after
-								// the last item; on an empty list index 0 is used.
-								var index = UserTrips.Count > 0 ? UserTrips.Count - 1 : 0;
+								// With no later trip the insert goes after the last item.
+								var index = UserTrips.Count;
 								var el = UserTrips.FirstOrDefault(x => x.TripItem.TransportDateTime > trip.TripItem.TransportDateTime);
 								if (el != null)
 								{
-									// Inserting one before the first later trip; e.g. the first
-									// later trip at index 3 gives an insert at 2, and an index
-									// below 0 is clamped to 0.
-									index = UserTrips.IndexOf(el) - 1;
-									index = index < 0 ? 0 : index;
+									// Inserting just before the first later trip.
+									index = UserTrips.IndexOf(el);
 								}
 
 								UserTrips.Insert(index, trip);
@@ -105,17 +101,16 @@ namespace Jalvovik.WMS.ViewModels.Trips
 								// values were captured before TripItem was replaced.
 								if (!firstCheck || !secondCheck)
 								{
-									var index = UserTrips.Count > 0 ? UserTrips.Count - 1 : 0;
+									UserTrips.Remove(t);
+									var index = UserTrips.Count;
 									// The trip itself is excluded so it cannot be chosen as its
 									// own anchor.
 									var el = UserTrips.FirstOrDefault(x => x.TripItem.TransportDateTime > t.TripItem.TransportDateTime && x.Id != t.Id);
 									if (el != null)
 									{
-										index = UserTrips.IndexOf(el) - 1;
-										index = index < 0 ? 0 : index;
+										index = UserTrips.IndexOf(el);
 									}
 
-									UserTrips.Remove(t);
 									UserTrips.Insert(index, t);
 								}
 							}

@@ -140,18 +140,17 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                                             
                                             if (await tripLoadViewModel.ReadPallet(palletBufferReading.RelatedObject as Pallet))
                                             {
-                                                // The outcome is set on the zone reading, not the
-                                                // pallet reading, so the last pallet's result is
-                                                // what that reading ends with.
-                                                bufferReading.SetStatus(ReadingStatus.Processed);
-                                                onBufferRead(bufferReading);
+                                                palletBufferReading.SetStatus(ReadingStatus.Processed);
+                                                onBufferRead(palletBufferReading);
                                             }
                                             else
                                             {
-                                                bufferReading.SetStatus(ReadingStatus.Failed);
-                                                onBufferRead(bufferReading);
+                                                palletBufferReading.SetStatus(ReadingStatus.Failed);
+                                                onBufferRead(palletBufferReading);
                                             }
                                         }
+
+                                        onBufferRead(bufferReading);
 
                                         ResetDescription();
                                     }
