@@ -266,14 +266,13 @@ namespace Jalvovik.WMS
                 jsonFile.CopyTo(System.IO.Path.Combine(newActivationPath.FullName, jsonFile.Name), true);
             }
 
-            // The window is created through the application dispatcher so that it belongs to the
-            // UI thread. The Invoke calls below then run there.
+            // The window is created, and its Closed event joined, through the application
+            // dispatcher so that it belongs to the UI thread. The Invoke calls below then run there.
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 _splash = new Splash();
+                _splash.Closed += onSplashUpdateClosed;
             }));
-
-            _splash.Closed += onSplashUpdateClosed;
 
             _splash.Dispatcher.Invoke(() =>
                     _splash.Description.Text = "Updating Jalvovik..");

@@ -58,8 +58,19 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
 
         public async Task ReadBuffer(ObservableCollection<BufferReading> bufferReadings, Action<BufferReading> onBufferRead)
         {
-            // An empty buffer never reaches ParseBuffer.
-            if (bufferReadings.Any()) await ParseBuffer(bufferReadings, onBufferRead);
+            // An empty buffer never reaches ParseBuffer. IsReading holds while it runs.
+            if (bufferReadings.Any())
+            {
+                IsReading = true;
+                try
+                {
+                    await ParseBuffer(bufferReadings, onBufferRead);
+                }
+                finally
+                {
+                    IsReading = false;
+                }
+            }
         }
 
         /// <summary>

@@ -631,7 +631,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
         {
             Application.Current.MainWindow.Dispatcher.Invoke(() => { NotifyPropertyChanged("DbConnectionState"); });
 
-            await CurrentFunctionalityViewModel.ReadBuffer(BufferViewModel.BufferReadings, sscc =>
+            var reading = CurrentFunctionalityViewModel.ReadBuffer(BufferViewModel.BufferReadings, sscc =>
             {
                 Application.Current.MainWindow.Dispatcher.Invoke(() =>
                 {
@@ -642,6 +642,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
                     BufferViewModel.RemoveFromBufferCommand.RaiseCanExecuteChanged();
                 });
             });
+            // The functionality buttons are disabled while the read runs.
+            SelectFunctionalityCommand.RaiseCanExecuteChanged();
+            await reading;
+            SelectFunctionalityCommand.RaiseCanExecuteChanged();
         }
 
         #region Functionalities
