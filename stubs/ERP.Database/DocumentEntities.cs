@@ -55,7 +55,6 @@ namespace ERP.Database
         public bool IsSuspended { get; set; }
         public int? PurchaseOrderRowId { get; set; }
         public int? DeliveryId { get; set; }
-        public virtual Delivery Delivery { get; set; }
     }
 
     public class ProductTransactionRowPallet : BaseEntity
@@ -63,7 +62,6 @@ namespace ERP.Database
         public int ProductTransactionRowId { get; set; }
         public virtual ProductTransactionRow ProductTransactionRow { get; set; }
         public int PalletId { get; set; }
-        public virtual Pallet Pallet { get; set; }
     }
 
     public class TransactionType : BaseEntity

@@ -13,7 +13,6 @@ namespace ERP.Database
         // The database already exists; the model must never create or check it.
         static ErpDatabaseContainer() => System.Data.Entity.Database.SetInitializer<ErpDatabaseContainer>(null);
 
-        public ErpDatabaseContainer() : base("name=ErpDatabaseContainer") { }
         public ErpDatabaseContainer(string nameOrConnectionString) : base(nameOrConnectionString) { }
 
         public virtual DbSet<Pallet> Pallets { get; set; }

@@ -7,14 +7,5 @@ namespace MaterialDesignThemes.Wpf
 
     public class DialogClosingEventArgs : EventArgs
     {
-        public DialogClosingEventArgs(object parameter)
-        {
-            Parameter = parameter;
-        }
-
-        /// <summary>
-        /// The result the dialog closes with (the CloseDialogCommand parameter, or null).
-        /// </summary>
-        public object Parameter { get; }
     }
 }

@@ -147,7 +147,7 @@ namespace MaterialDesignThemes.Wpf
             _session = null;
             _closingEventHandler = null;
 
-            closingEventHandler?.Invoke(this, new DialogClosingEventArgs(parameter));
+            closingEventHandler?.Invoke(this, new DialogClosingEventArgs());
 
             IsOpen = false;
             DialogContent = null;

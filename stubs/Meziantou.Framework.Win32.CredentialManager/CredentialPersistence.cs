@@ -3,8 +3,6 @@ namespace Meziantou.Framework.Win32
 {
     public enum CredentialPersistence
     {
-        Session = 1,
-        LocalMachine = 2,
-        Enterprise = 3
+        LocalMachine = 2
     }
 }

@@ -15,7 +15,7 @@ namespace Notification.Wpf
         /// Callable from any thread. Without a loaded area of that name the first loaded area is used, and
         /// without any area the card shows in a small window at the bottom right of the screen.
         /// </summary>
-        public void Show(string title, string message, NotificationType type, string areaName = "", TimeSpan? expirationTime = null)
+        public void Show(string title, string message, NotificationType type, string areaName = "")
         {
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -24,11 +24,11 @@ namespace Notification.Wpf
 
                 if (area != null)
                 {
-                    area.Add(card, expirationTime ?? DefaultExpirationTime);
+                    area.Add(card, DefaultExpirationTime);
                 }
                 else
                 {
-                    ShowInWindow(card, expirationTime ?? DefaultExpirationTime);
+                    ShowInWindow(card, DefaultExpirationTime);
                 }
             }));
         }

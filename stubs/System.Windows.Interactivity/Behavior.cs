@@ -26,10 +26,6 @@ namespace System.Windows.Interactivity
         {
         }
 
-        protected virtual void OnDetaching()
-        {
-        }
-
         internal override void Attach(DependencyObject dependencyObject)
         {
             if (!(dependencyObject is T associatedObject))
@@ -48,7 +44,6 @@ namespace System.Windows.Interactivity
                 return;
             }
 
-            OnDetaching();
             AssociatedObject = null;
         }
     }

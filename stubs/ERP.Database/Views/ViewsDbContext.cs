@@ -11,10 +11,6 @@ namespace ERP.Database.Views
             System.Data.Entity.Database.SetInitializer<ViewsDbContext>(null);
         }
 
-        public ViewsDbContext() : base("name=ViewsDbContext")
-        {
-        }
-
         public ViewsDbContext(string nameOrConnectionString) : base(nameOrConnectionString)
         {
         }
