@@ -15,6 +15,12 @@ namespace ERP.Database
 
         public ErpDatabaseContainer(string nameOrConnectionString) : base(nameOrConnectionString) { }
 
+        // Quantities, rates and unit values keep their decimals on save (EF's default scale is 2).
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Properties<decimal>().Configure(x => x.HasPrecision(18, 6));
+        }
+
         public virtual DbSet<Pallet> Pallets { get; set; }
         public virtual DbSet<TripRow> TripRows { get; set; }
         public virtual DbSet<TripRowPallet> TripRowPallets { get; set; }

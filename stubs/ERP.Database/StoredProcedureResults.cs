@@ -52,7 +52,7 @@ namespace ERP.Database
         public string Code { get; set; }
         public string Group { get; set; }
         public string Description { get; set; }
-        public int MaxPalletNumber { get; set; }
-        public int PalletNumber { get; set; }
+        public int? MaxPalletNumber { get; set; }
+        public int? PalletNumber { get; set; }
     }
 }

@@ -85,7 +85,12 @@ namespace ERP.Domain.Extensions
         /// </summary>
         public static async Task<bool> TransferTo(Pallet pallet, int holderDepositId, int depositId, int userId, ErpDatabaseContainer dbContext, bool shouldEnumerateDocument = false)
         {
-            var locationId = await dbContext.DepositLocations
+            // The holder deposit's inbound location, else its first location.
+            var locationId = await dbContext.Deposits
+                .Where(x => x.Id == holderDepositId)
+                .Select(x => x.DefaultInboundLocationId)
+                .FirstOrDefaultAsync()
+                ?? await dbContext.DepositLocations
                 .Where(x => x.DepositId == holderDepositId && !x.IsDeleted)
                 .OrderBy(x => x.Id)
                 .Select(x => (int?)x.Id)

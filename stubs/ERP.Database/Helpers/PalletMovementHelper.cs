@@ -77,7 +77,9 @@ namespace ERP.Database.Helpers
             if (!recordId.HasValue)
                 return null;
 
-            return dbContext.Subjects.FirstOrDefault(x => x.TableId == tableId && x.TableRecordId == recordId.Value && !x.IsDeleted)
+            // A subject added earlier in the same unsaved batch is found first.
+            return dbContext.Subjects.Local.FirstOrDefault(x => x.TableId == tableId && x.TableRecordId == recordId.Value && !x.IsDeleted)
+                ?? dbContext.Subjects.FirstOrDefault(x => x.TableId == tableId && x.TableRecordId == recordId.Value && !x.IsDeleted)
                 ?? dbContext.Subjects.Add(new Subject { TableId = tableId, TableRecordId = recordId.Value });
         }
     }
