@@ -632,6 +632,16 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
             await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow, Resources.WMS_ParseBuffer_Warning, message, messageDialogStyle);
 
         /// <summary>
+        /// Locations are matched by code within the session's deposit, skipping deleted ones.
+        /// </summary>
+        protected Task<DepositLocation> _getDepositLocation(string code, ErpDatabaseContainer dbContext)
+        {
+            return dbContext.DepositLocations.Where(x => x.Code == code 
+            && x.DepositId == WMSSessionInfos.DepositId && !x.IsDeleted)
+                .FirstOrDefaultAsync();
+        }
+
+        /// <summary>
         /// Does nothing without a map view model or when the location id has no code.
         /// </summary>
         public async Task TryLightUpLocation(ErpDatabaseContainer dbContext, int depositLocationId)

@@ -80,15 +80,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                 }, CancellationToken.None).ConfigureAwait(false);
             }
         }
-        /// <summary>
-        /// Locations are matched by code within the session's deposit, skipping deleted ones.
-        /// </summary>
-        private Task<DepositLocation> _getDepositLocation(string code, ErpDatabaseContainer dbContext)
-        {
-            return dbContext.DepositLocations.Where(x => x.Code == code 
-            && x.DepositId == WMSSessionInfos.DepositId && !x.IsDeleted)
-                .FirstOrDefaultAsync();
-        }
 
         public override void ResetDescription()
         {
