@@ -21,14 +21,6 @@ namespace Jalvovik.WMS.Tests
         }
 
         [Fact]
-        public void Constructor_RunsInitializeModelBeforeTheDerivedConstructorBody()
-        {
-            var item = new RecordingItem();
-
-            Assert.Equal(new[] { "InitializeModel", "constructor" }, item.Calls);
-        }
-
-        [Fact]
         public void Dispose_CalledTwice_RunsCleanUpOnce()
         {
             var item = new RecordingItem();

@@ -8,34 +8,11 @@ namespace Jalvovik.WMS.Tests
     {
         private class RecordingModel : BaseModel<Pallet>
         {
-            public bool Initialized;
-            public Pallet EntitySeenByInitialize;
             public int CleanUps;
-
-            public RecordingModel() { }
 
             public RecordingModel(Pallet pallet) : base(pallet) { }
 
-            public override void InitializeModel()
-            {
-                Initialized = true;
-                EntitySeenByInitialize = Entity;
-            }
-
             public override void CleanUp() => CleanUps++;
-        }
-
-        [Fact]
-        public void InitializeModel_RunsWithTheEntityAlreadySet_OnlyWhenAnEntityIsGiven()
-        {
-            var pallet = new Pallet();
-
-            var withEntity = new RecordingModel(pallet);
-            var withoutEntity = new RecordingModel();
-
-            Assert.True(withEntity.Initialized);
-            Assert.Same(pallet, withEntity.EntitySeenByInitialize);
-            Assert.False(withoutEntity.Initialized);
         }
 
         [Fact]

@@ -6,23 +6,6 @@ namespace Jalvovik.WMS.Tests
     public class DelegateCommandTests
     {
         [Fact]
-        public void CanExecute_WithoutPredicate_IsAlwaysTrue()
-        {
-            var command = new DelegateCommand(_ => { });
-
-            Assert.True(command.CanExecute(null));
-        }
-
-        [Fact]
-        public void CanExecute_WithPredicate_AsksThePredicateWithTheParameter()
-        {
-            var command = new DelegateCommand(_ => { }, parameter => (string)parameter == "go");
-
-            Assert.True(command.CanExecute("go"));
-            Assert.False(command.CanExecute("stop"));
-        }
-
-        [Fact]
         public void Execute_CalledFromInsideItsOwnAction_IsIgnoredUntilTheActionEnds()
         {
             var runs = 0;

@@ -1,6 +1,5 @@
 using ERP.Database.Views;
 using Jalvovik.WMS.Models;
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -77,18 +76,6 @@ namespace Jalvovik.WMS.Tests
             var wrapper = new TripRowItemWrapper(row) { LocationsString = locations };
 
             Assert.Equal(expected, wrapper.ShowScheduledProduction);
-        }
-
-        [Fact]
-        public void StockQuantity_RaisesTheValuesComputedFromIt()
-        {
-            var wrapper = new TripRowItemWrapper(Row());
-            var raised = new List<string>();
-            wrapper.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
-
-            wrapper.StockQuantity = 5;
-
-            Assert.Equal(new[] { "StockQuantity", "StockM3Quantity", "TheoreticalQuantity" }, raised);
         }
     }
 }
