@@ -22,9 +22,13 @@ namespace Jalvovik.WMS.Extensions
             var db = new WMSExecutionStrategy(attempts, timeBetweenRetries);
             var ok = await db.ExecuteAsync(async () =>
             {
-                await ERP.Domain.Extensions.PalletExtensions.TransferTo(toTransferPallet, holderDepositId, depositId, Jalvovik.WMS.ViewModel.WMSSessionInfos.UserModel?.Entity.Id ?? 0 , dbContext, shouldEnumerateDocument: shouldEnumerateDocument);
-                // It reports success only when exactly one row is saved.
-                return (await dbContext.SaveChangesAsync()) == 1;
+                if (!await ERP.Domain.Extensions.PalletExtensions.TransferTo(toTransferPallet, holderDepositId, depositId, Jalvovik.WMS.ViewModel.WMSSessionInfos.UserModel?.Entity.Id ?? 0 , dbContext, shouldEnumerateDocument: shouldEnumerateDocument))
+                {
+                    return false;
+                }
+                // A transfer writes several rows (pallet, location history, document and its
+                // rows), so only -1 is reported as a save error.
+                return (await dbContext.SaveChangesAsync()) != -1;
             });
             return ok;
         }

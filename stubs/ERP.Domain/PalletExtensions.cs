@@ -1,9 +1,11 @@
-// Stand-in for ERP.Domain: pallet moves between locations and deposits, and paper-roll length from weight.
+// Stand-in for ERP.Domain: pallet moves between locations and deposits (with the day's transfer document), and paper-roll length from weight.
 using System;
 using System.Data.Entity;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ERP.Database;
+using ERP.Domain.Components;
 
 namespace ERP.Domain.Extensions
 {
@@ -78,13 +80,19 @@ namespace ERP.Domain.Extensions
         }
 
         /// <summary>
-        /// Moves the pallet from deposit depositId into the first active location of deposit
-        /// holderDepositId, leaving any drive-in lane. Only the pallet row is changed, and the caller
-        /// saves it. No transfer document is written by this stand-in, so there is nothing to number
-        /// when shouldEnumerateDocument is set. False when the holder deposit has no location.
+        /// Transfers the pallet out of deposit depositId into deposit holderDepositId. The pallet
+        /// gets a row of its own, carrying its quantity, in the day's transfer document of deposit
+        /// depositId (transaction type from the setting WMS.TransferTransactionTypeId); the document
+        /// is created in the Editing state when the day has none, and gets the next number of its
+        /// type and year when shouldEnumerateDocument is set and it has no number yet. The pallet
+        /// moves to the holder deposit's inbound location (else its first location), leaving any
+        /// drive-in lane, and the move is recorded in its location history with userId. The caller
+        /// saves. False, with nothing changed, when the transfer type is not set or the holder
+        /// deposit has no location.
         /// </summary>
         public static async Task<bool> TransferTo(Pallet pallet, int holderDepositId, int depositId, int userId, ErpDatabaseContainer dbContext, bool shouldEnumerateDocument = false)
         {
+            int transactionTypeId = AppSettings.GetValue<int>("WMS.TransferTransactionTypeId");
             // The holder deposit's inbound location, else its first location.
             var locationId = await dbContext.Deposits
                 .Where(x => x.Id == holderDepositId)
@@ -95,11 +103,42 @@ namespace ERP.Domain.Extensions
                 .OrderBy(x => x.Id)
                 .Select(x => (int?)x.Id)
                 .FirstOrDefaultAsync();
-            if (!locationId.HasValue)
+            if (transactionTypeId == 0 || !locationId.HasValue)
             {
                 return false;
             }
-            pallet.DepositLocationId = locationId.Value;
+
+            DateTime day = DateTime.Today;
+            DateTime nextDay = day.AddDays(1);
+            var document = await dbContext.ProductTransactions
+                .FirstOrDefaultAsync(x => !x.IsDeleted && x.DepositId == depositId && x.TransactionTypeId == transactionTypeId && x.DocumentDate >= day && x.DocumentDate < nextDay);
+            if (document == null)
+            {
+                document = new ProductTransaction
+                {
+                    DepositId = depositId,
+                    TransactionTypeId = transactionTypeId,
+                    DocumentDate = day,
+                    IssueDate = day,
+                    IssueDateTime = DateTime.Now,
+                    StateId = AppSettings.GetValue<int>("Advanced.ComboBoxItemsIds.ProductTransactionStates:Editing")
+                };
+                dbContext.ProductTransactions.Add(document);
+            }
+            if (shouldEnumerateDocument && string.IsNullOrEmpty(document.DocumentNumber))
+            {
+                var numbers = await dbContext.ProductTransactions
+                    .Where(x => !x.IsDeleted && x.TransactionTypeId == transactionTypeId && x.DocumentDate.Year == day.Year)
+                    .Select(x => x.DocumentNumber)
+                    .ToListAsync();
+                int last = numbers.Select(x => int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out var number) ? number : 0).DefaultIfEmpty(0).Max();
+                document.DocumentNumber = (last + 1).ToString(CultureInfo.InvariantCulture);
+            }
+
+            var row = new ProductTransactionRow { ProductId = pallet.ProductId };
+            document.ProductTransactionRows.Add(row);
+            pallet.AddToTransformation(row, dbContext, skipSaveChanges: true);
+            ChangeLocation(pallet, locationId.Value, userId);
             pallet.DriveInIndex = null;
             return true;
         }
