@@ -122,6 +122,10 @@ namespace Jalvovik.WMS.Models
             {
                 _tripRows = value;
                 NotifyPropertyChanged();
+                // The totals are computed from the rows.
+                NotifyPropertyChanged(nameof(TotalUdcNumber));
+                NotifyPropertyChanged(nameof(TotalTheoreticalUdcNumber));
+                NotifyPropertyChanged(nameof(TotalQuantity));
             }
         }
         public ObservableCollection<Waypoint> Waypoints

@@ -100,6 +100,7 @@ namespace ERP.Database
 
     public class PalletType : BaseEntity
     {
+        public string Description { get; set; }
     }
 
     public class PaperType : BaseEntity
