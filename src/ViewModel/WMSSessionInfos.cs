@@ -10,8 +10,8 @@ using System.Linq;
 namespace Jalvovik.WMS.ViewModel
 {
     /// <summary>
-    /// Static session state shared across the whole app. Clear resets the deposit, the type and the
-    /// user.
+    /// Static session state shared across the whole app. Clear resets the deposit, the type, the
+    /// user and the cached user and role permissions.
     /// </summary>
     public static class WMSSessionInfos
     {
@@ -20,7 +20,7 @@ namespace Jalvovik.WMS.ViewModel
         public static UserModel UserModel { get; set; }
         /// <summary>
         /// Each item is (SecureField name, IsVisible, IsReadOnly). The list is loaded on first read
-        /// once a user is set, and Clear does not reset it.
+        /// once a user is set, and Clear resets it.
         /// </summary>
         private static List<(string, bool, bool)> _currentUserPermissions;
         public static List<(string, bool, bool)> CurrentUserPermissions
@@ -106,12 +106,15 @@ namespace Jalvovik.WMS.ViewModel
             }
         }
         /// <summary>
-        /// Disposes and drops the user, and resets the deposit to 0 and the type to FinishedGood.
+        /// Disposes and drops the user and its cached permissions, and resets the deposit to 0 and
+        /// the type to FinishedGood.
         /// </summary>
         public static void Clear()
         {
             DepositId = 0;
             WMSType = WMSType.FinishedGood;
+            _currentUserPermissions = null;
+            _currentRolePermissions = null;
             if (UserModel != null)
             {
                 UserModel.Dispose();
@@ -124,6 +127,7 @@ namespace Jalvovik.WMS.ViewModel
             Dictionary<int, string> employeeNames = new Dictionary<int, string>();
             new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).Execute(() =>
             {
+                employeeNames.Clear();
                 using (AuthenticationDatabaseContainer context = new AuthenticationDatabaseContainer())
                 {
                     // Dictionary.Add throws on a duplicate UserId, and First throws when an

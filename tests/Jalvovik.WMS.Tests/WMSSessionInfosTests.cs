@@ -1,5 +1,7 @@
 using Jalvovik.WMS.Models;
 using Jalvovik.WMS.ViewModel;
+using System.Collections.Generic;
+using System.Reflection;
 using Xunit;
 
 namespace Jalvovik.WMS.Tests
@@ -14,12 +16,17 @@ namespace Jalvovik.WMS.Tests
         }
 
         [Fact]
-        public void Clear_ResetsDepositAndType_AndDisposesAndDropsTheUser()
+        public void Clear_ResetsDepositAndType_AndDisposesAndDropsTheUserAndItsPermissions()
         {
             var user = new RecordingUserModel();
             WMSSessionInfos.DepositId = 7;
             WMSSessionInfos.WMSType = WMSType.PaperRoll;
             WMSSessionInfos.UserModel = user;
+            foreach (var name in new[] { "_currentUserPermissions", "_currentRolePermissions" })
+            {
+                typeof(WMSSessionInfos).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)
+                    .SetValue(null, new List<(string, bool, bool)> { ("Field", false, true) });
+            }
 
             WMSSessionInfos.Clear();
 
@@ -27,6 +34,8 @@ namespace Jalvovik.WMS.Tests
             Assert.Equal(WMSType.FinishedGood, WMSSessionInfos.WMSType);
             Assert.Null(WMSSessionInfos.UserModel);
             Assert.Equal(1, user.CleanUps);
+            Assert.Null(WMSSessionInfos.CurrentUserPermissions);
+            Assert.Null(WMSSessionInfos.CurrentRolePermissions);
         }
     }
 }
