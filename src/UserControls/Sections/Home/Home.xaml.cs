@@ -35,7 +35,8 @@ namespace Jalvovik.WMS.UserControls.Sections.Home
 
     /// <summary>
     /// Dragging across the grid by more than 100 pixels changes the home view model's left-panel
-    /// selection. Dragging right selects the previous entry, dragging left the next.
+    /// selection. Dragging right selects the previous entry, dragging left the next; after each
+    /// step the next 100 pixels count from where it was taken.
     /// </summary>
     public class SwipeBehavior : System.Windows.Interactivity.Behavior<Grid>
     {
@@ -120,6 +121,7 @@ namespace Jalvovik.WMS.UserControls.Sections.Home
 
 
                     model.SelectedLeftContentType = next;
+                    _swipeStart = point;
 
                 }
                 if (point.X < _swipeStart.X - 100 && current < (model.LeftContentTypesComboItems.Count - 1))
@@ -128,6 +130,7 @@ namespace Jalvovik.WMS.UserControls.Sections.Home
                                         .Select(x => x.Key)
                                         .ElementAt(current + 1);
                     model.SelectedLeftContentType = next;
+                    _swipeStart = point;
                 }
 
             }
