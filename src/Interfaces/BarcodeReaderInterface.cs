@@ -28,7 +28,7 @@ namespace Jalvovik.WMS.Interfaces
             // Keys are ignored while manual reading is on.
             if (App.IsManualRead) return;
             // A key-up must match the last key-down, or the buffer is discarded. LeftShift is
-            // exempt, so that it can mark the next character as uppercase.
+            // exempt, so that its release after the letter keeps the buffer.
             if (cforKeyDown != (UInt16)e.Key || cforKeyDown == '\0')
             {
                 if (e.Key != Key.LeftShift)
@@ -53,8 +53,9 @@ namespace Jalvovik.WMS.Interfaces
             {
                 if (e.Key == Key.LeftShift)
                 {
-                    // Shift applies to the next character only.
-                    shouldUppercase = true;
+                    // Shift is marked on key-down and applies to the next character only; its
+                    // release ends it.
+                    shouldUppercase = false;
                 }
                 else
                 {
@@ -80,6 +81,7 @@ namespace Jalvovik.WMS.Interfaces
         {
             if (App.IsManualRead) return;
             cforKeyDown = (char)e.Key;
+            if (e.Key == Key.LeftShift) shouldUppercase = true;
         }
     }
 }
