@@ -3,7 +3,9 @@ using Jalvovik.WMS.ViewModel;
 using ERP.Database;
 using ERP.Database.Views;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
 using ERP.Domain.Helpers;
+using Notification.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -236,6 +238,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                             if (wrapper.CreatedAtLocalTime.Date < yesterday)
                             {
                                 WMSAutoDocsRequestWrappers.Remove(wrapper);
+                                continue;
                             }
 
                             //remove deleted requests.
@@ -284,8 +287,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                     WMSAutoDocsRequestsCount = WMSAutoDocsRequestWrappers.Count();
                 }, CancellationToken.None).ConfigureAwait(true);
 
-                // This is reset only on success. If an exception is swallowed below, the token
-                // stays set, and the next call cancels an already finished source.
+                // This is reset here on success, and in the catch below on failure.
                 _currentCancellationToken = CancellationToken.None;
 
                 NotifyPropertyChanged(nameof(WMSAutoDocsRequestWrappers));
@@ -299,9 +301,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                     item.NotifyPropertyChanged(nameof(WMSAutoDocsRequestWrapper.Age));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _currentCancellationToken = CancellationToken.None;
+                NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
             }
         }
 
@@ -473,9 +476,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                                     .Where(x => x.Id == WMSAutoDocRequest.TableRecordId)
                                     .Select(x => new { x.DocumentNumber, TripDocumentNumber = x.Trip.DocumentNumber, x.TransactionType.Description }).FirstOrDefault();
 
-                                // This throws if no transaction has that Id, and the retry
-                                // strategy then repeats the lookup.
-                                _documentNumber += $"{parentTransaction.Description}-{parentTransaction.DocumentNumber} ({parentTransaction.TripDocumentNumber})";
+                                // No transaction with that Id leaves the number empty.
+                                if (parentTransaction != null)
+                                    _documentNumber += $"{parentTransaction.Description}-{parentTransaction.DocumentNumber} ({parentTransaction.TripDocumentNumber})";
                             }
 
                             // A "Print" request's TableRecordId points to another request, whose
@@ -489,7 +492,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.WMSAutoDocsRequests
                                    .Where(x => x.Id == referredRequest.TableRecordId)
                                    .Select(x => new { x.DocumentNumber, TripDocumentNumber = x.Trip.DocumentNumber, x.TransactionType.Description }).FirstOrDefault();
 
-                                    _documentNumber += $"{parentTransaction.Description}-{parentTransaction.DocumentNumber} ({parentTransaction.TripDocumentNumber})";
+                                    if (parentTransaction != null)
+                                        _documentNumber += $"{parentTransaction.Description}-{parentTransaction.DocumentNumber} ({parentTransaction.TripDocumentNumber})";
                                 }
                             }
                         }
