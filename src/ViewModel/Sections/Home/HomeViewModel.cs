@@ -41,6 +41,7 @@ using ERP.Database;
 using ERP.Database.Authentication;
 using ERP.Domain;
 using ERP.Domain.Components;
+using ERP.Domain.Components.NotificationAlert;
 using ERP.Domain.Helpers;
 using ERP.Domain.Utilities.Images;
 using ERP.Domain.Utilities.MathExtensions;
@@ -550,9 +551,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             get { return _wmsAutoDocsRequestsViewModel; }
             set
             {
-                // Dispatcher.CurrentDispatcher is the dispatcher of the calling thread, which on
-                // the worker thread from _initializeNotifications is not the UI one.
-                Dispatcher.CurrentDispatcher.Invoke(() =>
+                // Set from the worker thread in _initializeNotifications, so it is marshalled to the
+                // UI thread.
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     _wmsAutoDocsRequestsViewModel = value;
                     NotifyPropertyChanged("WMSAutoDocsRequestsViewModel");
@@ -688,7 +689,15 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
                     }
                     await this._buildReturnFunctionality();
                     await this._buildInventoryFunctionality();
-                    await this._buildTransferFunctionality();
+                    try
+                    {
+                        await this._buildTransferFunctionality();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed deposit query leaves the transfers out; the build still ends.
+                        NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+                    }
 
                     if (AppSettings.GetValue<bool>("WMS.IsPalletMovementReturnAvailable"))
                     {
@@ -906,7 +915,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
                 functionality.IsSelected = true;
 
                 // Functionalities without their own content type keep the current panel, unless
-                // that panel is not offered for this WMS type, in which case Trips is chosen.
+                // that panel is not offered for this WMS type, in which case the first offered one
+                // is chosen.
                 if (functionality.ContentType != null)
                 {
                     SelectedContentType = functionality.ContentType.Value;
@@ -915,7 +925,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
                 {
                     if (!ContentTypesComboItems.ContainsKey(SelectedContentType))
                     {
-                        SelectedContentType = ContentType.Trips;
+                        SelectedContentType = ContentTypesComboItems.Select(x => x.Key).FirstOrDefault();
                     }
                 }
 
