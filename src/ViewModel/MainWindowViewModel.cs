@@ -201,8 +201,9 @@ namespace Jalvovik.WMS.ViewModel
         private void _setHome()
         {
             // Home receives _setLogin and _updateNotifications as callbacks to return to login and
-            // to refresh the badge.
+            // to refresh the badge. The requests view model cached from an earlier Home is dropped.
             CurrentContent = new Home(_setLogin, _updateNotifications);
+            _updateNotifications();
             LogoutCommand.RaiseCanExecuteChanged();
         }
         /// <summary>
