@@ -14,8 +14,10 @@ using Jalvovik.WMS.Extensions;
 using Jalvovik.WMS.Properties;
 using ERP.Domain;
 using ERP.Domain.Components;
+using ERP.Domain.Components.NotificationAlert;
 using Jalvovik.WMS.ViewModel.Sections.Buffer;
 using Jalvovik.WMS.ViewModel.Dialogs;
+using Notification.Wpf;
 using Clipboard = System.Windows.Forms.Clipboard;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Transfers
@@ -288,8 +290,13 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
                 }));
 
             }
-            catch (Exception)
-            { Application.Current.MainWindow?.Dispatcher.Invoke(() => IsLoading = false); }
+            catch (Exception ex)
+            {
+                Application.Current.MainWindow?.Dispatcher.Invoke(() => IsLoading = false);
+                // A load cancelled by a newer one is not an error.
+                if (!(ex is OperationCanceledException))
+                    NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+            }
 
         }
 
@@ -384,7 +391,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
                         palletToTransferItem.PalletToTransferInnerItems.Remove(
                             palletToTransferItem.PalletToTransferInnerItems
                                 .Where(x => x.Pallet.Id == item.ScannedPallet.Id).FirstOrDefault());
-                        NotifyPropertyChanged(nameof(palletToTransferItem.PalletToTransferInnerItems));
+                        palletToTransferItem.NotifyPropertyChanged(nameof(palletToTransferItem.PalletToTransferInnerItemsQuantity));
                         if (!palletToTransferItem.PalletToTransferInnerItems.Any())
                         {
                             ReadPalletList.Remove(palletToTransferItem);
