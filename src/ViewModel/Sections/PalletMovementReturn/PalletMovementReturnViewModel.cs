@@ -88,11 +88,18 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
             {
                 if (_saveCommand == null)
                 {
-                    _saveCommand = new DelegateCommand((param) =>
+                    _saveCommand = new DelegateCommand(async (param) =>
                     {
                         // The result of SaveAsync is discarded, so a failure shows up only through
-                        // the notification it sends.
-                        SaveAsync();
+                        // the notification it sends, or the one below when it throws.
+                        try
+                        {
+                            await SaveAsync();
+                        }
+                        catch (Exception)
+                        {
+                            NotificationAlertManager.Send("", Resources.Default_Messages_SaveError_Snackbar, NotificationType.Error);
+                        }
                     }, (param) =>
                     {
                         // Re-evaluated on every validation tick, because item quantities change
@@ -333,9 +340,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
 
         public bool CanSave()
         {
-            // The inbound document must have a resolved type; scrap quantities additionally need
-            // the scrap type and machine, plus at least one returned quantity.
-            if (_quantityTransactionTypeId.IsNullOrZero())
+            // The inbound document must have a resolved type and a scanned document; scrap
+            // quantities additionally need the scrap type and machine, plus at least one returned
+            // quantity.
+            if (_quantityTransactionTypeId.IsNullOrZero() || ScannedProductTransaction == null)
                 return false;
             if (PalletMovementReturnItems.Any(x => x.QuantityToThrowAway != 0))
             {
