@@ -43,8 +43,14 @@ namespace Jalvovik.WMS.Interfaces
             if (!_isRunning)
             {
                 _isRunning = true;
-                _execute(parameter);
-                _isRunning = false;
+                try
+                {
+                    _execute(parameter);
+                }
+                finally
+                {
+                    _isRunning = false;
+                }
             }
         }
 
