@@ -7,7 +7,7 @@ namespace Jalvovik.WMS.UserControls
 {
     /// <summary>
     /// Base window that keeps itself centred on the work area, closes on Escape and owns a lazily
-    /// created database context.
+    /// created database context, disposed when the window closes.
     /// </summary>
     public class DynaWindow : MahApps.Metro.Controls.MetroWindow
     {
@@ -46,6 +46,8 @@ namespace Jalvovik.WMS.UserControls
 
             SizeChanged += DynaWindow_SizeChanged;
             PreviewKeyDown += HandleEsc;
+            // A context passed in stays the caller's; the window's own one is disposed on close.
+            if (dbContext == null) Closed += (sender, e) => DbContext = null;
         }
 
         private void DynaWindow_SizeChanged(object sender, SizeChangedEventArgs sizeInfo)
