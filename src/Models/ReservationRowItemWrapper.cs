@@ -16,19 +16,18 @@ namespace Jalvovik.WMS.Models
         private WMS_ReservationRowItem _ReservationRowItem;
         public WMS_ReservationRowItem ReservationRowItem { get { return _ReservationRowItem; } set { _ReservationRowItem = value; NotifyPropertyChanged(nameof(ReservationRowItem)); } }
 
-        public System.Collections.Generic.Dictionary<int, int> PalletsPerQuantity
+        public System.Collections.Generic.Dictionary<decimal, int> PalletsPerQuantity
         {
             get
             {
                 // Groups the pallets by quantity and orders the groups by how many pallets share
                 // that quantity, most frequent first.
                 var groupBy = System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.ToList(System.Linq.Enumerable.GroupBy(ReservationRowItem.ReservationRowPalletItems, x => x.Quantity)), x => System.Linq.Enumerable.Count(x));
-                var kvp = new System.Collections.Generic.Dictionary<int, int>();
+                var kvp = new System.Collections.Generic.Dictionary<decimal, int>();
                 foreach (var item in groupBy)
                 {
-                    // Convert.ToInt32 rounds the decimal quantity to the nearest integer, with
-                    // halves going to the even one: 12.5 becomes 12 and 13.5 becomes 14.
-                    kvp.Add(System.Convert.ToInt32(item.Key), System.Linq.Enumerable.ToList(item).Count);
+                    // The decimal quantity is the key as it is, so 12.4 and 11.6 stay two groups.
+                    kvp.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
                 }
                 return kvp;
             }
@@ -41,8 +40,9 @@ namespace Jalvovik.WMS.Models
                 foreach (var palletPerQuantity in PalletsPerQuantity)
                 {
                     // Key is the quantity and Value is the pallet count. For example, two pallets
-                    // of 50 and one of 30 give "50 x 2     30 x 1     ".
-                    str.Append(string.Format("{0} x {1}     ", palletPerQuantity.Key, palletPerQuantity.Value));
+                    // of 50 and one of 30 give "50 x 2     30 x 1     "; a fraction is shown with no
+                    // trailing zeros.
+                    str.Append(string.Format("{0:0.######} x {1}     ", palletPerQuantity.Key, palletPerQuantity.Value));
                 }
                 return str.ToString();
             }

@@ -37,17 +37,17 @@ namespace Jalvovik.WMS.Models
             }
         }
 
-        public System.Collections.Generic.Dictionary<int, int> PalletsPerQuantity
+        public System.Collections.Generic.Dictionary<decimal, int> PalletsPerQuantity
         {
             get
             {
                 // Groups the pallets by quantity and orders the groups by pallet count, most
                 // frequent first.
                 var groupBy = System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.ToList(System.Linq.Enumerable.GroupBy(TripRowItem.TripRowPalletItems, x => x.Quantity)), x => System.Linq.Enumerable.Count(x));
-                var kvp = new System.Collections.Generic.Dictionary<int, int>();
+                var kvp = new System.Collections.Generic.Dictionary<decimal, int>();
                 foreach (var item in groupBy)
                 {
-                    kvp.Add(System.Convert.ToInt32(item.Key), System.Linq.Enumerable.ToList(item).Count);
+                    kvp.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
                 }
                 return kvp;
             }
@@ -59,7 +59,7 @@ namespace Jalvovik.WMS.Models
                 var str = new System.Text.StringBuilder();
                 foreach (var palletPerQuantity in PalletsPerQuantity)
                 {
-                    str.Append(string.Format("{0} x {1}     ", palletPerQuantity.Key, palletPerQuantity.Value));
+                    str.Append(string.Format("{0:0.######} x {1}     ", palletPerQuantity.Key, palletPerQuantity.Value));
                 }
                 return str.ToString();
             }
@@ -155,7 +155,7 @@ namespace Jalvovik.WMS.Models
         public string LocationsString { get => _locationsString; set { _locationsString = value; NotifyPropertyChanged(nameof(LocationsString)); NotifyPropertyChanged(nameof(ShowScheduledProduction)); } }
 
         private int _stockUdcNumber = 0;
-        public int StockUdcNumber { get => _stockUdcNumber; set { _stockUdcNumber = value; NotifyPropertyChanged(nameof(StockUdcNumber)); NotifyPropertyChanged(nameof(TheoreticalUdcNumber)); } }
+        public int StockUdcNumber { get => _stockUdcNumber; set { _stockUdcNumber = value; NotifyPropertyChanged(nameof(StockUdcNumber)); NotifyPropertyChanged(nameof(StockM3Quantity)); NotifyPropertyChanged(nameof(TheoreticalUdcNumber)); } }
 
         private decimal _stockQuantity = 0;
         /// <summary>

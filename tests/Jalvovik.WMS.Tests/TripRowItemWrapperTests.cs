@@ -64,6 +64,14 @@ namespace Jalvovik.WMS.Tests
             Assert.Equal("50 x 2     30 x 1     ", wrapper.PalletsPerQuantityToString);
         }
 
+        [Fact]
+        public void PalletsPerQuantityToString_KeepsQuantitiesThatRoundAlikeApart()
+        {
+            var wrapper = new TripRowItemWrapper(Row(11.6m, 12.4m, 12.4m));
+
+            Assert.Equal(string.Format("{0} x 2     {1} x 1     ", 12.4m, 11.6m), wrapper.PalletsPerQuantityToString);
+        }
+
         [Theory]
         [InlineData("", true, false, true)]
         [InlineData(null, true, false, false)]
