@@ -55,8 +55,9 @@ namespace Jalvovik.WMS.Documents
 
             var collection = GetCollection();
 
-            // If no document has this Id, FirstOrDefault returns null and the next line throws.
+            // If no document has this Id, FirstOrDefault returns null and nothing is replaced.
             var query = collection.Find(x => x.Id == userTripDocument.Id).FirstOrDefault();
+            if (query == null) return false;
 
             query.IsCompleted = true;
 
@@ -72,10 +73,10 @@ namespace Jalvovik.WMS.Documents
             var collection = GetCollection();
 
             // The fetched document is only changed in memory; the delete below removes it
-            // regardless, and a missing Id throws here.
+            // regardless, and a missing Id deletes nothing.
             var document = collection.Find(x => x.Id == userTripDocument.Id).FirstOrDefault();
 
-            document.IsCompleted = true;
+            if (document != null) document.IsCompleted = true;
 
             return collection.DeleteOne(x => x.Id == userTripDocument.Id).IsAcknowledged;
         }
@@ -86,8 +87,9 @@ namespace Jalvovik.WMS.Documents
         /// </summary>
         public static UserTripDocument GetDocument(int userId, int tripId)
         {
-            // This skips the database check, so with no database the collection is null and Find
-            // throws.
+            // Without a reachable database nothing is found.
+            if (!MongoManager.IsThereAnyMongo()) return null;
+
             var collection = GetCollection();
 
             return collection.Find(x => x.GrantingUserId == userId && x.TripId == tripId).FirstOrDefault();
