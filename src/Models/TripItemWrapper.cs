@@ -218,8 +218,9 @@ namespace Jalvovik.WMS.Models
                     if (lastcarriermovement != null)
                     {
                         trip.LastCarrierMovementLocation = viewsDbContext.CarrierLocationsEditableList.Where(x => x.Id == lastcarriermovement.CarrierLocationId).FirstOrDefault();
-                        // Loadability follows the CanLoadTruck flag of that last location.
-                        trip.CanLoadTrip = trip.LastCarrierMovementLocation.CanLoadTruck;
+                        // Loadability follows the CanLoadTruck flag of that last location; a
+                        // location no longer listed does not allow loading.
+                        trip.CanLoadTrip = trip.LastCarrierMovementLocation?.CanLoadTruck == true;
                     }
                     else
                     {
