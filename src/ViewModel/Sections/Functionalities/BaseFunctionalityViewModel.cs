@@ -494,12 +494,13 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
 
                     // The pallet is already in the target holder deposit. The message reads
                     // ProductionOrderRow, and the row number is shown one-based with two digits,
-                    // e.g. RowNumber 4 on order 123 gives "123.05".
+                    // e.g. RowNumber 4 on order 123 gives "123.05"; a pallet with no order row
+                    // shows an empty order.
                     if (transferHolderDepositId.HasValue && pallet.DepositLocation.DepositId == transferHolderDepositId.Value)
                     {
                         var tempDeposit = await dbContext.Deposits.Where(x => x.Id == transferHolderDepositId.Value).Select(x => x.Description).FirstAsync();
                         await ShouldPerform(
-                                string.Format(Resources.WMS_ParseBuffer_PalletAlreadyLoadedInHolderDeposit, pallet.Sscc, pallet.ProductionOrderRow.Order.DocumentNumber + "." + (pallet.ProductionOrderRow.RowNumber + 1).ToString("00"), Environment.NewLine, tempDeposit),
+                                string.Format(Resources.WMS_ParseBuffer_PalletAlreadyLoadedInHolderDeposit, pallet.Sscc, pallet.ProductionOrderRow == null ? string.Empty : pallet.ProductionOrderRow.Order.DocumentNumber + "." + (pallet.ProductionOrderRow.RowNumber + 1).ToString("00"), Environment.NewLine, tempDeposit),
                                 MessageDialogStyle.Affirmative);
                         return null;
                     }

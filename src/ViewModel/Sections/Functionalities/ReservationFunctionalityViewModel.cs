@@ -107,10 +107,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
         public override void ResetDescription()
         {
             if (GetCurrentReservationLoad != null &&
-                GetCurrentReservationLoad() is ReservationLoadViewModel reservationLoadViewModel)
+                GetCurrentReservationLoad() is ReservationLoadViewModel reservationLoadViewModel &&
+                reservationLoadViewModel.Reservation != null)
             {
-                // Runs whenever a load is returned, even without a reservation, so Reservation and
-                // ReservationItem must be set here.
+                // Only a load that already holds its reservation names it; else it is cleared.
                 Description = string.Format("Impegno: {0}", reservationLoadViewModel.Reservation.ReservationItem.DocumentNumber);
             }
             else

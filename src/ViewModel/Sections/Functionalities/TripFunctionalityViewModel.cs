@@ -253,9 +253,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
             if (GetCurrentTripLoad != null)
             {
                 var viewModel = GetCurrentTripLoad.Invoke();
-                if (viewModel != null)
+                if (viewModel != null && viewModel.Trip != null)
                 {
-                    // Assumes Trip and its TripItem are set whenever the view model exists.
+                    // Only a load that already holds its trip names it; else it is cleared.
                     Description = string.Format(Resources.WMS_FunctionalityDescription_Trip, viewModel.Trip.TripItem.DocumentNumber);
                 }
                 else
