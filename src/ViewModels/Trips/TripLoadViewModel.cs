@@ -1000,6 +1000,9 @@ namespace Jalvovik.WMS.ViewModels.Trips
                             }
                             catch(Exception ex)
                             {
+                                // The failed link is detached so the location save below does not
+                                // try to insert it again.
+                                dbContext.Entry(newTripRowPallet).State = EntityState.Detached;
                                 message = _navigateException(ex);
                                 // Only a violation of the unique index on duplicated pallets is
                                 // reported to the user. Other save errors just return false.
@@ -1349,7 +1352,14 @@ namespace Jalvovik.WMS.ViewModels.Trips
             {
                 var loader = await DialogManager.ShowProgressAsync(Application.Current.MainWindow as MetroWindow, string.Empty, string.Empty);
                 loader.SetIndeterminate();
-                await SaveData(wmsAutoDocsActionType != null);
+                // An auto-doc confirmation whose trip status was not saved (empty rows kept, or a
+                // failed save) sends no request and leaves the trip open.
+                if (!await SaveData(wmsAutoDocsActionType != null) && wmsAutoDocsActionType != null)
+                {
+                    await loader.CloseAsync();
+                    ValidatorTimer?.Start();
+                    return;
+                }
                 if (wmsAutoDocsActionType != null)
                 {
                     // Sends the user id, or 1 when there is no session user.

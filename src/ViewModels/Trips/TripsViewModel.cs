@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
 using ERP.Domain.Utilities.MathExtensions;
 using Jalvovik.WMS.Interfaces;
 using Jalvovik.WMS.Models;
@@ -224,7 +225,9 @@ namespace Jalvovik.WMS.ViewModels.Trips {
                         SetSelectedTripItemCommand.RaiseCanExecuteChanged();
                     });
                 }
-            } catch (Exception) {
+            } catch (Exception ex) {
+                // A load cancelled by a newer one is not an error.
+                if (!(ex is OperationCanceledException)) NotificationAlertManager.Send("", ex.Message, Notification.Wpf.NotificationType.Error);
                 if (System.Windows.Application.Current.MainWindow != null) {
                     System.Windows.Application.Current.MainWindow.Dispatcher.Invoke(() => {
                         IsLoadingWaypoints = false;
@@ -241,7 +244,7 @@ namespace Jalvovik.WMS.ViewModels.Trips {
                 using (var context = new ERP.Database.ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString)) {
                     // Each row takes its name, city, address and distance from Destination first,
                     // then Plant, then HolderDeposit. Stops with all four values equal collapse
-                    // into one waypoint. A null distance becomes 0.
+                    // into one waypoint once read, keeping sequence order. A null distance becomes 0.
                     return (await context.TripRows
                         .Where(x => x.TripId == SelectedTripItem.Id && !x.IsDeleted)
                         .Select(x => new {
@@ -264,8 +267,8 @@ namespace Jalvovik.WMS.ViewModels.Trips {
                             x.Address,
                             x.Distance
                         })
-                        .Distinct()
                         .ToListAsync(_currentCancellationToken))
+                        .Distinct()
                         .Select(x => new Waypoint(x.Distance ?? 0, x.Name1, x.CityName, x.Address)).ToList();
                 }
             }, System.Threading.CancellationToken.None);
