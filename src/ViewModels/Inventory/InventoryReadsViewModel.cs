@@ -3,11 +3,14 @@ using Jalvovik.WMS.Models;
 using Jalvovik.WMS.UserControls.Sections.Utility;
 using Jalvovik.WMS.ViewModel;
 using Jalvovik.WMS.ViewModel.Dialogs;
+using Jalvovik.WMS.Properties;
 using ERP.Database;
 using ERP.Database.Views;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
 using ERP.Domain.Helpers;
 using MahApps.Metro.Controls.Dialogs;
+using Notification.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -171,48 +174,64 @@ namespace Jalvovik.WMS.ViewModels.Inventory
             // The timer is held until the inventory and pallets are loaded. The tick calls
             // _updateReads, which reads this.Inventory and would fail while it is still null.
             this.ValidatorTimer?.Stop();
-            var strategy = new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10));
-            await strategy.ExecuteAsync(async () =>
+            try
             {
-                using (var viewsContext = new ViewsDbContext(DatabaseContextManager.ConnectionStringsManager.SelectedViewsConnectionString))
+                var strategy = new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10));
+                await strategy.ExecuteAsync(async () =>
                 {
-                    var inventory = await InventoryItemWrapper.GetInventory(viewsContext, inventoryId);
-                    this.Inventory = inventory;
-                    // The deposit location is only accepted if it belongs to the session's deposit
-                    // and is not deleted. Otherwise SelectedDepositLocation becomes null and new
-                    // reads are saved without a location.
-                    if (this.Inventory.DepositLocationId.HasValue)
+                    using (var viewsContext = new ViewsDbContext(DatabaseContextManager.ConnectionStringsManager.SelectedViewsConnectionString))
                     {
-                        using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
+                        var inventory = await InventoryItemWrapper.GetInventory(viewsContext, inventoryId);
+                        this.Inventory = inventory;
+                        // The deposit location is only accepted if it belongs to the session's deposit
+                        // and is not deleted. Otherwise SelectedDepositLocation becomes null and new
+                        // reads are saved without a location. An inventory that is not found loads
+                        // nothing.
+                        if (this.Inventory != null && this.Inventory.DepositLocationId.HasValue)
                         {
-                            var depositLocation = await dbContext.DepositLocations.Where(x => x.Id == this.Inventory.DepositLocationId
-                                                                                            && x.DepositId == WMSSessionInfos.DepositId
-                                                                                            && !x.IsDeleted).FirstOrDefaultAsync();
-                            this.SelectedDepositLocation = depositLocation;
+                            using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
+                            {
+                                var depositLocation = await dbContext.DepositLocations.Where(x => x.Id == this.Inventory.DepositLocationId
+                                                                                                && x.DepositId == WMSSessionInfos.DepositId
+                                                                                                && !x.IsDeleted).FirstOrDefaultAsync();
+                                this.SelectedDepositLocation = depositLocation;
+                            }
                         }
+                        if (this.Inventory != null)
+                        {
+                            foreach (var item in this.Inventory.InventoryReadItems)
+                            {
+                                // Each read is stamped with the session user so items can compare
+                                // their own UserId against the current user.
+                                item.CurrentUserId = WMSSessionInfos.UserModel.Entity.Id;
+                            }
+                        }
+                        _notifyReadChanges();
                     }
-                    if (this.Inventory != null)
+                }, CancellationToken.None);
+                AvailablePallets.Clear();
+                if (this.Inventory != null)
+                {
+                    foreach (var pallet in await _loadPallets(strategy))
                     {
-                        foreach (var item in this.Inventory.InventoryReadItems)
-                        {
-                            // Each read is stamped with the session user so items can compare
-                            // their own UserId against the current user.
-                            item.CurrentUserId = WMSSessionInfos.UserModel.Entity.Id;
-                        }
+                        AvailablePallets.Add(pallet);
                     }
-                    _notifyReadChanges();
                 }
-            }, CancellationToken.None);
-            AvailablePallets.Clear();
-            foreach (var pallet in await _loadPallets(strategy))
-            {
-                AvailablePallets.Add(pallet);
             }
-            this.ValidatorTimer?.Start();
-            System.Windows.Application.Current.MainWindow.Dispatcher.Invoke(() =>
+            catch (Exception ex)
             {
-                this.IsLoading = false;
-            });
+                NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+            }
+            finally
+            {
+                // Restarted only once an inventory is held, for the reason above.
+                if (this.Inventory != null)
+                    this.ValidatorTimer?.Start();
+                System.Windows.Application.Current.MainWindow.Dispatcher.Invoke(() =>
+                {
+                    this.IsLoading = false;
+                });
+            }
         }
         private async Task _updateReads()
         {
@@ -439,11 +458,22 @@ namespace Jalvovik.WMS.ViewModels.Inventory
         private async void ConfirmLoading(bool changeState)
         {
             // The progress dialog stays open until the save has finished. The screen is closed
-            // whatever the save returned.
+            // whatever the save returned; a save that throws is reported and the screen stays.
             var loader = await (System.Windows.Application.Current.MainWindow as MahApps.Metro.Controls.MetroWindow).ShowProgressAsync("", "Tryna reach Db..");
             loader.SetIndeterminate();
-            await this.SaveData(changeState);
-            await loader.CloseAsync();
+            try
+            {
+                await this.SaveData(changeState);
+            }
+            catch (Exception)
+            {
+                NotificationAlertManager.Send("", Resources.Default_Messages_SaveError_Snackbar, NotificationType.Error);
+                return;
+            }
+            finally
+            {
+                await loader.CloseAsync();
+            }
             this.CloseInventoryReads();
         }
 
