@@ -239,9 +239,9 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                             CurrentSscc = null;
                             return false;
                         }
-                        // SupplierId is set only when the first roll is added and a matching,
-                        // non-deleted supplier exists. If it stays zero, AssignPurchaseOrderRow
-                        // does nothing.
+                        // SupplierId is set only when the first roll is added: to the matching,
+                        // non-deleted supplier, or to zero when none exists. While it is zero,
+                        // AssignPurchaseOrderRow does nothing.
                         if (!UniversalRollInboundRows.Any())
                         {
                             this.SupplierCode = newRow.SupplierCode;
@@ -250,6 +250,11 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                             {
                                 SupplierId = supplier.Id;
                                 SupplierName1 = supplier.Name1;
+                            }
+                            else
+                            {
+                                SupplierId = 0;
+                                SupplierName1 = null;
                             }
                         }
                         UniversalRollInboundRows.Add(newRow);
@@ -366,6 +371,8 @@ namespace Jalvovik.WMS.ViewModels.Inventory
         /// </summary>
         private async void ConfirmLoading(bool changeState)
         {
+                // With no roll listed there is nothing to book.
+                if (!UniversalRollInboundRows.Any()) return;
                 var loader = await DialogManager.ShowProgressAsync(Application.Current.MainWindow as MetroWindow, "", "Tryna reach Db..", false);
                 loader.SetIndeterminate();
                 if (await SaveData())

@@ -638,9 +638,8 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                     // Closes every row of the reservation. Closed rows stop holding their pallets
                     // against other reservations in the pallet query.
                     dbContext.ReservationRows.Where(x => x.ReservationId == Reservation.Id).ToList().ForEach(x => x.IsClosed = true);
-                    // The result is true only when exactly one row was saved. With several rows
-                    // this returns false even though the closing succeeded.
-                    return await dbContext.SaveChangesAsync() == 1;
+                    // The result is true when any row was saved.
+                    return await dbContext.SaveChangesAsync() > 0;
                 }
             }, CancellationToken.None);
         }
