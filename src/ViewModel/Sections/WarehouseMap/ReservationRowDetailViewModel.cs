@@ -13,7 +13,9 @@ using System.Windows;
 using System.Threading;
 using System.Windows.Threading;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
 using Jalvovik.WMS.Properties;
+using Notification.Wpf;
 using ERP.Domain.Utilities.MathExtensions;
 
 namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
@@ -206,21 +208,24 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     IsLoading = true;
                 });
             }
-            // Short pause before taking the new token, so rapid repeated calls cancel each other
-            // before any database work starts.
+            // The new token is taken before a short pause, so rapid repeated calls cancel each
+            // other before any database work starts.
+            var cancellationToken = CancellationTokenSource.Token;
+            _currentCancellationToken = cancellationToken;
             await Task.Delay(200);
-            _currentCancellationToken = CancellationTokenSource.Token;
             try
             {
-                // Pallets is never cleared before adding, so a second load appends to items
-                // already listed.
-                var data = await _loadPallets(_currentCancellationToken);
+                // A cancelled load stops before touching the list, and a load refills Pallets
+                // from scratch, so no pallet is listed twice.
+                var data = await _loadPallets(cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                Pallets.Clear();
                 foreach (var pallet in data)
                 {
                     await _updateIsUsed(pallet);
                     Pallets.Add(pallet);    
                 }
-                await _updateDriveInProperties(_currentCancellationToken);
+                await _updateDriveInProperties(cancellationToken);
                 _currentCancellationToken = CancellationToken.None;
                 if (Application.Current.MainWindow != null)
                 {
@@ -233,6 +238,11 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             }
             catch(Exception ex)
             {
+                // A load cancelled by a newer one is no error.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+                }
                 if (Application.Current.MainWindow != null)
                 {
                     Application.Current.MainWindow.Dispatcher.Invoke(() =>

@@ -13,7 +13,9 @@ using System.Windows;
 using System.Threading;
 using System.Windows.Threading;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
 using Jalvovik.WMS.Properties;
+using Notification.Wpf;
 using ERP.Domain.Utilities.MathExtensions;
 
 namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
@@ -205,21 +207,24 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     IsLoading = true;
                 });
             }
-            // Brief pause so quick successive calls cancel the earlier one before it queries the
-            // database.
+            // The new token is taken before a brief pause, so quick successive calls cancel the
+            // earlier one before it queries the database.
+            var cancellationToken = CancellationTokenSource.Token;
+            _currentCancellationToken = cancellationToken;
             await Task.Delay(200);
-            _currentCancellationToken = CancellationTokenSource.Token;
             try
             {
-                // Items are appended to whatever Pallets already holds; nothing clears the
-                // collection first.
-                var data = await _loadPallets(_currentCancellationToken);
+                // A cancelled load stops before touching the list, and a load refills Pallets
+                // from scratch, so no pallet is listed twice.
+                var data = await _loadPallets(cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                Pallets.Clear();
                 foreach (var pallet in data)
                 {
                     await _updateIsUsed(pallet);
                     Pallets.Add(pallet);
                 }
-                await _updateDriveInProperties(_currentCancellationToken);
+                await _updateDriveInProperties(cancellationToken);
                 _currentCancellationToken = CancellationToken.None;
                 if (Application.Current.MainWindow != null)
                 {
@@ -232,6 +237,11 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             }
             catch (Exception ex)
             {
+                // A load cancelled by a newer one is no error.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+                }
                 if (Application.Current.MainWindow != null)
                 {
                     Application.Current.MainWindow.Dispatcher.Invoke(() =>
