@@ -105,10 +105,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             }
         }
         /// <summary>
-        /// DefaultIfEmpty makes the total 0 when there are no groups. For example, groups holding 3
-        /// and 5 pallets give 8.
+        /// Counts the pallets of the order groups and of the paper groups. DefaultIfEmpty makes the
+        /// total 0 when there are no groups. For example, groups holding 3 and 5 pallets give 8.
         /// </summary>
-        public int CurrentQuantity => LocationOrders.Select(x => x.Pallets.Count).DefaultIfEmpty().Sum();
+        public int CurrentQuantity => LocationOrders.Select(x => x.Pallets.Count).Concat(LocationPapers.Select(x => x.Pallets.Count)).DefaultIfEmpty().Sum();
 
         /// <summary>
         /// The setting is read again on every get, so a changed value shows at the next binding
@@ -502,7 +502,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     // pallet's paper type is the first non-deleted range entry for its product.
                     // Pallets are grouped by paper type and product height. A type coded ABC with
                     // height 1500 is labelled "ABC - 1,500", with the group separator following
-                    // the current culture.
+                    // the current culture; with no live range entry the label is " - 1,500".
                     return (await dbContext.Pallets
                         .Where(y => y.DepositLocation.Code == LocationCode)
                         .Where(y => y.DepositLocation.DepositId == WMSSessionInfos.DepositId)
@@ -518,7 +518,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                         .GroupBy(x => new { x.PaperType, x.Height })
                         .ToListAsync(_currentCancellationToken))
                         .Select(x => new LocationPaperItem(
-                            $"{x.First().PaperType.Code} - {x.First().Height:N0}",
+                            $"{x.First().PaperType?.Code} - {x.First().Height:N0}",
                             x.Select(y => y.Pallet).ToList()
                             )).ToList();
                 }
