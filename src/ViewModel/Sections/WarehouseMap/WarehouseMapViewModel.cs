@@ -64,12 +64,18 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             {
                 _warehouseMap = value;
                 // The timer is stopped during a refresh requested by the map, so a timed refresh
-                // cannot run at the same time; if UpdateStorages throws, the timer stays stopped.
+                // cannot run at the same time; it starts again even if UpdateStorages throws.
                 _warehouseMap.UpdateLocations = async () =>
                 {
                     ValidatorTimer.Stop();
-                    await UpdateStorages();
-                    ValidatorTimer.Start();
+                    try
+                    {
+                        await UpdateStorages();
+                    }
+                    finally
+                    {
+                        ValidatorTimer.Start();
+                    }
                 };
                 NotifyPropertyChanged(nameof(WarehouseMap));
             }
