@@ -23,16 +23,16 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 {
                     var splitOption = GlobalSearch.Split('.').ToList();
 
-                    if (string.IsNullOrEmpty(splitOption[0]) || string.IsNullOrEmpty(splitOption[1]))
+                    if (string.IsNullOrEmpty(splitOption[0]) || string.IsNullOrEmpty(splitOption[1]) || !int.TryParse(splitOption[1], out var typedRowNumber))
                     {
                         return new List<RelatedPalletInformation>();
                     }
 
                     var orderDocNumber = splitOption[0];
                     // Row numbers are stored zero-based while users type them one-based, so
-                    // "4711.3" looks for stored row 2. A non-numeric part after the dot makes
-                    // int.Parse throw, and anything after a second dot is ignored.
-                    var orderRowNumber = int.Parse(splitOption[1]) - 1;
+                    // "4711.3" looks for stored row 2. A non-numeric part after the dot gives an
+                    // empty result, and anything after a second dot is ignored.
+                    var orderRowNumber = typedRowNumber - 1;
                     orderPredicate = x =>
                         x.ProductionOrderRow.Order.DocumentNumber == orderDocNumber &&
                         x.ProductionOrderRow.RowNumber == orderRowNumber;

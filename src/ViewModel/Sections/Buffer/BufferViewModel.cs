@@ -3,6 +3,7 @@ using Jalvovik.WMS.ViewModel.Dialogs;
 using ERP.Database;
 using ERP.Domain;
 using ERP.Domain.Components;
+using ERP.Domain.Components.NotificationAlert;
 using ERP.Domain.Utilities.MathExtensions;
 using MahApps.Metro.Controls.Dialogs;
 using System;
@@ -15,6 +16,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using MaterialDesignThemes.Wpf;
 using Jalvovik.WMS.UserControls.Sections.Utility;
+using Notification.Wpf;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 {
@@ -482,8 +484,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             }
 
             // The token is captured before the delay, so a second call arriving during the 200 ms
-            // wait cancels this one.
-            _currentCancellationToken = CancellationTokenSource.Token;
+            // wait cancels this one. The checks below read this call's own token, as the field
+            // then holds the newer call's.
+            var cancellationToken = CancellationTokenSource.Token;
+            _currentCancellationToken = cancellationToken;
 
             RelatedInformations.Clear();
             PalletInformation = null;
@@ -501,11 +505,11 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 PalletInformation = await _loadPalletInformations(valueToSearch);
                 // Each cancellation check stops a superseded load from writing its results over
                 // those of the newer request.
-                _currentCancellationToken.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
                 var result = await _loadInformations(valueToSearch);
                 foreach (var r in result)
                 {
-                    _currentCancellationToken.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
                     RelatedInformations.Add(r);
                 }
 
@@ -520,6 +524,11 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             }
             catch (Exception exception)
             {
+                // A load cancelled by a newer one is no error.
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    NotificationAlertManager.Send("", exception.Message, NotificationType.Error);
+                }
                 Application.Current.MainWindow.Dispatcher.Invoke(() =>
                 {
                     IsLoadingInformations = false;
@@ -636,14 +645,15 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 LastPalletSscc = null;
                 IsLoadingInformations = true;
             });
+            // As in LoadInformations, the token is taken before the delay, so a call that arrives
+            // during this wait cancels this one, and a cancelled search adds no rows.
+            var cancellationToken = CancellationTokenSource.Token;
+            _currentCancellationToken = cancellationToken;
             await Task.Delay(200);
-
-            // Here the token is taken after the delay, not before it as in LoadInformations. A
-            // call that arrives during this wait cancels the previous source rather than this one.
-            _currentCancellationToken = CancellationTokenSource.Token;
             try
             {
                 var result = await _searchGloballyAndLoadInformations();
+                cancellationToken.ThrowIfCancellationRequested();
                 foreach (var r in result)
                     RelatedInformations.Add(r);
 
@@ -656,6 +666,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             }
             catch (Exception exception)
             {
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    NotificationAlertManager.Send("", exception.Message, NotificationType.Error);
+                }
                 Application.Current.MainWindow.Dispatcher.Invoke(() =>
                 {
                     IsLoadingInformations = false;
