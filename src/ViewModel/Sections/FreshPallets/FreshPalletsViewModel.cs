@@ -3,6 +3,8 @@ using Jalvovik.WMS.UserControls.Sections.FreshPallets;
 using Jalvovik.WMS.ViewModel.Sections.Buffer;
 using ERP.Database;
 using ERP.Domain;
+using ERP.Domain.Components.NotificationAlert;
+using Notification.Wpf;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -112,8 +114,15 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
 
         public async Task Initialize()
         {
-            await LoadMachines();
-            await PerformFirstTick();
+            try
+            {
+                await LoadMachines();
+                await PerformFirstTick();
+            }
+            catch (Exception ex)
+            {
+                NotificationAlertManager.Send("", ex.Message, NotificationType.Error);
+            }
         }
 
         public async Task LoadMachines()

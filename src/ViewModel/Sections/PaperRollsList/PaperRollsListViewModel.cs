@@ -162,7 +162,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
                             // complete.
                             Application.Current.MainWindow?.Dispatcher.Invoke(() =>
                             {
-                                IsLoading = false;
                                 savedPaperRollHeightItem.NotifyPropertyChanged(nameof(PaperRollHeightItem.TotalCertificationPaperRollsString));
                                 savedPaperRollHeightItem.NotifyPropertyChanged(nameof(PaperRollHeightItem.TotalNoCertificationPaperRollsString));
                                 savedPaperRollHeightItem.NotifyPropertyChanged(nameof(PaperRollHeightItem.TotalNoCertificationPaperRollsByLocationString));
@@ -172,7 +171,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
 
                         Application.Current.MainWindow?.Dispatcher.Invoke(() =>
                         {
-                            IsLoading = false;
                             savedPaperRollPaperTypeItem.NotifyPropertyChanged(nameof(PaperRollPaperTypeItem.TotalCertificationPaperRollsString));
                             savedPaperRollPaperTypeItem.NotifyPropertyChanged(nameof(PaperRollPaperTypeItem.TotalNoCertificationPaperRollsString));
                         });
@@ -270,6 +268,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
         {
             SelectedPaperType = param;
             SelectedItem = null;
+            NotifyPropertyChanged(nameof(SelectedItem));
             NotifyPropertyChanged(nameof(SelectedPaperType));
             NotifyPropertyChanged(nameof(TransitionIndex));
         }
