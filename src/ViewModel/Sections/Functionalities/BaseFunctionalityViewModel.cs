@@ -141,8 +141,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
         {
             // The raw scan is normalised first, so every query below compares against the parsed
             // value rather than the scanned text.
-            var sscc1 = await WMSPalletHelper.ParseStrangeSscc(dbContext, sscc);
-            sscc = sscc1;
+            sscc = await WMSPalletHelper.ParseStrangeSscc(dbContext, sscc);
             if (!onlyLookForDownloaded)
             {
                 var pallet = await dbContext.Pallets
@@ -498,9 +497,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                     // shows an empty order.
                     if (transferHolderDepositId.HasValue && pallet.DepositLocation.DepositId == transferHolderDepositId.Value)
                     {
-                        var tempDeposit = await dbContext.Deposits.Where(x => x.Id == transferHolderDepositId.Value).Select(x => x.Description).FirstAsync();
+                        var holderDepositDescription = await dbContext.Deposits.Where(x => x.Id == transferHolderDepositId.Value).Select(x => x.Description).FirstAsync();
                         await ShouldPerform(
-                                string.Format(Resources.WMS_ParseBuffer_PalletAlreadyLoadedInHolderDeposit, pallet.Sscc, pallet.ProductionOrderRow == null ? string.Empty : pallet.ProductionOrderRow.Order.DocumentNumber + "." + (pallet.ProductionOrderRow.RowNumber + 1).ToString("00"), Environment.NewLine, tempDeposit),
+                                string.Format(Resources.WMS_ParseBuffer_PalletAlreadyLoadedInHolderDeposit, pallet.Sscc, pallet.ProductionOrderRow == null ? string.Empty : pallet.ProductionOrderRow.Order.DocumentNumber + "." + (pallet.ProductionOrderRow.RowNumber + 1).ToString("00"), Environment.NewLine, holderDepositDescription),
                                 MessageDialogStyle.Affirmative);
                         return null;
                     }
@@ -652,9 +651,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                 var vm = GetWarehouseMapViewModel();
                 if (vm != null)
                 {
-                    var shit = await dbContext.DepositLocations.Where(x => x.Id == depositLocationId).Select(x => x.Code).FirstOrDefaultAsync();
+                    var locationCode = await dbContext.DepositLocations.Where(x => x.Id == depositLocationId).Select(x => x.Code).FirstOrDefaultAsync();
 
-                    if (!string.IsNullOrEmpty(shit)) vm.LightUpLocation(shit);
+                    if (!string.IsNullOrEmpty(locationCode)) vm.LightUpLocation(locationCode);
                 }
             }
         }

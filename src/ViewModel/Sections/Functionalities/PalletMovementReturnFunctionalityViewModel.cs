@@ -44,13 +44,13 @@ namespace Jalvovik.WMS.ViewModel.Sections.Functionalities
                     {
                         // Lookup runs before the Processing status, so a barcode that does not
                         // resolve goes straight to Failed.
-                        var parsedReadings = await ParseBufferReadAndGetProductTransaction(dbContext, bufferReading.Value);
+                        var productTransaction = await ParseBufferReadAndGetProductTransaction(dbContext, bufferReading.Value);
 
-                        if (parsedReadings != null)
+                        if (productTransaction != null)
                         {
                             bufferReading.SetStatus(ReadingStatus.Processing);
 
-                            if (await _palletMovementReturnViewModel.LoadInfosAndPallets(parsedReadings))
+                            if (await _palletMovementReturnViewModel.LoadInfosAndPallets(productTransaction))
                             {
                                 bufferReading.SetStatus(ReadingStatus.Processed);
                                 onBufferRead(bufferReading);
