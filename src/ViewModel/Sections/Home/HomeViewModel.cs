@@ -174,13 +174,12 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             {
                 return new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).Execute(() =>
                 {
-                    using var d = new ErpDatabaseContainer(
+                    using var dbContext = new ErpDatabaseContainer(
                         ERP.Domain.DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString);
 
                     var depositId = WMSSessionInfos.DepositId;
-                    var deposit = d.Deposits.Where(x => x.Id == depositId)
+                    return dbContext.Deposits.Where(x => x.Id == depositId)
                         .Select(x => x.Description).FirstOrDefault();
-                    return deposit;
                 });
             }
         }
@@ -625,21 +624,21 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
 
         /// <summary>
         /// Runs on each validation tick: refreshes the connection indicator, then hands buffered
-        /// reads to the current functionality, which reports each processed SSCC so it can be
+        /// reads to the current functionality, which reports each processed reading so it can be
         /// removed from the buffer on the UI thread.
         /// </summary>
         public override async Task OnValidationTickElapsed()
         {
             Application.Current.MainWindow.Dispatcher.Invoke(() => { NotifyPropertyChanged("DbConnectionState"); });
 
-            var reading = CurrentFunctionalityViewModel.ReadBuffer(BufferViewModel.BufferReadings, sscc =>
+            var reading = CurrentFunctionalityViewModel.ReadBuffer(BufferViewModel.BufferReadings, bufferReading =>
             {
                 Application.Current.MainWindow.Dispatcher.Invoke(() =>
                 {
                     // Removal and the CanExecute refresh go through the main window dispatcher
                     // because BufferReadings is bound to the UI and the callback can arrive from
                     // another thread.
-                    BufferViewModel.BufferReadings.Remove(sscc);
+                    BufferViewModel.BufferReadings.Remove(bufferReading);
                     BufferViewModel.RemoveFromBufferCommand.RaiseCanExecuteChanged();
                 });
             });
@@ -737,17 +736,17 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
             {
                 var depositId = WMSSessionInfos.DepositId;
 
-                using var d = new ErpDatabaseContainer(ERP.Domain.DatabaseContextManager.ConnectionStringsManager
+                using var dbContext = new ErpDatabaseContainer(ERP.Domain.DatabaseContextManager.ConnectionStringsManager
                     .SelectedConnectionString);
                 // The quality deposit is read separately because it may be excluded from the list
                 // below (for example, hidden from WMS), yet must still be offered.
-                var qualityDeposit = await d.Deposits.Where(x => x.Id == depositId)
+                var qualityDeposit = await dbContext.Deposits.Where(x => x.Id == depositId)
                     .Where(x => x.QualityDepositId != null)
                     .Where(x => x.QualityDepositId != depositId)
                     .Select(x => x.QualityDeposit)
                     .Where(x => x.IsUdcHandled).FirstOrDefaultAsync();
 
-                var udcDeposits = await d.Deposits
+                var udcDeposits = await dbContext.Deposits
                     .Where(x => x.IsUdcHandled && x.ShowOnWMS && !x.IsDeleted && x.Id != depositId)
                     .ToListAsync();
 
@@ -947,13 +946,13 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
 
                             if (MathExtensions.IsNullOrZero(holderDepositId))
                             {
-                                var depositId = await DialogsManager.PromptDepositSelectionDialog(
+                                var deposit = await DialogsManager.PromptDepositSelectionDialog(
                                                    WMSSessionInfos.DepositId, Application.Current.MainWindow as MetroWindow);
 
-                                if (depositId != null)
+                                if (deposit != null)
                                 {
-                                    holderDepositId = depositId.Id;
-                                    depositDescription = depositId.Description;
+                                    holderDepositId = deposit.Id;
+                                    depositDescription = deposit.Description;
                                 }
                             }
 
