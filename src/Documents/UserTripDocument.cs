@@ -56,14 +56,14 @@ namespace Jalvovik.WMS.Documents
             var collection = GetCollection();
 
             // If no document has this Id, FirstOrDefault returns null and nothing is replaced.
-            var query = collection.Find(x => x.Id == userTripDocument.Id).FirstOrDefault();
-            if (query == null) return false;
+            var document = collection.Find(x => x.Id == userTripDocument.Id).FirstOrDefault();
+            if (document == null) return false;
 
-            query.IsCompleted = true;
+            document.IsCompleted = true;
 
             // The whole document is replaced, so the result reports acknowledgement only, not
             // whether a match was found.
-            return collection.ReplaceOne(x => x.Id == userTripDocument.Id, query).IsAcknowledged;
+            return collection.ReplaceOne(x => x.Id == userTripDocument.Id, document).IsAcknowledged;
         }
 
         public static bool Delete(UserTripDocument userTripDocument)

@@ -19,8 +19,8 @@ namespace Jalvovik.WMS.Extensions
             // seconds apart.
             System.TimeSpan timeBetweenRetries = TimeSpan.FromSeconds(10);
             int attempts = 10;
-            var db = new WMSExecutionStrategy(attempts, timeBetweenRetries);
-            var ok = await db.ExecuteAsync(async () =>
+            var executionStrategy = new WMSExecutionStrategy(attempts, timeBetweenRetries);
+            return await executionStrategy.ExecuteAsync(async () =>
             {
                 if (!await ERP.Domain.Extensions.PalletExtensions.TransferTo(toTransferPallet, holderDepositId, depositId, Jalvovik.WMS.ViewModel.WMSSessionInfos.UserModel?.Entity.Id ?? 0 , dbContext, shouldEnumerateDocument: shouldEnumerateDocument))
                 {
@@ -30,7 +30,6 @@ namespace Jalvovik.WMS.Extensions
                 // rows), so only -1 is reported as a save error.
                 return (await dbContext.SaveChangesAsync()) != -1;
             });
-            return ok;
         }
         /// <summary>
         /// In a drive-in location a higher DriveInIndex means the pallet was put in later. Taking a

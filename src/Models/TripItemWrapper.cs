@@ -194,9 +194,9 @@ namespace Jalvovik.WMS.Models
             var carrierLocationsExist = viewsDbContext.CarrierLocationsEditableList.Where(x => x.CanLoadTruck == true).Any();
 
             List<TripItemWrapper> wrapped = new();
-            foreach (var id in trips)
+            foreach (var tripItem in trips)
             {
-                TripItemWrapper trip = new(id);
+                TripItemWrapper trip = new(tripItem);
 
                 // When no location allows truck loading, every trip counts as loadable. The
                 // carrier checks below apply only once at least one such location exists.
