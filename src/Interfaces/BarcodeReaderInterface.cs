@@ -11,7 +11,7 @@ namespace Jalvovik.WMS.Interfaces
     /// </summary>
     public class BarcodeReaderInterface
     {
-        char cforKeyDown;
+        char lastKeyDown;
         bool UseKeyboard;
         bool shouldUppercase = false;
 
@@ -29,11 +29,11 @@ namespace Jalvovik.WMS.Interfaces
             if (App.IsManualRead) return;
             // A key-up must match the last key-down, or the buffer is discarded. LeftShift is
             // exempt, so that its release after the letter keeps the buffer.
-            if (cforKeyDown != (UInt16)e.Key || cforKeyDown == '\0')
+            if (lastKeyDown != (UInt16)e.Key || lastKeyDown == '\0')
             {
                 if (e.Key != Key.LeftShift)
                 {
-                    cforKeyDown = '\0';
+                    lastKeyDown = '\0';
                     _barcode.Clear();
                     return;
                 }
@@ -41,10 +41,10 @@ namespace Jalvovik.WMS.Interfaces
 
             // Keys further apart than BarcodeReaderSpeed milliseconds restart the buffer. A
             // missing or non-numeric setting gives 0, so any gap restarts it.
-            int lastKeystrokeLimit = Environment.TickCount - _lastKeystroke;
+            int elapsedSinceLastKeystroke = Environment.TickCount - _lastKeystroke;
             int readerSpeed;
             int.TryParse(ConfigurationManager.AppSettings["BarcodeReaderSpeed"], out readerSpeed);
-            if (lastKeystrokeLimit > readerSpeed)
+            if (elapsedSinceLastKeystroke > readerSpeed)
             {
                 _barcode.Clear();
             }
@@ -80,7 +80,7 @@ namespace Jalvovik.WMS.Interfaces
         public void BarcodeReader_KeyDown(object sender, KeyEventArgs e)
         {
             if (App.IsManualRead) return;
-            cforKeyDown = (char)e.Key;
+            lastKeyDown = (char)e.Key;
             if (e.Key == Key.LeftShift) shouldUppercase = true;
         }
     }
