@@ -53,13 +53,13 @@ namespace Jalvovik.WMS
 
         private void _closeNotifications()
         {
-            var cd = DataContext as MainWindowViewModel;
+            var viewModel = DataContext as MainWindowViewModel;
 
             // Index 0 is the notifications view. Focusing the content or the search template
             // switches to view 1.
-            if (cd != null && cd.TransitionIndex == 0) /* Notification's View Index*/
+            if (viewModel != null && viewModel.TransitionIndex == 0) /* Notification's View Index*/
             {
-                cd.TransitionIndex = 1;
+                viewModel.TransitionIndex = 1;
             }
         }
         private void ContentControl_GotFocus(object sender, RoutedEventArgs e)

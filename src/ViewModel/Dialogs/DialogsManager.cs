@@ -26,14 +26,14 @@ namespace Jalvovik.WMS.ViewModel.Dialogs
 
         public static async Task<ERP.Database.DepositLoadingZone> PromptDepositLoadingZoneSelectionDialog(int currentDeposit, MahApps.Metro.Controls.MetroWindow window)
         {
-            var depositSelectionDialog = new DepositLoadingZoneSelectionDialog(currentDeposit, window);
+            var depositLoadingZoneSelectionDialog = new DepositLoadingZoneSelectionDialog(currentDeposit, window);
 
-            await DialogManager.ShowMetroDialogAsync(window, depositSelectionDialog);
+            await DialogManager.ShowMetroDialogAsync(window, depositLoadingZoneSelectionDialog);
 
-            await depositSelectionDialog.WaitUntilUnloadedAsync();
+            await depositLoadingZoneSelectionDialog.WaitUntilUnloadedAsync();
 
             // Null when the "no deposit" entry was picked.
-            return (depositSelectionDialog.DataContext as DepositLoadingZoneSelectionDialogViewModel).DepositLoadingZone;
+            return (depositLoadingZoneSelectionDialog.DataContext as DepositLoadingZoneSelectionDialogViewModel).DepositLoadingZone;
         }
 
         public static async Task<bool> PromptYesNoDialog(MahApps.Metro.Controls.MetroWindow window, string title, string message, MessageDialogStyle messageDialogStyle = MessageDialogStyle.AffirmativeAndNegative)

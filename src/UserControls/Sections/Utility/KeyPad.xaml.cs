@@ -36,10 +36,10 @@ namespace Jalvovik.WMS.UserControls.Sections.Utility
   
         private void button_Click(object sender, RoutedEventArgs e)
         {
-            var b = sender as Button;
+            var button = sender as Button;
             // Dispatch is by CommandParameter, but the digit that gets appended is the button's
             // Content, so both must match.
-            if (b.CommandParameter.ToString() == "BACK")
+            if (button.CommandParameter.ToString() == "BACK")
             {
                 // Backspace on an empty field does nothing.
                 if (!string.IsNullOrEmpty(Result.Text) && Result.Text.Length > 0)
@@ -54,18 +54,18 @@ namespace Jalvovik.WMS.UserControls.Sections.Utility
                     if (Result.Text != null && Result.Text.Length >= 5)
                         return;
                     // A quantity cannot start with zero.
-                    if (string.IsNullOrEmpty(Result.Text) && b.Content.ToString() == "0")
+                    if (string.IsNullOrEmpty(Result.Text) && button.Content.ToString() == "0")
                         return;
                 }
 
                 // Only reached when the constructor showed a zero quantity; the next digit
                 // replaces the "0" instead of giving "05".
-                if (!_isCode && Result.Text == "0" && !string.IsNullOrEmpty(b.Content.ToString()))
+                if (!_isCode && Result.Text == "0" && !string.IsNullOrEmpty(button.Content.ToString()))
                 {
-                    Result.Text = b.Content.ToString();
+                    Result.Text = button.Content.ToString();
                     return;
                 }
-                Result.Text += b.Content.ToString();
+                Result.Text += button.Content.ToString();
             }
         }
     }
