@@ -131,9 +131,7 @@ namespace Jalvovik.WMS
         /// </summary>
         private void _copyConfigs(string path)
         {
-            string currentExecutableDirectory = path;
-
-            var currentExecutableDirectoryInfo = new ZlpDirectoryInfo(currentExecutableDirectory);
+            var currentExecutableDirectoryInfo = new ZlpDirectoryInfo(path);
 
             var remoteAssetsDirectory = new ZlpDirectoryInfo(DynaAssetsManager.GetWMSConfigsPath());
 
@@ -155,9 +153,7 @@ namespace Jalvovik.WMS
         /// </summary>
         private void _copyUtilities(string path)
         {
-            string currentExecutableDirectory = path;
-
-            var currentExecutableDirectoryInfo = new ZlpDirectoryInfo(currentExecutableDirectory);
+            var currentExecutableDirectoryInfo = new ZlpDirectoryInfo(path);
 
             var remoteAssetsDirectory = new ZlpDirectoryInfo(DynaAssetsManager.GetWMSUtilitiesPath());
 
