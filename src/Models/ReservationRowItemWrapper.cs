@@ -23,13 +23,13 @@ namespace Jalvovik.WMS.Models
                 // Groups the pallets by quantity and orders the groups by how many pallets share
                 // that quantity, most frequent first.
                 var groupBy = System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.ToList(System.Linq.Enumerable.GroupBy(ReservationRowItem.ReservationRowPalletItems, x => x.Quantity)), x => System.Linq.Enumerable.Count(x));
-                var kvp = new System.Collections.Generic.Dictionary<decimal, int>();
+                var palletsPerQuantity = new System.Collections.Generic.Dictionary<decimal, int>();
                 foreach (var item in groupBy)
                 {
                     // The decimal quantity is the key as it is, so 12.4 and 11.6 stay two groups.
-                    kvp.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
+                    palletsPerQuantity.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
                 }
-                return kvp;
+                return palletsPerQuantity;
             }
         }
         public string PalletsPerQuantityToString

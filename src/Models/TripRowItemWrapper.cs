@@ -44,12 +44,12 @@ namespace Jalvovik.WMS.Models
                 // Groups the pallets by quantity and orders the groups by pallet count, most
                 // frequent first.
                 var groupBy = System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.ToList(System.Linq.Enumerable.GroupBy(TripRowItem.TripRowPalletItems, x => x.Quantity)), x => System.Linq.Enumerable.Count(x));
-                var kvp = new System.Collections.Generic.Dictionary<decimal, int>();
+                var palletsPerQuantity = new System.Collections.Generic.Dictionary<decimal, int>();
                 foreach (var item in groupBy)
                 {
-                    kvp.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
+                    palletsPerQuantity.Add(item.Key, System.Linq.Enumerable.ToList(item).Count);
                 }
-                return kvp;
+                return palletsPerQuantity;
             }
         }
         public string PalletsPerQuantityToString
