@@ -37,7 +37,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Home
         /// Colors is rebuilt on each read, every read of this property repeats all the resource
         /// lookups.
         /// </summary>
-        public Brush ColorString => Colors[FunctionalityType];
+        public Brush ColorBrush => Colors[FunctionalityType];
 
         /// <summary>
         /// Gets or sets the content type associated with this instance.
