@@ -82,9 +82,9 @@ namespace Jalvovik.WMS.ViewModel.Dialogs
                 // value, so real zones must never use it.
                 emptyDepositLoadingZone.Id = -1;
 
-                foreach (DepositLoadingZone dl in dbContext.DepositLoadingZones.Where(x => !x.IsDeleted && x.DepositId == currentDepositId).ToList())
+                foreach (DepositLoadingZone depositLoadingZone in dbContext.DepositLoadingZones.Where(x => !x.IsDeleted && x.DepositId == currentDepositId).ToList())
                 {
-                    DepositLoadingZones.Add(dl);
+                    DepositLoadingZones.Add(depositLoadingZone);
                 }
 
                 // The synthetic entry is added after the query results, so it always comes last in

@@ -82,9 +82,9 @@ namespace Jalvovik.WMS.ViewModel.Dialogs
                 // cancel stays last and the deposits show in reverse query order.
                 Deposits.Add(cancel);
 
-                foreach (Deposit d in dbContext.Deposits.Where(x => x.IsUdcHandled && !x.IsDeleted && x.Id != currentDepositId).ToList())
+                foreach (Deposit deposit in dbContext.Deposits.Where(x => x.IsUdcHandled && !x.IsDeleted && x.Id != currentDepositId).ToList())
                 {
-                    Deposits.Insert(0, d);
+                    Deposits.Insert(0, deposit);
                 }
             });
         }

@@ -110,11 +110,11 @@ namespace Jalvovik.WMS.UserControls.Styles.Components
         {
             if (sender is TabItem)
             {
-                var frameworkElement = (sender as TabItem).Content;
+                var content = (sender as TabItem).Content;
 
-                if (frameworkElement != null && frameworkElement is UIElement)
+                if (content != null && content is UIElement)
                 {
-                    (frameworkElement as UIElement).IsEnabled = false;
+                    (content as UIElement).IsEnabled = false;
                 }
             }
 
