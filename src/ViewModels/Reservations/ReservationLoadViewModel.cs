@@ -257,19 +257,19 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                             }
                             else
                             {
-                                var corespondingReservationRow = Reservation.ReservationRows.First(x => x.Id == reservationRow.Id);
+                                var correspondingReservationRow = Reservation.ReservationRows.First(x => x.Id == reservationRow.Id);
 
                                 // The local pallet list is kept when the row was changed locally
                                 // at or after this tick's timestamp. A scan that is still saving
                                 // then isn't overwritten by an older snapshot.
-                                if (!(LastUpdate != null && corespondingReservationRow.LastUpdate != null && LastUpdate.Value <= corespondingReservationRow.LastUpdate.Value))
+                                if (!(LastUpdate != null && correspondingReservationRow.LastUpdate != null && LastUpdate.Value <= correspondingReservationRow.LastUpdate.Value))
                                 {
-                                    corespondingReservationRow.ReservationRowItem.ReservationRowPalletItems = reservationRow.ReservationRowItem.ReservationRowPalletItems;
+                                    correspondingReservationRow.ReservationRowItem.ReservationRowPalletItems = reservationRow.ReservationRowItem.ReservationRowPalletItems;
 
-                                    corespondingReservationRow.LastUpdate = LastUpdate;
+                                    correspondingReservationRow.LastUpdate = LastUpdate;
                                 }
 
-                                _updateLocations(corespondingReservationRow);
+                                _updateLocations(correspondingReservationRow);
                             }
                         }
 
@@ -659,7 +659,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
         /// </summary>
         private async void ConfirmLoading(bool changeState)
         {
-            if (await _performPreventiveCheks())
+            if (await _performPreventiveChecks())
             {
                 var loader = await DialogManager.ShowProgressAsync(Application.Current.MainWindow as MetroWindow, "", "");
                 loader.SetIndeterminate();
@@ -674,7 +674,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
             ValidatorTimer?.Start();
         }
 
-        private async Task<bool> _performPreventiveCheks()
+        private async Task<bool> _performPreventiveChecks()
         {
             // The refresh timer is paused while dialogs are open, so a background merge can't
             // change the rows being checked.

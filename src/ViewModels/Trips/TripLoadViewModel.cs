@@ -335,7 +335,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                             // Each new row can need pallets not yet cached. The append mode
                             // fetches only pallets whose ids are not already cached.
                             await _loadPallets(strategy, true);
-                            _updateTheoricUdc(tripRow);
+                            _updateTheoreticalUdc(tripRow);
                             _updateLocations(tripRow);
                         }
                         else
@@ -349,7 +349,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                                 tripRowItem.TripRowItem.TripRowPalletItems = tripRow.TripRowItem.TripRowPalletItems;
                                 tripRowItem.LastUpdate = LastUpdate;
                             }
-                            _updateTheoricUdc(tripRowItem);
+                            _updateTheoreticalUdc(tripRowItem);
                             _updateLocations(tripRowItem);
                         }
                     }
@@ -1067,7 +1067,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                 tripRow.NotifyPropertyChanged(nameof(TripRowItemWrapper.HasLessPallets));
                 tripRow.NotifyPropertyChanged(nameof(TripRowItemWrapper.HasMorePallets));
                 _updateLocations(tripRow);
-                _updateTheoricUdc(tripRow);
+                _updateTheoreticalUdc(tripRow);
             }
             Trip.NotifyPropertyChanged(nameof(TripItemWrapper.TotalTheoreticalUdcNumber));
             Trip.NotifyPropertyChanged(nameof(TripItemWrapper.TotalUdcNumber));
@@ -1085,7 +1085,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
         /// pallets 40, 40, 30. Taking 40 and 40 leaves 20, 30 does not fit, so the result is 2 + 1
         /// = 3.
         /// </summary>
-        private void _updateTheoricUdc(TripRowItemWrapper tripRowItemWrapper)
+        private void _updateTheoreticalUdc(TripRowItemWrapper tripRowItemWrapper)
         {
             if (!AppSettings.GetValue<bool>("WMS.ShouldRecalculateTheoreticalUdcs"))
                 return;
@@ -1253,8 +1253,8 @@ namespace Jalvovik.WMS.ViewModels.Trips
                         var palletSalesOrderRow = await dbContext.SalesOrderRows.Where(x => x.SalesOrderId == pallet.ProductionOrderRow.ProductionOrderId && x.RowNumber == pallet.ProductionOrderRow.RowNumber && !x.IsDeleted).Include(x => x.Deliveries.Select(y => y.ProductTransactionRows)).FirstOrDefaultAsync();
                         if (palletSalesOrderRow != null)
                         {
-                            var potientialDeliveries = palletSalesOrderRow.Deliveries.Where(x => !x.IsDeleted && destinationIds.Contains(x.DestinationId) && x.ProductTransactionRows.All(productTransactionRow => productTransactionRow.IsDeleted)).ToList();
-                            foreach (var delivery in potientialDeliveries)
+                            var potentialDeliveries = palletSalesOrderRow.Deliveries.Where(x => !x.IsDeleted && destinationIds.Contains(x.DestinationId) && x.ProductTransactionRows.All(productTransactionRow => productTransactionRow.IsDeleted)).ToList();
+                            foreach (var delivery in potentialDeliveries)
                             {
                                 if (!await dbContext.TripRows.AnyAsync(tripRow => !tripRow.IsDeleted && tripRow.DeliveryId == delivery.Id))
                                 {
@@ -1343,11 +1343,11 @@ namespace Jalvovik.WMS.ViewModels.Trips
 
         /// <summary>
         /// async void because a command calls it. Exceptions are not observed by the caller. The
-        /// validator timer is restarted on every path, because _performPreventiveCheks stops it.
+        /// validator timer is restarted on every path, because _performPreventiveChecks stops it.
         /// </summary>
         private async void ConfirmLoading(bool changeState, WMSAutoDocsActionTypeEnum? wmsAutoDocsActionType)
         {
-            var canConfirm = await _performPreventiveCheks();
+            var canConfirm = await _performPreventiveChecks();
             if (canConfirm)
             {
                 var loader = await DialogManager.ShowProgressAsync(Application.Current.MainWindow as MetroWindow, string.Empty, string.Empty);
@@ -1377,7 +1377,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
         /// pallets block confirmation outright. Next, short rows need consent. Then comes the final
         /// confirmation, then tolerance warnings, then the loading zone.
         /// </summary>
-        private async Task<bool> _performPreventiveCheks()
+        private async Task<bool> _performPreventiveChecks()
         {
             ValidatorTimer?.Stop();
             var confirmationTextParts = new List<string>();

@@ -134,12 +134,12 @@ namespace Jalvovik.WMS.ViewModels.Trips
 				{
 					using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
 					{
-						await _updateTripIsInChage(dbContext);
+						await _updateTripIsInCharge(dbContext);
 					}
 				}, CancellationToken.None);
 			}
 
-			private async Task _updateTripIsInChage(ErpDatabaseContainer dbContext)
+			private async Task _updateTripIsInCharge(ErpDatabaseContainer dbContext)
 			{
 				foreach (var tripItemWrapper in UserTrips)
 				{

@@ -326,9 +326,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
             inboundProductTransaction.CurrencyId = ScannedProductTransaction.CurrencyId;
 
             // Takes the most recent rate for the currency, and 0 when no rate exists.
-            var exchangedRates = dbContext.ExchangeRates.Where(x => !x.IsDeleted && x.CurrencyId == inboundProductTransaction.CurrencyId).OrderByDescending(x => x.Date);
-            if (exchangedRates.Any())
-                inboundProductTransaction.ExchangeRateValue = exchangedRates.First().ExchangeRateValue;
+            var exchangeRates = dbContext.ExchangeRates.Where(x => !x.IsDeleted && x.CurrencyId == inboundProductTransaction.CurrencyId).OrderByDescending(x => x.Date);
+            if (exchangeRates.Any())
+                inboundProductTransaction.ExchangeRateValue = exchangeRates.First().ExchangeRateValue;
             else
                 inboundProductTransaction.ExchangeRateValue = 0;
 

@@ -196,9 +196,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
                         {
                             // First throws if the pallet Id is no longer in the database; that is
                             // caught below like a failed transfer.
-                            var transferSucceded = await dbContext.Pallets.First(x => x.Id == bufferPallet.ScannedPallet.Id)
+                            var transferSucceeded = await dbContext.Pallets.First(x => x.Id == bufferPallet.ScannedPallet.Id)
                                 .TransferTo(HolderDepositId, WMSSessionInfos.DepositId, dbContext, shouldEnumerateDocument);
-                            if (!transferSucceded)
+                            if (!transferSucceeded)
                             {
                                 throw new Exception();
                             }
