@@ -15,9 +15,9 @@ namespace Jalvovik.WMS.UserControls.Inventory
     public partial class InventoryReads : UserControl
     {
 
-        public InventoryReads(int tripId, Action closeLoadTripA)
+        public InventoryReads(int inventoryId, Action closeInventoryReads)
         {
-            DataContext = new InventoryReadsViewModel(tripId, closeLoadTripA);
+            DataContext = new InventoryReadsViewModel(inventoryId, closeInventoryReads);
             InitializeComponent();
         }
 

@@ -11,18 +11,18 @@ namespace Jalvovik.WMS.UserControls.Trips
         /// The trip id and close callback are handed to the view model; the view model is set
         /// before the XAML loads so bindings resolve against it.
         /// </summary>
-        public TripLoad(int tripId, Action closeLoadTripA)
+        public TripLoad(int tripId, Action closeLoadTrip)
         {
-            DataContext = new TripLoadViewModel(tripId, closeLoadTripA);
+            DataContext = new TripLoadViewModel(tripId, closeLoadTrip);
             InitializeComponent();
         }
 
         /// <summary>
         /// Used when no trip id is given.
         /// </summary>
-        public TripLoad(Action closeLoadTripA)
+        public TripLoad(Action closeLoadTrip)
         {
-            DataContext = new TripLoadViewModel(closeLoadTripA);
+            DataContext = new TripLoadViewModel(closeLoadTrip);
             InitializeComponent();
         }
     }

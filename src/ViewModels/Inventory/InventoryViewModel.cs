@@ -8,7 +8,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
 {
     public class InventoryViewModel : BaseContentViewModel
     {
-        private DelegateCommand _startTripLoadingCommand;
+        private DelegateCommand _joinInventoryCommand;
         private DelegateCommand _addCommand;
         private InventoriesViewModel _inventoriesViewModel;
         private InventoryReads _currentInventory;
@@ -18,9 +18,9 @@ namespace Jalvovik.WMS.ViewModels.Inventory
         {
             get
             {
-                if (_startTripLoadingCommand == null)
+                if (_joinInventoryCommand == null)
                 {
-                    _startTripLoadingCommand = new DelegateCommand(param =>
+                    _joinInventoryCommand = new DelegateCommand(param =>
                     {
                         JoinInventory((int?)param);
                     }, param =>
@@ -29,7 +29,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                     }
                     );
                 }
-                return _startTripLoadingCommand;
+                return _joinInventoryCommand;
             }
         }
 

@@ -387,11 +387,11 @@ namespace Jalvovik.WMS.ViewModels.Reservations
             // Only the two largest locations are listed by name. Example: groups of 5, 3 and 1
             // pallets give two lines and others = 1. With a fourth group of 1, others = 2 and the
             // text becomes "... x 2".
-            int k = 1;
+            int locationIndex = 1;
             int others = 0;
             foreach (var palletGroup in availablePallets)
             {
-                if (k <= 2)
+                if (locationIndex <= 2)
                 {
                     sb.AppendLine($"{palletGroup.First().Pallet.DepositLocation.Code} x {palletGroup.Select(y => y.Pallet.Id).Distinct().Count():F0}");
                 }
@@ -399,7 +399,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                 {
                     others += palletGroup.Select(x => x.Pallet.Id).Distinct().Count();
                 }
-                k++;
+                locationIndex++;
 
                 udcNumber += palletGroup.Select(x => x.Pallet.Id).Distinct().Count();
                 // Pairs of pallet id and quantity are made distinct, so a pallet that appears more
@@ -409,9 +409,9 @@ namespace Jalvovik.WMS.ViewModels.Reservations
 
             if (others > 0)
             {
-                // k ends at 4 when there were exactly three groups. The third location then gets
+                // locationIndex ends at 4 when there were exactly three groups. The third location then gets
                 // its own line instead of a "... x n" summary.
-                if (k == 4)
+                if (locationIndex == 4)
                 {
                     sb.AppendLine($"{availablePallets.OrderByDescending(x => x.Select(y => y.Pallet.Id).Distinct().Count()).Last().First().Pallet.DepositLocation.Code} x {availablePallets.OrderByDescending(x => x.Select(y => y.Pallet.Id).Distinct().Count()).Last().Select(y => y.Pallet.Id).Distinct().Count():F0}");
                 }
@@ -471,9 +471,9 @@ namespace Jalvovik.WMS.ViewModels.Reservations
             // local list, whether or not this call is appending.
             var deletedPalletIds = await dbContext.Pallets.Where(x => loadedPalletIds.Contains(x.Id) && x.IsDeleted).Select(x => x.Id).ToListAsync();
 
-            foreach (var id in _pallets.Where(x => deletedPalletIds.Contains(x.Pallet.Id)).ToList())
+            foreach (var pallet in _pallets.Where(x => deletedPalletIds.Contains(x.Pallet.Id)).ToList())
             {
-                _pallets.Remove(id);
+                _pallets.Remove(pallet);
             }
 
             foreach (var ReservationRowGroup in Reservation.ReservationRows.GroupBy(x => x.ReservationRowItem.ProductId))

@@ -84,8 +84,8 @@ namespace Jalvovik.WMS.ViewModels.Reservations
                         {
                             var Item = this.UserReservations.Where((x) => x.Id == Reservation.Id).First();
 
-                            var equals = Item.ReservationItem.DocumentDate == Reservation.ReservationItem.DocumentDate;
-                            var section = Item.ReservationItem.Section == Reservation.ReservationItem.Section;
+                            var sameDocumentDate = Item.ReservationItem.DocumentDate == Reservation.ReservationItem.DocumentDate;
+                            var sameSection = Item.ReservationItem.Section == Reservation.ReservationItem.Section;
 
                             Item.ReservationItem = Reservation.ReservationItem;
                             // Clearing the rows makes them reload from the newly assigned
@@ -98,7 +98,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
 
                             // The item is moved only when its date or section changed. Otherwise
                             // it keeps its place, so the UI does not jump.
-                            if (!equals || !section)
+                            if (!sameDocumentDate || !sameSection)
                             {
                                 this.UserReservations.Remove(Item);
                                 var index = this.UserReservations.Count;

@@ -947,7 +947,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
         /// message line, or an empty string when there is no warning, so the results can be
         /// concatenated.
         /// </summary>
-        private async Task<string> _isOutOfTolerance(TripRowItemWrapper salesTripRow)
+        private async Task<string> _getOutOfToleranceWarning(TripRowItemWrapper salesTripRow)
         {
             if (await ToleranceHelper.CanCheckDelivery(salesTripRow.TripRowItem.DeliveryId, DbContext))
             {
@@ -1436,7 +1436,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                 var tolerancePart = string.Empty;
                 foreach (var salesTripRow in Trip.TripRows.Where(x => x.TripRowItem.SalesOrderRowId != null && x.IsFromCurrentDeposit).ToList())
                 {
-                    tolerancePart += await _isOutOfTolerance(salesTripRow);
+                    tolerancePart += await _getOutOfToleranceWarning(salesTripRow);
                 }
                 if (!string.IsNullOrEmpty(tolerancePart))
                 {
@@ -1479,13 +1479,13 @@ namespace Jalvovik.WMS.ViewModels.Trips
         {
             // The detail view gets _getPallets itself, so it queries with this trip's current
             // rows.
-            var tripLoadViewModel = new TripRowDetailViewModel(param, Trip, _getPallets);
+            var tripRowDetailViewModel = new TripRowDetailViewModel(param, Trip, _getPallets);
             await DialogHost.Show(
-                new TripRowDetail() { DataContext = tripLoadViewModel},
+                new TripRowDetail() { DataContext = tripRowDetailViewModel},
                 "TripLoadDetail",
                 (sender, e) =>
                 {
-                    tripLoadViewModel.Dispose();
+                    tripRowDetailViewModel.Dispose();
                 }
             );
         }
@@ -1553,7 +1553,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                             async () =>
                             {
                                 using var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString);
-                                var selectionResult = await SelectDepositLoadingZoneId(dbContext);
+                                var selectionResult = await SelectDepositLoadingZone(dbContext);
                                 if (selectionResult.Success)
                                 {
                                     if (selectionResult.DepositLoadingZone == null) return true;
@@ -1608,7 +1608,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
             }
         }
 
-        public async Task<(bool Success, DepositLoadingZone DepositLoadingZone)> SelectDepositLoadingZoneId(ErpDatabaseContainer dbContext)
+        public async Task<(bool Success, DepositLoadingZone DepositLoadingZone)> SelectDepositLoadingZone(ErpDatabaseContainer dbContext)
         {
             if (await dbContext.DepositLoadingZones.Where(x => !x.IsDeleted && x.DepositId == WMSSessionInfos.DepositId).AnyAsync())
             {

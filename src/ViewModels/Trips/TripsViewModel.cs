@@ -237,7 +237,7 @@ namespace Jalvovik.WMS.ViewModels.Trips {
             }
         }
 
-        private async Task<List<Waypoint>> _loadWaypoints(CancellationToken _currentCancellationToken) {
+        private async Task<List<Waypoint>> _loadWaypoints(CancellationToken cancellationToken) {
             // The strategy retries the whole query with the values 10 and 10 seconds. The strategy
             // itself gets CancellationToken.None, so only the query below sees the load's token.
             return await new ERP.Database.WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () => {
@@ -267,7 +267,7 @@ namespace Jalvovik.WMS.ViewModels.Trips {
                             x.Address,
                             x.Distance
                         })
-                        .ToListAsync(_currentCancellationToken))
+                        .ToListAsync(cancellationToken))
                         .Distinct()
                         .Select(x => new Waypoint(x.Distance ?? 0, x.Name1, x.CityName, x.Address)).ToList();
                 }

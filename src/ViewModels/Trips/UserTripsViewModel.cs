@@ -89,8 +89,8 @@ namespace Jalvovik.WMS.ViewModels.Trips
 								// First() is safe here only because the id was found in the
 								// snapshot and nothing is removed until after the loop.
 								var t = UserTrips.Where(x => x.Id == trip.Id).First();
-								var firstCheck = t.TripItem.TransportDateTime == trip.TripItem.TransportDateTime;
-								var secondCheck = t.TripItem.Section == trip.TripItem.Section;
+								var sameTransportDate = t.TripItem.TransportDateTime == trip.TripItem.TransportDateTime;
+								var sameSection = t.TripItem.Section == trip.TripItem.Section;
 
 								t.TripItem = trip.TripItem;
 								t.TripRows = null;
@@ -99,7 +99,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
 
 								// The trip is moved only when its date or section changed; the old
 								// values were captured before TripItem was replaced.
-								if (!firstCheck || !secondCheck)
+								if (!sameTransportDate || !sameSection)
 								{
 									UserTrips.Remove(t);
 									var index = UserTrips.Count;
