@@ -222,7 +222,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.MaterialsPreparation
         /// Each group holds the rows of one ProductionOrderRowId; order fields come from the first
         /// row, so rows of one group are assumed to share them.
         /// </summary>
-        private async Task<List<MachineOrderPreparationItem>> _loadMachineOrderPreparationItems(CancellationToken _currentCancellationToken)
+        private async Task<List<MachineOrderPreparationItem>> _loadMachineOrderPreparationItems(CancellationToken cancellationToken)
         {
             // Retries through WMSExecutionStrategy with arguments 10 and ten seconds; a fresh
             // context is opened inside each attempt.
@@ -233,7 +233,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.MaterialsPreparation
                     var materialLoadUnitItems = await viewsDb.WMS_MaterialsPreparation.Where(x => x.MachineId == Id)
                                                                                       .Select(x => new { ProductionOrderRowId = x.ProductionOrderRowId, OrderFullName = x.OrderFullName, CustomerCode = x.CustomerCode, CustomerName1 = x.CustomerName1, ProductCode = x.ProductCode, ProductDescription = x.Description1, StartTime = x.StartTime, Material = x })
                                                                                       .GroupBy(x => x.ProductionOrderRowId)
-                                                                                      .ToListAsync(_currentCancellationToken);
+                                                                                      .ToListAsync(cancellationToken);
 
                     List<MachineOrderPreparationItem> locationOrderItems = new List<MachineOrderPreparationItem>();
 
@@ -259,7 +259,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.MaterialsPreparation
 
                     return locationOrderItems;
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
 
         /// <summary>

@@ -141,9 +141,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.MaterialsPreparation
             {
                 if (disposing)
                 {
-                    foreach (var machineGroup in Machines)
+                    foreach (var machine in Machines)
                     {
-                        machineGroup.Dispose();
+                        machine.Dispose();
                     }
 
                     Machines.Clear();

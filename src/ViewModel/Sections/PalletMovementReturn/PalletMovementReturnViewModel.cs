@@ -263,7 +263,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
             }
         }
 
-        private async Task<List<PalletMovementReturnItem>> _loadPalletMovements(CancellationToken _currentCancellationToken)
+        private async Task<List<PalletMovementReturnItem>> _loadPalletMovements(CancellationToken cancellationToken)
         {
             var result = new List<PalletMovementReturnItem>();
 
@@ -446,13 +446,13 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
                     }
 
                     // Every remaining row is passed, including rows whose scrap quantity is 0.
-                    List<(int productId, decimal quantity)> list = new List<(int productId, decimal quantity)>();
+                    List<(int productId, decimal quantity)> quantitiesToThrowAway = new List<(int productId, decimal quantity)>();
                     foreach (var item in PalletMovementReturnItems)
                     {
-                        list.Add((item.PalletMovement.ProductId, item.QuantityToThrowAway));
+                        quantitiesToThrowAway.Add((item.PalletMovement.ProductId, item.QuantityToThrowAway));
                     }
 
-                    PalletMovementHelper.ForceBuildPalletMovementRows(productTransaction: outProductTransaction, palletMovementReturnItems: list, DbContext);
+                    PalletMovementHelper.ForceBuildPalletMovementRows(productTransaction: outProductTransaction, palletMovementReturnItems: quantitiesToThrowAway, DbContext);
                     // By this point both documents are already saved.
                     if (await DbContext.SaveChangesAsync() == -1)
                     {

@@ -47,7 +47,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
             {
                 if (_confirmTransferCommand == null)
                 {
-                    _confirmTransferCommand = new DelegateCommand(param => ConfirmLoading());
+                    _confirmTransferCommand = new DelegateCommand(param => ConfirmTransfer());
                 }
                 return _confirmTransferCommand;
             }
@@ -59,7 +59,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
             {
                 if (_exitTransferCommand == null)
                 {
-                    _exitTransferCommand = new DelegateCommand(param => ExitLoading(true, BufferPalletList.ToList()));
+                    _exitTransferCommand = new DelegateCommand(param => ExitTransfer(true, BufferPalletList.ToList()));
                 }
                 return _exitTransferCommand;
             }
@@ -156,7 +156,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
         /// async void because it runs from a command; exceptions thrown after an await here are not
         /// observed by the caller.
         /// </summary>
-        private async void ConfirmLoading()
+        private async void ConfirmTransfer()
         {
             if (await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow,
                                                                    Resources.WMS_ParseBuffer_Warning,
@@ -171,7 +171,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
                 var transferredList = await SaveData();
                 await loader.CloseAsync();
                 // No confirmation prompt here, since the operator already confirmed the transfer.
-                await ExitLoading(false, transferredList);
+                await ExitTransfer(false, transferredList);
             }
         }
 
@@ -304,7 +304,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
         /// Loads the buffered pallets that are not deleted, not downloaded and located in the
         /// session's deposit, grouped by product code and description.
         /// </summary>
-        private async Task<List<PalletToTransferItem>> _loadInfos(CancellationToken _currentCancellationToken)
+        private async Task<List<PalletToTransferItem>> _loadInfos(CancellationToken cancellationToken)
         {
             var strategy = new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10));
             return await strategy.ExecuteAsync(async () =>
@@ -325,11 +325,11 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
                             Order = x.ProductionOrderRow.Order.DocumentNumber,
                             RowNumber = x.ProductionOrderRow.RowNumber + 1,
                             Customer = x.ProductionOrderRow.Order.Customer.Name1,
-                        }).OrderBy(x => x.Pallet.Sequence).ToListAsync(_currentCancellationToken);
+                        }).OrderBy(x => x.Pallet.Sequence).ToListAsync(cancellationToken);
 
                     return pallets.GroupBy(x => x.ProductDesc1).Select(x => new PalletToTransferItem(x.First().ProductDesc1, x.Select(y => new PalletToTransferInnerItem($"{y.Customer} - {y.Order}.{y.RowNumber:00}", y.Pallet)).ToList())).ToList();
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Transfers
         /// With showDialog the operator must confirm first. Only the pallets passed in are removed,
         /// so a null list removes nothing.
         /// </summary>
-        private async Task ExitLoading(bool showDialog = true, List<BufferPallet> transferred = null)
+        private async Task ExitTransfer(bool showDialog = true, List<BufferPallet> transferred = null)
         {
             if (showDialog)
             {
