@@ -181,8 +181,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                 {
                     using (var viewsContext = new ViewsDbContext(DatabaseContextManager.ConnectionStringsManager.SelectedViewsConnectionString))
                     {
-                        var inventory = await InventoryItemWrapper.GetInventory(viewsContext, inventoryId);
-                        this.Inventory = inventory;
+                        this.Inventory = await InventoryItemWrapper.GetInventory(viewsContext, inventoryId);
                         // The deposit location is only accepted if it belongs to the session's deposit
                         // and is not deleted. Otherwise SelectedDepositLocation becomes null and new
                         // reads are saved without a location. An inventory that is not found loads
@@ -294,7 +293,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                      // order's customer, and is materialized with ToList. The
                      // AvailableInventoryPallet objects are then built in memory, since the query
                      // provider cannot translate that constructor.
-                     var pallets = InventoryHelper.LoadPallets(dbContext, WMSSessionInfos.DepositId, Inventory.CustomerId, Inventory.ProductId, Inventory.DepositLocationId, Inventory.ProductionOrderRowId)
+                     return InventoryHelper.LoadPallets(dbContext, WMSSessionInfos.DepositId, Inventory.CustomerId, Inventory.ProductId, Inventory.DepositLocationId, Inventory.ProductionOrderRowId)
                     .Select(read => new
                     {
                         read.Id,
@@ -304,7 +303,6 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                         ProductionOrder = read.ProductionOrderRow.Order,
                         read.ProductionOrderRow.Order.Customer
                     }).ToList().Select(x => new AvailableInventoryPallet(x.Id, x.Sscc, x.Product, x.Customer, x.ProductionOrderRow, x.ProductionOrder)).ToList();
-                     return pallets;
                  }
              }, CancellationToken.None);
         }

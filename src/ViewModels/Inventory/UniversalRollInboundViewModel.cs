@@ -418,8 +418,7 @@ namespace Jalvovik.WMS.ViewModels.Inventory
 
             // The row is removed and added again so the collection raises change notifications and
             // the list shows the new order line. The row moves to the end of the list.
-            var retVal = await DialogHost.Show(new PurchaseOrderRowSelection(orders), "PurchaseOrderRowSelection");
-            param.PurchaseOrderRow = (PurchaseOrderRowDynaSearchItem)retVal;
+            param.PurchaseOrderRow = (PurchaseOrderRowDynaSearchItem)await DialogHost.Show(new PurchaseOrderRowSelection(orders), "PurchaseOrderRowSelection");
             UniversalRollInboundRows.Remove(param);
             UniversalRollInboundRows.Add(param);
         }

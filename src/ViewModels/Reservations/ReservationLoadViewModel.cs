@@ -193,8 +193,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
             {
                 using (var dbContext = new ViewsDbContext(DatabaseContextManager.ConnectionStringsManager.SelectedViewsConnectionString))
                 {
-                    var reservation = await ReservationItemWrapper.GetReservation(dbContext, ReservationId);
-                    Reservation = reservation;
+                    Reservation = await ReservationItemWrapper.GetReservation(dbContext, ReservationId);
 
                     _notifyReadChanges();
                 }
@@ -694,17 +693,15 @@ namespace Jalvovik.WMS.ViewModels.Reservations
             if (unmatchedQuantities.Any())
             {
                 string message = Resources.WMS_ConfirmTrip_TotalQuantity + "\n" + string.Join("", unmatchedQuantities) + "\n" + Resources.Default_Actions_Continue_Button_Text;
-                bool result = await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow, Resources.WMS_ParseBuffer_Warning, message, MessageDialogStyle.AffirmativeAndNegative);
 
-                if (!result)
+                if (!await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow, Resources.WMS_ParseBuffer_Warning, message, MessageDialogStyle.AffirmativeAndNegative))
                 {
                     ValidatorTimer?.Start();
                     return false;
                 }
             }
 
-            var result2 = await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow, Resources.WMS_ParseBuffer_Warning, Resources.WMS_ParseBuffer_ConfirmTrip, MessageDialogStyle.AffirmativeAndNegative);
-            if (result2)
+            if (await DialogsManager.PromptYesNoDialog(Application.Current.MainWindow as MetroWindow, Resources.WMS_ParseBuffer_Warning, Resources.WMS_ParseBuffer_ConfirmTrip, MessageDialogStyle.AffirmativeAndNegative))
             {
                 return true;
             }

@@ -125,8 +125,7 @@ namespace Jalvovik.WMS.ViewModels.Reservations
 
                     // The loop runs on a snapshot because removing from the ObservableCollection
                     // while enumerating it would throw.
-                    var foundItems = UserReservations.ToList();
-                    foreach (var foundItem in foundItems)
+                    foreach (var foundItem in UserReservations.ToList())
                     {
                         if (toRemove.Contains(foundItem.ReservationItem.Id))
                         {

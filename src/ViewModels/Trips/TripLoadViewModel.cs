@@ -773,8 +773,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
                     // it.
                     var firstSalesOrderRowId = salesTripRows.OrderBy(x => x.TotalQuantity).First().TripRowItem.SalesOrderRowId;
                     if (await _isCustomerBlocked(firstSalesOrderRowId.Value)) return false;
-                    var isOutOfToleranceBool = await _isOutOfTolerance(salesTripRows.OrderBy(x => x.TotalQuantity).First(), pallet.Quantity);
-                    if (isOutOfToleranceBool) return false;
+                    if (await _isOutOfTolerance(salesTripRows.OrderBy(x => x.TotalQuantity).First(), pallet.Quantity)) return false;
                     return await _manageTripRowPallets(salesTripRows.OrderBy(x => x.TotalQuantity).First(), pallet);
                 }
                 else
@@ -1093,7 +1092,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
             {
                 var usedPalletsIds = Trip.TripItem.TripRowItems.SelectMany(x => x.TripRowPalletItems).Select(x => x.PalletId).ToList();
                 var scheduledUdcNumber = tripRowItemWrapper.TripRowItem.TripRowPalletItems.Count;
-                var remainingQuantity = (decimal)tripRowItemWrapper.TripRowItem.ShippingQuantity - tripRowItemWrapper.TotalQuantity;
+                var remainingQuantity = tripRowItemWrapper.TripRowItem.ShippingQuantity - tripRowItemWrapper.TotalQuantity;
                 // Row already complete: the estimate is just the linked count.
                 if (remainingQuantity <= 0)
                 {

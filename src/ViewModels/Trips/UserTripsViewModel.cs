@@ -143,9 +143,7 @@ namespace Jalvovik.WMS.ViewModels.Trips
 			{
 				foreach (var tripItemWrapper in UserTrips)
 				{
-					var item = tripItemWrapper;
-
-					item.IsInCharge = await dbContext.TripActivities.Where(x =>
+					tripItemWrapper.IsInCharge = await dbContext.TripActivities.Where(x =>
 						!x.IsDeleted &&
 						x.TripId == tripItemWrapper.TripItem.Id &&
 						x.StartedAt != null &&

@@ -284,11 +284,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.PalletMovementReturn
                 // Balance is the sum of signed quantities for the destination subject; for
                 // example, movements of 10 and -4 give 6. DefaultIfEmpty(0m) makes the sum 0
                 // instead of null when there are none.
-                var balance = await DbContext.PalletMovements
+                item.Balance = await DbContext.PalletMovements
                                             .Where(x => !x.IsDeleted && x.Subject.TableId == destinationTableId && x.Subject.TableRecordId == (ScannedProductTransaction.DestinationId ?? 0) && x.ProductId == product.Id)
                                             .Select(x => x.Quantity).DefaultIfEmpty(0m).SumAsync();
 
-                item.Balance = balance;
                 item.Quantity = 0;
                 item.QuantityToThrowAway = 0;
 
