@@ -125,9 +125,9 @@ namespace Jalvovik.WMS.ViewModels.Inventory
                         // The same items are removed and re-added so anything bound to the
                         // collection is notified and re-evaluates against the new flag. Item order
                         // is kept.
-                        var inventoryreads = this.Inventory.InventoryReadItems.ToList();
+                        var inventoryReads = this.Inventory.InventoryReadItems.ToList();
                         this.Inventory.InventoryReadItems.Clear();
-                        foreach (var item in inventoryreads)
+                        foreach (var item in inventoryReads)
                         {
                             this.Inventory.InventoryReadItems.Add(item);
                         }

@@ -496,20 +496,20 @@ namespace Jalvovik.WMS.ViewModels.Trips
                 var matchingPallets = _pallets.Where(x => x.SalesOrderRowId == tripRow.TripRowItem.SalesOrderRowId && !matchedPallets.Contains(x.Pallet.Id)).GroupBy(x => x.Pallet.DepositLocationId).OrderByDescending(x => x.Select(y => y.Pallet.Id).Distinct().Count());
                 var locationIndex = 1;
                 var remainingUdcs = 0;
-                foreach (var matchingPallet in matchingPallets)
+                foreach (var palletGroup in matchingPallets)
                 {
                     if (locationIndex <= 2)
                     {
-                        locationsString.AppendLine($"{matchingPallet.First().Pallet.DepositLocation.Code} x {matchingPallet.Select(y => y.Pallet.Id).Distinct().Count():F0}");
+                        locationsString.AppendLine($"{palletGroup.First().Pallet.DepositLocation.Code} x {palletGroup.Select(y => y.Pallet.Id).Distinct().Count():F0}");
                     }
                     else
                     {
-                        remainingUdcs += matchingPallet.Select(y => y.Pallet.Id).Distinct().Count();
+                        remainingUdcs += palletGroup.Select(y => y.Pallet.Id).Distinct().Count();
                     }
                     locationIndex++;
-                    quantityOfUdcs += matchingPallet.Select(y => y.Pallet.Id).Distinct().Count();
+                    quantityOfUdcs += palletGroup.Select(y => y.Pallet.Id).Distinct().Count();
                     // Distinct by id and quantity so a pallet cached twice adds its quantity once.
-                    stockQuantity += matchingPallet.Select(x => new { x.Pallet.Id, x.Pallet.Quantity }).Distinct().Select(x => x.Quantity).DefaultIfEmpty().Sum();
+                    stockQuantity += palletGroup.Select(x => new { x.Pallet.Id, x.Pallet.Quantity }).Distinct().Select(x => x.Quantity).DefaultIfEmpty().Sum();
                 }
                 if (remainingUdcs > 0)
                 {
@@ -531,19 +531,19 @@ namespace Jalvovik.WMS.ViewModels.Trips
                 var matchingPallets = _pallets.Where(x => x.ProductionOrderRowId == tripRow.TripRowItem.ProductionOrderRowId && !matchedPallets.Contains(x.Pallet.Id)).GroupBy(x => x.Pallet.DepositLocationId).OrderByDescending(x => x.Select(y => y.Pallet.Id).Distinct().Count());
                 var locationIndex = 1;
                 var remainingUdcs = 0;
-                foreach (var matchingPallet in matchingPallets)
+                foreach (var palletGroup in matchingPallets)
                 {
                     if (locationIndex <= 2)
                     {
-                        locationsString.AppendLine($"{matchingPallet.First().Pallet.DepositLocation.Code} x {matchingPallet.Select(y => y.Pallet.Id).Distinct().Count():F0}");
+                        locationsString.AppendLine($"{palletGroup.First().Pallet.DepositLocation.Code} x {palletGroup.Select(y => y.Pallet.Id).Distinct().Count():F0}");
                     }
                     else
                     {
-                        remainingUdcs += matchingPallet.Select(y => y.Pallet.Id).Distinct().Count();
+                        remainingUdcs += palletGroup.Select(y => y.Pallet.Id).Distinct().Count();
                     }
                     locationIndex++;
-                    quantityOfUdcs += matchingPallet.Select(y => y.Pallet.Id).Distinct().Count();
-                    stockQuantity += matchingPallet.Select(x => new { x.Pallet.Id, x.Pallet.Quantity }).Distinct().Select(x => x.Quantity).DefaultIfEmpty().Sum();
+                    quantityOfUdcs += palletGroup.Select(y => y.Pallet.Id).Distinct().Count();
+                    stockQuantity += palletGroup.Select(x => new { x.Pallet.Id, x.Pallet.Quantity }).Distinct().Select(x => x.Quantity).DefaultIfEmpty().Sum();
                 }
                 if (remainingUdcs > 0)
                 {
@@ -790,12 +790,12 @@ namespace Jalvovik.WMS.ViewModels.Trips
                     {
                         var orderDocumentNumber = string.Empty;
                         var depositName = string.Empty;
-                        var unavailableSalesTripRow = Trip.TripRows.Where(x => x.TripRowItem.ProductionOrderRowId == firstAvailablePallet.ProductionOrderRowId && !x.IsFromCurrentDeposit && x.TripRowItem.ProductId == pallet.ProductId).FirstOrDefault();
-                        if (unavailableSalesTripRow != null)
+                        var unavailableProductionTripRow = Trip.TripRows.Where(x => x.TripRowItem.ProductionOrderRowId == firstAvailablePallet.ProductionOrderRowId && !x.IsFromCurrentDeposit && x.TripRowItem.ProductId == pallet.ProductId).FirstOrDefault();
+                        if (unavailableProductionTripRow != null)
                         {
-                            var productionOrderRow = DbContext.ProductionOrderRows.Where(x => x.Id == unavailableSalesTripRow.TripRowItem.ProductionOrderRowId).Include(x => x.Order).AsNoTracking().First();
+                            var productionOrderRow = DbContext.ProductionOrderRows.Where(x => x.Id == unavailableProductionTripRow.TripRowItem.ProductionOrderRowId).Include(x => x.Order).AsNoTracking().First();
                             orderDocumentNumber = productionOrderRow.Order.DocumentNumber + "." + (productionOrderRow.RowNumber + 1).ToString("00");
-                            depositName = DbContext.Deposits.Where(x => x.Id == unavailableSalesTripRow.TripRowItem.DepositId).Select(x => x.Description).First();
+                            depositName = DbContext.Deposits.Where(x => x.Id == unavailableProductionTripRow.TripRowItem.DepositId).Select(x => x.Description).First();
                             return await DialogsManager.PromptYesNoDialog(
                                 Application.Current.MainWindow as MetroWindow,
                                 Jalvovik.WMS.Properties.Resources.WMS_ParseBuffer_Warning,

@@ -165,24 +165,24 @@ namespace Jalvovik.WMS.ViewModel.Sections.MaterialsPreparation
                 {
                     if (MachineOrders.Select(x => x.OrderNumber).Contains(locationOrderItem.OrderNumber))
                     {
-                        MachineOrderPreparationItem savedLocationorderItem = MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber);
+                        MachineOrderPreparationItem savedLocationOrderItem = MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber);
 
                         // Existing orders are updated material by material (matched by Id) rather
                         // than replaced, keeping the instances the view is bound to.
-                        foreach (WMS_MaterialPreparationItem material in savedLocationorderItem.Materials.Where(x => !locationOrderItem.Materials.Select(y => y.Id).Contains(x.Id)).ToList())
-                            savedLocationorderItem.Materials.Remove(material);
+                        foreach (WMS_MaterialPreparationItem material in savedLocationOrderItem.Materials.Where(x => !locationOrderItem.Materials.Select(y => y.Id).Contains(x.Id)).ToList())
+                            savedLocationOrderItem.Materials.Remove(material);
 
                         foreach (WMS_MaterialPreparationItem material in locationOrderItem.Materials)
                         {
-                            if (!savedLocationorderItem.Materials.Select(x => x.Id).Contains(material.Id))
-                                savedLocationorderItem.Materials.Add(material);
+                            if (!savedLocationOrderItem.Materials.Select(x => x.Id).Contains(material.Id))
+                                savedLocationOrderItem.Materials.Add(material);
                             else
                                 Application.Current.MainWindow.Dispatcher.Invoke(() =>
                                 {
                                     // Materials already present are not replaced, but IsLate
                                     // depends on the clock, so it is notified again on each
                                     // refresh.
-                                    savedLocationorderItem.NotifyPropertyChanged(nameof(MachineOrderPreparationItem.IsLate));
+                                    savedLocationOrderItem.NotifyPropertyChanged(nameof(MachineOrderPreparationItem.IsLate));
                                 });
                         }
 
