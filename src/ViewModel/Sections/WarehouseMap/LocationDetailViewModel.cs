@@ -406,32 +406,32 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
 
             try
             {
-                var locationOrderItems = await _loadLocationPapers(_currentCancellationToken);
+                var locationPaperItems = await _loadLocationPapers(_currentCancellationToken);
 
                 // Paper groups are matched by PaperTypeCode, and their pallets are matched by
                 // SSCC, the same way as order groups.
-                foreach (var locationOrderItem in LocationPapers.Where(x => !locationOrderItems.Select(y => y.PaperTypeCode).Contains(x.PaperTypeCode)).ToList())
+                foreach (var locationPaperItem in LocationPapers.Where(x => !locationPaperItems.Select(y => y.PaperTypeCode).Contains(x.PaperTypeCode)).ToList())
                 {
-                    LocationPapers.Remove(locationOrderItem);
+                    LocationPapers.Remove(locationPaperItem);
                 }
 
                 // New paper groups are appended largest first, as order groups are.
-                foreach (var locationOrderItem in locationOrderItems.OrderByDescending(x => x.Pallets.Count))
+                foreach (var locationPaperItem in locationPaperItems.OrderByDescending(x => x.Pallets.Count))
                 {
-                    if (LocationPapers.Select(x => x.PaperTypeCode).Contains(locationOrderItem.PaperTypeCode))
+                    if (LocationPapers.Select(x => x.PaperTypeCode).Contains(locationPaperItem.PaperTypeCode))
                     {
-                        var orderItem = LocationPapers.First(x => x.PaperTypeCode == locationOrderItem.PaperTypeCode);
+                        var paperItem = LocationPapers.First(x => x.PaperTypeCode == locationPaperItem.PaperTypeCode);
 
-                        foreach (var pallet in orderItem.Pallets.Where(x => !locationOrderItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)).ToList())
+                        foreach (var pallet in paperItem.Pallets.Where(x => !locationPaperItem.Pallets.Select(y => y.Sscc).Contains(x.Sscc)).ToList())
                         {
-                            orderItem.Pallets.Remove(pallet);
+                            paperItem.Pallets.Remove(pallet);
                         }
 
-                        foreach (var pallet in locationOrderItem.Pallets)
+                        foreach (var pallet in locationPaperItem.Pallets)
                         {
-                            if (!orderItem.Pallets.Select(x => x.Sscc).Contains(pallet.Sscc))
+                            if (!paperItem.Pallets.Select(x => x.Sscc).Contains(pallet.Sscc))
                             {
-                                orderItem.Pallets.Add(pallet);
+                                paperItem.Pallets.Add(pallet);
                             }
                         }
 
@@ -448,7 +448,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     {
                         // "introduco" un delay per dare la possibilità alla lista di papers di poter scrollare
                         await Task.Delay(1);
-                        LocationPapers.Add(locationOrderItem);
+                        LocationPapers.Add(locationPaperItem);
 
                         if (Application.Current.MainWindow != null)
                         {
