@@ -204,10 +204,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
         }
 
         /// <summary>
-        /// The parameter shadows the field of the same name; the query and the retry strategy use
-        /// the token passed in by the caller.
+        /// The query and the retry strategy use the token passed in by the caller.
         /// </summary>
-        private async Task<List<PaperRollPaperTypeItem>> _loadPaperRollListItems(CancellationToken _currentCancellationToken)
+        private async Task<List<PaperRollPaperTypeItem>> _loadPaperRollListItems(CancellationToken cancellationToken)
         {
             return await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
@@ -232,7 +231,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
                         Pallet = x,
                         ProductCode = x.Product.Code,
                         DepositLocationCode = x.DepositLocation.Code
-                    }).ToListAsync(_currentCancellationToken))
+                    }).ToListAsync(cancellationToken))
                     .GroupBy(x => x.PaperTypeCode)
                     .Select(x => new PaperRollPaperTypeItem(x.First().PaperTypeCode, x.GroupBy(y => y.Height)
                         .Select(y => new PaperRollHeightItem(y.Key.GetValueOrDefault(0), y.Select(z => new PaperRollPalletItem(z.Pallet, z.ProductCode, z.DepositLocationCode)).OrderBy(z => z.DepositLocationCode).ToList()))
@@ -240,7 +239,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
 
                     return paperRollListItems;
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
 
         private async Task OpenDetails(PaperRollHeightItem param)

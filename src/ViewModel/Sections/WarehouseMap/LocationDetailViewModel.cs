@@ -334,7 +334,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             }
         }
 
-        async Task<List<LocationOrderItem>> _loadLocationOrders(CancellationToken _currentCancellationToken)
+        async Task<List<LocationOrderItem>> _loadLocationOrders(CancellationToken cancellationToken)
         {
             // The whole lambda runs again on each retry, up to 10 times with waits of up to 10
             // seconds, and every attempt opens a new context.
@@ -343,7 +343,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             {
                 using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
                 {
-                    var pallets = await dbContext.WMS_GetLocationPalletsAsync(WMSSessionInfos.DepositId, LocationCode, _currentCancellationToken);
+                    var pallets = await dbContext.WMS_GetLocationPalletsAsync(WMSSessionInfos.DepositId, LocationCode, cancellationToken);
 
                     // Capacity is taken from the first pallet row when the location holds pallets.
                     // When it is empty, capacity comes from the location record instead.
@@ -355,7 +355,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     else
                     {
                         var maxQuantity = await dbContext.DepositLocations.Where(y => y.Code == LocationCode).Where(y => y.DepositId == WMSSessionInfos.DepositId)
-                            .Select(x => x.PalletCapacity).FirstAsync(_currentCancellationToken);
+                            .Select(x => x.PalletCapacity).FirstAsync(cancellationToken);
                         
                         MaxQuantity = maxQuantity;
                     }
@@ -383,7 +383,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                             )).ToList();
                 }
 
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
 
         public async Task LoadLocationPapers()
@@ -483,7 +483,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
             }
         }
 
-        async Task<List<LocationPaperItem>> _loadLocationPapers(CancellationToken _currentCancellationToken)
+        async Task<List<LocationPaperItem>> _loadLocationPapers(CancellationToken cancellationToken)
         {
             var strategy = new WMSExecutionStrategy(maxRetryCount: 10, maxDelay: TimeSpan.FromSeconds(10.0));
             return await strategy.ExecuteAsync(async () =>
@@ -496,7 +496,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     var maxQuantity = await dbContext.DepositLocations
                         .Where(y => y.Code == LocationCode && !y.IsDeleted)
                         .Where(y => y.DepositId == WMSSessionInfos.DepositId)
-                        .Select(x => x.PalletCapacity).FirstAsync(_currentCancellationToken);
+                        .Select(x => x.PalletCapacity).FirstAsync(cancellationToken);
                     MaxQuantity = maxQuantity;
                     // Only pallets that are not deleted and not yet downloaded are counted. Each
                     // pallet's paper type is the first non-deleted range entry for its product.
@@ -516,14 +516,14 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                             Pallet = x
                         })
                         .GroupBy(x => new { x.PaperType, x.Height })
-                        .ToListAsync(_currentCancellationToken))
+                        .ToListAsync(cancellationToken))
                         .Select(x => new LocationPaperItem(
                             $"{x.First().PaperType?.Code} - {x.First().Height:N0}",
                             x.Select(y => y.Pallet).ToList()
                             )).ToList();
                 }
 
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
     }
 }

@@ -260,7 +260,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         /// Sequence. Example: quantities 50,50,50,30 give the three 50s in sequence order, then the
         /// 30.
         /// </summary>
-        private async Task<List<PalletRecapItem>> _loadPallets(CancellationToken _currentCancellationToken)
+        private async Task<List<PalletRecapItem>> _loadPallets(CancellationToken cancellationToken)
         {
             // Retries on the strategy with the given count and delay; each attempt opens its own
             // context, so a retry starts from a clean one.
@@ -282,7 +282,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     return result;
 
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
         private async Task _updateIsUsed(PalletRecapItem palletRecapItem)
         {
@@ -304,7 +304,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         /// pallets to the end in ascending order of that count. Non-drive-in pallets keep their
         /// order at the top.
         /// </summary>
-        private async Task _updateDriveInProperties(CancellationToken _currentCancellationToken)
+        private async Task _updateDriveInProperties(CancellationToken cancellationToken)
         {
             await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
@@ -328,7 +328,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                         Pallets.Add(dip);
                     }
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
         #endregion
 

@@ -258,7 +258,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         /// Filters by the row's order and orders the pallets by most frequent quantity first, then
         /// Sequence. Example: quantities 20,20,10 give both 20s first.
         /// </summary>
-        private async Task<List<PalletRecapItem>> _loadPallets(CancellationToken _currentCancellationToken)
+        private async Task<List<PalletRecapItem>> _loadPallets(CancellationToken cancellationToken)
         {
             return await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
@@ -289,7 +289,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     return result;
 
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
         private async Task _updateIsUsed(PalletRecapItem palletRecapItem)
         {
@@ -310,7 +310,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         /// Fills DriveInBefore for drive-in pallets, then moves them to the end sorted by how many
         /// pallets stand in front, fewest first.
         /// </summary>
-        private async Task _updateDriveInProperties(CancellationToken _currentCancellationToken)
+        private async Task _updateDriveInProperties(CancellationToken cancellationToken)
         {
             await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
@@ -334,7 +334,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                         Pallets.Add(dip);
                     }
                 }
-            }, _currentCancellationToken);
+            }, cancellationToken);
         }
         #endregion
 
