@@ -173,7 +173,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
                     // Each machine receives only its own rows, and a machine with none gets an
                     // empty list, which clears its orders.
                     var machineOrderItems = await machine.GetMachineOrders(allPallets.Where(x => x.MachineId == machine.Id));
-                    await machine.LoadLocationOrders(machineOrderItems);
+                    await machine.LoadMachineOrders(machineOrderItems);
                 }
             }, CancellationToken.None);
 

@@ -95,48 +95,48 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
         /// Merges fresh data in place: orders no longer present are removed, new ones added,
         /// existing ones updated pallet by pallet, all matched by order number and pallets by Sscc.
         /// </summary>
-        public async Task LoadLocationOrders(List<MachineOrderItem> locationOrderItems)
+        public async Task LoadMachineOrders(List<MachineOrderItem> machineOrderItems)
         {
             try
             {
                 // Materialised with ToList before removing, since the collection cannot change
                 // while being enumerated.
-                foreach (var item in this.MachineOrders.Where(x => !locationOrderItems.Select(y => y.OrderNumber).Contains(x.OrderNumber)).ToList())
+                foreach (var item in this.MachineOrders.Where(x => !machineOrderItems.Select(y => y.OrderNumber).Contains(x.OrderNumber)).ToList())
                 {
                     this.MachineOrders.Remove(item);
                 }
 
                 // Orders with more pallets are added first, so they appear earlier in the list.
-                foreach (var locationOrderItem in locationOrderItems.OrderByDescending(x => x.MachinePallets.Count))
+                foreach (var machineOrderItem in machineOrderItems.OrderByDescending(x => x.MachinePallets.Count))
                 {
-                    if (!this.MachineOrders.Select(x => x.OrderNumber).Contains(locationOrderItem.OrderNumber))
+                    if (!this.MachineOrders.Select(x => x.OrderNumber).Contains(machineOrderItem.OrderNumber))
                     {
                         // The one-millisecond wait yields between additions so the view can render
                         // each order as it arrives.
                         await Task.Delay(1);
-                        this.MachineOrders.Add(locationOrderItem);
+                        this.MachineOrders.Add(machineOrderItem);
                     }
                     else
                     {
-                        foreach (var machinePallet in this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Where(x => !locationOrderItem.MachinePallets.Select(y => y.Pallet.Sscc).Contains(x.Pallet.Sscc)).ToList())
+                        foreach (var machinePallet in this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Where(x => !machineOrderItem.MachinePallets.Select(y => y.Pallet.Sscc).Contains(x.Pallet.Sscc)).ToList())
                         {
-                            this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Remove(machinePallet);
+                            this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Remove(machinePallet);
                         }
-                        foreach (var pallet in locationOrderItem.MachinePallets)
+                        foreach (var pallet in machineOrderItem.MachinePallets)
                         {
-                            if (!this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Select(x => x.Pallet.Sscc).Contains(pallet.Pallet.Sscc))
-                                this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Add(pallet);
+                            if (!this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Select(x => x.Pallet.Sscc).Contains(pallet.Pallet.Sscc))
+                                this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Add(pallet);
 
-                            if (this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Select(x => x.Pallet.Sscc).Contains(pallet.Pallet.Sscc))
+                            if (this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Select(x => x.Pallet.Sscc).Contains(pallet.Pallet.Sscc))
                             {
-                                var existingMachinePallet = this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.FirstOrDefault(x => x.Pallet.Sscc == pallet.Pallet.Sscc);
+                                var existingMachinePallet = this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.FirstOrDefault(x => x.Pallet.Sscc == pallet.Pallet.Sscc);
                                 // A pallet whose status changed is replaced rather than edited,
                                 // because MachinePallet status is not raised as a change; the
                                 // replacement moves it to the end.
                                 if (existingMachinePallet.Status != pallet.Status)
                                 {
-                                    this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Remove(existingMachinePallet);
-                                    this.MachineOrders.First(x => x.OrderNumber == locationOrderItem.OrderNumber).MachinePallets.Add(pallet);
+                                    this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Remove(existingMachinePallet);
+                                    this.MachineOrders.First(x => x.OrderNumber == machineOrderItem.OrderNumber).MachinePallets.Add(pallet);
                                 }
                             }
                         }
@@ -160,7 +160,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
             foreach (var group in result.GroupBy(x => x.ProductionOrderRowId).ToList())
             {
                 // The row number is padded to two digits, so document 123 row 4 reads "123.04";
-                // this key is what LoadLocationOrders matches orders on.
+                // this key is what LoadMachineOrders matches orders on.
                 MachineOrderItem machineOrderItem = new MachineOrderItem($"{group.First().DocumentNumber}.{group.First().RowNumber:00}", group.First().CustomerCode, group.First().CustomerName1, group.First().ProductCode, group.First().ProductDescription, group.Select(y => new Pallet()
                 {
                     Sscc = y.Sscc,
