@@ -45,9 +45,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                     // If the suffix is not numeric, rowNumber stays 0, the lookup asks for row -1
                     // and finds nothing, so the whole text is treated as a document number.
                     int.TryParse(GlobalSearch.Substring(GlobalSearch.Length - 2, 2), out var rowNumber);
-                    var hasMultipleRowsOnDocument = context.ProductionOrderRows.Where(x =>
+                    var matchingOrderRows = context.ProductionOrderRows.Where(x =>
                         x.Order.DocumentNumber == docNumber && x.RowNumber == rowNumber - 1 && !x.IsDeleted);
-                    if (hasMultipleRowsOnDocument.Any())
+                    if (matchingOrderRows.Any())
                     {
                         orderPredicate =
                             x => x.ProductionOrderRow.Order.DocumentNumber == docNumber &&

@@ -79,7 +79,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 
                 if (information != null)
                 {
-                    var nPallet = new PalletInformation
+                    var palletInformation = new PalletInformation
                     {
                         ProductId = pallet.Pallet.ProductId,
                         ExternalReference = pallet.Pallet.ExternalReference,
@@ -89,20 +89,20 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                     };
 
                     // A missing grammage or height becomes 0, so 0 also means unknown.
-                    nPallet.Grammage = pallet.Grammage ?? 0;
-                    nPallet.Height = pallet.Height ?? 0;
+                    palletInformation.Grammage = pallet.Grammage ?? 0;
+                    palletInformation.Height = pallet.Height ?? 0;
                     // The receipt issue date is preferred; the document date is used only when the
                     // issue date is null.
-                    nPallet.InboundDate = information.InboundIssueDate ?? information.InboundDate;
-                    nPallet.InboundDocumentNumber = information.InboundDocumentNumber;
-                    nPallet.Supplier = information.Supplier;
+                    palletInformation.InboundDate = information.InboundIssueDate ?? information.InboundDate;
+                    palletInformation.InboundDocumentNumber = information.InboundDocumentNumber;
+                    palletInformation.Supplier = information.Supplier;
                     // For a split pallet this is the ancestor's quantity, while CurrentQuantity
                     // stays the scanned pallet's own.
-                    nPallet.OriginalQuantity = information.OriginalQuantity;
-                    nPallet.HasCertification = pallet.Pallet.CertificationId != null;
-                    nPallet.Certification = pallet.Certification;
+                    palletInformation.OriginalQuantity = information.OriginalQuantity;
+                    palletInformation.HasCertification = pallet.Pallet.CertificationId != null;
+                    palletInformation.Certification = pallet.Certification;
 
-                    return nPallet;
+                    return palletInformation;
                 }
             }
 

@@ -506,7 +506,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 // Each cancellation check stops a superseded load from writing its results over
                 // those of the newer request.
                 cancellationToken.ThrowIfCancellationRequested();
-                var result = await _loadInformations(valueToSearch);
+                var result = await _loadRelatedInformations(valueToSearch);
                 foreach (var r in result)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -589,7 +589,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             return information;
         }
 
-        private async Task<List<RelatedPalletInformation>> _loadInformations(string valueToSearch)
+        private async Task<List<RelatedPalletInformation>> _loadRelatedInformations(string valueToSearch)
         {
             return await new WMSExecutionStrategy(10, TimeSpan.FromSeconds(10)).ExecuteAsync(async () =>
             {
