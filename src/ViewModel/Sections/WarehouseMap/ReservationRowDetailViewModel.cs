@@ -288,15 +288,15 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         {
             // Scans every pallet link on all rows of this reservation; the first row that holds
             // the pallet decides IsUsedHere.
-            var res = Reservation.ReservationRows.SelectMany(x => x.ReservationRowItem.ReservationRowPalletItems.Select(y => new { ReservationRowId = x.Id, PalletId = y.PalletId })).ToList().FirstOrDefault(x => x.PalletId == palletRecapItem.Pallet.Id);
-            if (res == null)
+            var reservationRowPallet = Reservation.ReservationRows.SelectMany(x => x.ReservationRowItem.ReservationRowPalletItems.Select(y => new { ReservationRowId = x.Id, PalletId = y.PalletId })).ToList().FirstOrDefault(x => x.PalletId == palletRecapItem.Pallet.Id);
+            if (reservationRowPallet == null)
             {
                 palletRecapItem.IsUsed = false;
             }
             else
             {
                 palletRecapItem.IsUsed = true;
-                palletRecapItem.IsUsedHere = res.ReservationRowId == ReservationRow.Id;
+                palletRecapItem.IsUsedHere = reservationRowPallet.ReservationRowId == ReservationRow.Id;
             }
         }
         /// <summary>
@@ -320,12 +320,12 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                         }
                     }
                     var driveInPallets = Pallets.Where(x => x.Pallet.DepositLocation.IsDriveIn && !x.Pallet.DriveInIndex.IsNullOrZero()).OrderBy(x=>x.DriveInBefore).ToList();
-                    foreach (var dip in driveInPallets)
+                    foreach (var driveInPallet in driveInPallets)
                     {
                         // Remove then Add moves each item to the end; walking the sorted list
                         // leaves the fewest-in-front pallet first among the moved ones.
-                        Pallets.Remove(dip);
-                        Pallets.Add(dip);
+                        Pallets.Remove(driveInPallet);
+                        Pallets.Add(driveInPallet);
                     }
                 }
             }, cancellationToken);

@@ -277,9 +277,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     {
                         pallets = livePallets.Where(x => x.ProductionOrderRowId == TripRow.TripRowItem.ProductionOrderRowId.Value).Select(x => x.Pallet).ToList();
                     }
-                    var updatedPallets = pallets.GroupBy(x => x.Quantity).OrderByDescending(x => x.Count());
+                    var palletsByQuantity = pallets.GroupBy(x => x.Quantity).OrderByDescending(x => x.Count());
                     List<PalletRecapItem> result = new List<PalletRecapItem>();
-                    foreach (var group in updatedPallets)
+                    foreach (var group in palletsByQuantity)
                     {
                         foreach (var pallet in group.OrderBy(x=>x.Sequence))
                         {
@@ -295,15 +295,15 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         {
             // Looks across all rows of the trip; the first row holding the pallet determines
             // whether it counts as used on this row.
-            var res = Trip.TripRows.SelectMany(x => x.TripRowItem.TripRowPalletItems.Select(y=> new { TripRowId = x.Id, PalletId = y.PalletId })).ToList().FirstOrDefault(x => x.PalletId == palletRecapItem.Pallet.Id);
-            if (res == null)
+            var tripRowPallet = Trip.TripRows.SelectMany(x => x.TripRowItem.TripRowPalletItems.Select(y=> new { TripRowId = x.Id, PalletId = y.PalletId })).ToList().FirstOrDefault(x => x.PalletId == palletRecapItem.Pallet.Id);
+            if (tripRowPallet == null)
             {
                 palletRecapItem.IsUsed = false;
             }
             else
             {
                 palletRecapItem.IsUsed = true;
-                palletRecapItem.IsUsedHere = res.TripRowId == TripRow.Id;
+                palletRecapItem.IsUsedHere = tripRowPallet.TripRowId == TripRow.Id;
             }
         }
         /// <summary>
@@ -326,12 +326,12 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                         }
                     }
                     var driveInPallets = Pallets.Where(x => x.Pallet.DepositLocation.IsDriveIn && !x.Pallet.DriveInIndex.IsNullOrZero()).OrderBy(x => x.DriveInBefore).ToList();
-                    foreach (var dip in driveInPallets)
+                    foreach (var driveInPallet in driveInPallets)
                     {
                         // Remove then Add moves the item to the end of the collection; the sorted
                         // walk keeps the ascending order among the moved pallets.
-                        Pallets.Remove(dip);
-                        Pallets.Add(dip);
+                        Pallets.Remove(driveInPallet);
+                        Pallets.Add(driveInPallet);
                     }
                 }
             }, cancellationToken);
