@@ -224,7 +224,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
                     // The projection runs in the database; grouping and ordering happen in memory
                     // after ToListAsync. A product with several live ranges is grouped under the
                     // first code the query returns.
-                    var paperRollListItems = (await palletsQuery.Select(x => new
+                    return (await palletsQuery.Select(x => new
                     {
                         PaperTypeCode = x.Product.PaperTypeProductRanges.Where(y => !y.IsDeleted).Select(y => y.PaperType.Code).FirstOrDefault(),
                         Height = x.Product.Dimension1,
@@ -236,8 +236,6 @@ namespace Jalvovik.WMS.ViewModel.Sections.PaperRollsList
                     .Select(x => new PaperRollPaperTypeItem(x.First().PaperTypeCode, x.GroupBy(y => y.Height)
                         .Select(y => new PaperRollHeightItem(y.Key.GetValueOrDefault(0), y.Select(z => new PaperRollPalletItem(z.Pallet, z.ProductCode, z.DepositLocationCode)).OrderBy(z => z.DepositLocationCode).ToList()))
                             .OrderBy(z => z.Height).ToList())).OrderBy(z => z.PaperTypeCode).ToList();
-
-                    return paperRollListItems;
                 }
             }, cancellationToken);
         }

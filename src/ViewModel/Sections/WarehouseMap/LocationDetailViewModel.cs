@@ -354,10 +354,8 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     }
                     else
                     {
-                        var maxQuantity = await dbContext.DepositLocations.Where(y => y.Code == LocationCode).Where(y => y.DepositId == WMSSessionInfos.DepositId)
+                        MaxQuantity = await dbContext.DepositLocations.Where(y => y.Code == LocationCode).Where(y => y.DepositId == WMSSessionInfos.DepositId)
                             .Select(x => x.PalletCapacity).FirstAsync(cancellationToken);
-                        
-                        MaxQuantity = maxQuantity;
                     }
 
                     // There is one group per production order row, and header data comes from the
@@ -493,11 +491,10 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
                     // Capacity is read before the pallets. It is always set, even when the
                     // location holds no paper, and a location with no live record makes FirstAsync
                     // throw.
-                    var maxQuantity = await dbContext.DepositLocations
+                    MaxQuantity = await dbContext.DepositLocations
                         .Where(y => y.Code == LocationCode && !y.IsDeleted)
                         .Where(y => y.DepositId == WMSSessionInfos.DepositId)
                         .Select(x => x.PalletCapacity).FirstAsync(cancellationToken);
-                    MaxQuantity = maxQuantity;
                     // Only pallets that are not deleted and not yet downloaded are counted. Each
                     // pallet's paper type is the first non-deleted range entry for its product.
                     // Pallets are grouped by paper type and product height. A type coded ABC with
