@@ -412,8 +412,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                         }
                         else if (AppSettings.GetValue<bool>("WMS.SouldAskToRemoveSsccAlreadyInBuffer"))
                         {
-                            var shouldPerform = await ShouldPerform($"{string.Format(Properties.Resources.WMS_ParseBuffer_PallerAlreadyInBuffer, sscc, Environment.NewLine)}", MessageDialogStyle.AffirmativeAndNegative);
-                            if (shouldPerform)
+                            if (await ShouldPerform($"{string.Format(Properties.Resources.WMS_ParseBuffer_PallerAlreadyInBuffer, sscc, Environment.NewLine)}", MessageDialogStyle.AffirmativeAndNegative))
                             {
                                 // Removing a reading also clears the displayed details, because
                                 // they may belong to the code that was removed.

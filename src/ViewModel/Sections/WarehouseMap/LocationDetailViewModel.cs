@@ -338,8 +338,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
         {
             // The whole lambda runs again on each retry, up to 10 times with waits of up to 10
             // seconds, and every attempt opens a new context.
-            var strategy = new WMSExecutionStrategy(maxRetryCount: 10, maxDelay: TimeSpan.FromSeconds(10.0));
-            return await strategy.ExecuteAsync(async () =>
+            return await new WMSExecutionStrategy(maxRetryCount: 10, maxDelay: TimeSpan.FromSeconds(10.0)).ExecuteAsync(async () =>
             {
                 using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
                 {
@@ -483,8 +482,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.WarehouseMap
 
         async Task<List<LocationPaperItem>> _loadLocationPapers(CancellationToken cancellationToken)
         {
-            var strategy = new WMSExecutionStrategy(maxRetryCount: 10, maxDelay: TimeSpan.FromSeconds(10.0));
-            return await strategy.ExecuteAsync(async () =>
+            return await new WMSExecutionStrategy(maxRetryCount: 10, maxDelay: TimeSpan.FromSeconds(10.0)).ExecuteAsync(async () =>
             {
                 using (var dbContext = new ErpDatabaseContainer(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString))
                 {
