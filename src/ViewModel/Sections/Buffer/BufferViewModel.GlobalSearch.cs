@@ -21,14 +21,14 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 var palletInformationType = PalletInformationType.SameOrder;
                 if (GlobalSearch.Contains('.'))
                 {
-                    var splitOption = GlobalSearch.Split('.').ToList();
+                    var searchParts = GlobalSearch.Split('.').ToList();
 
-                    if (string.IsNullOrEmpty(splitOption[0]) || string.IsNullOrEmpty(splitOption[1]) || !int.TryParse(splitOption[1], out var typedRowNumber))
+                    if (string.IsNullOrEmpty(searchParts[0]) || string.IsNullOrEmpty(searchParts[1]) || !int.TryParse(searchParts[1], out var typedRowNumber))
                     {
                         return new List<RelatedPalletInformation>();
                     }
 
-                    var orderDocNumber = splitOption[0];
+                    var orderDocNumber = searchParts[0];
                     // Row numbers are stored zero-based while users type them one-based, so
                     // "4711.3" looks for stored row 2. A non-numeric part after the dot gives an
                     // empty result, and anything after a second dot is ignored.

@@ -152,12 +152,12 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
             }
         }
 
-        public async Task<List<MachineOrderItem>> GetMachineOrders(IEnumerable<WMS_GetPostMachinePalletsResult> result)
+        public async Task<List<MachineOrderItem>> GetMachineOrders(IEnumerable<WMS_GetPostMachinePalletsResult> machinePallets)
         {
             List<MachineOrderItem> machineOrders = new List<MachineOrderItem>();
             // One order per production order row, with header details taken from the first result
             // in the group.
-            foreach (var group in result.GroupBy(x => x.ProductionOrderRowId).ToList())
+            foreach (var group in machinePallets.GroupBy(x => x.ProductionOrderRowId).ToList())
             {
                 // The row number is padded to two digits, so document 123 row 4 reads "123.04";
                 // this key is what LoadMachineOrders matches orders on.
