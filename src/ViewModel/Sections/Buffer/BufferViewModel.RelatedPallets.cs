@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using System.Threading.Tasks;
+using ERP.Database;
 using ERP.Domain.Utilities.MathExtensions;
 
 namespace Jalvovik.WMS.ViewModel.Sections.Buffer
@@ -12,9 +15,9 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
         /// itself. Sections are appended in a fixed order: same order, customer reference, product,
         /// customer, then trip.
         /// </summary>
-        async System.Threading.Tasks.Task<System.Collections.Generic.List<RelatedPalletInformation>> GetRelatedPalletsAsync(ERP.Database.Pallet pallet, ERP.Database.ErpDatabaseContainer dbContext)
+        async Task<List<RelatedPalletInformation>> GetRelatedPalletsAsync(Pallet pallet, ErpDatabaseContainer dbContext)
         {
-            var collection = new System.Collections.Generic.List<RelatedPalletInformation>();
+            var collection = new List<RelatedPalletInformation>();
             // Null when the pallet has no non-deleted trip row, in which case the trip section is
             // skipped.
             var trip = await dbContext.TripRowPallets.Where(x => !x.IsDeleted && x.PalletId == pallet.Id).Select(x => x.TripRow.Trip).FirstOrDefaultAsync();

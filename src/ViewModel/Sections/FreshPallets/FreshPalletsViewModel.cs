@@ -6,6 +6,7 @@ using ERP.Domain;
 using ERP.Domain.Components.NotificationAlert;
 using Notification.Wpf;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
@@ -160,7 +161,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.FreshPallets
                 await Task.Delay(200);
 
                 var machinesPallets = await dbContext.WMS_GetPostMachinePalletsAsync(WMSSessionInfos.DepositId, CancellationToken.None);
-                var expectedPallets = new System.Collections.Generic.List<ERP.Database.WMS_GetPostMachinePalletsResult>();
+                var expectedPallets = new List<WMS_GetPostMachinePalletsResult>();
                 // Expected pallets are fetched only for one licensed customer code; for everyone
                 // else the list stays empty and only real pallets are shown.
                 if (ProductActivator.GetActiveLicenseData<string>("Customer.CompanyCode") == "LANDEBEX")
