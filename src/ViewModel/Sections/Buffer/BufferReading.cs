@@ -107,7 +107,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
             get
             {
                 if (RelatedObject is ERP.Database.Pallet pallet && WMSSessionInfos.WMSType == WMSType.FinishedGood)
-                    return (decimal)pallet.Quantity;
+                    return pallet.Quantity;
 
                 return null;
             }

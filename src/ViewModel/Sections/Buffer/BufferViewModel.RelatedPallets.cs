@@ -119,9 +119,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                 collection.AddRange(related);
             }
 
-            // Cast to a nullable int so the same null-or-zero check can be used for the product
-            // id.
-            if (!((int?)pallet.ProductId).IsNullOrZero())
+            if (!pallet.ProductId.IsNullOrZero())
             {
                 var rows = await (from x in dbContext.Pallets
                                   where
@@ -160,7 +158,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
 
             // The order row id is checked first because the customer id is read through the
             // pallet's order row and order. A zero customer id skips this section.
-            if (!pallet.ProductionOrderRowId.IsNullOrZero() && !((int?)pallet.ProductionOrderRow.Order.CustomerId).IsNullOrZero())
+            if (!pallet.ProductionOrderRowId.IsNullOrZero() && !pallet.ProductionOrderRow.Order.CustomerId.IsNullOrZero())
             {
                 var rows = await (from x in dbContext.Pallets
                                   where
