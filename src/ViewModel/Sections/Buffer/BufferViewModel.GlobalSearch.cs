@@ -115,7 +115,7 @@ namespace Jalvovik.WMS.ViewModel.Sections.Buffer
                     // In product mode, only pallets not tied to any production order row are
                     // related, so order-bound stock of the same product is left out.
                     palletPredicate = x => x.ProductId == pallet.ProductId &&
-                                           x.ProductionOrderRowId == (int?)null;
+                                           x.ProductionOrderRowId == null;
                 }
 
                 LastPalletSscc = GlobalSearch;
